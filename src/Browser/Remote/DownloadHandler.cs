@@ -1,0 +1,40 @@
+using Xilium.CefGlue;
+using System.Diagnostics;
+
+
+
+
+namespace GaldaVex.Browser.Remote
+{
+    internal sealed class DownloadHandler : CefDownloadHandler
+    {
+        private WebBrowserBase _browser;
+
+        public DownloadHandler(WebBrowserBase browser)
+        {
+            _browser = browser;
+        }
+
+        protected override void OnBeforeDownload(CefBrowser browser, CefDownloadItem downloadItem, string suggestedName, CefBeforeDownloadCallback callback)
+        {
+            if (!downloadItem.IsValid) return;
+            callback.Continue(string.Empty, false);
+        }
+
+        protected override void OnDownloadUpdated(CefBrowser browser, CefDownloadItem downloadItem, CefDownloadItemCallback callback)
+        {
+            if (_browser == null || _browser.IsDisposed) return;
+            if (downloadItem.IsCanceled) return;
+
+            callback.Cancel();
+
+            if (browser.IsPopup && !browser.HasDocument)
+            {
+                browser.GetHost().ParentWindowWillClose();
+                browser.GetHost().CloseBrowser(force: false);
+            }
+
+            Process.Start(downloadItem.Url);
+        }
+    }
+}

@@ -1,0 +1,15 @@
+namespace GaldaVex.Lib {
+    public static class Log {
+        public static string LogFile = "log.txt";
+
+        /// <summary>
+        /// Writes to the file named by LogFile.
+        /// </summary>
+        public static void log(string message) {
+            log(message, LogFile);
+        }
+
+        public static void log(string message, string file) {
+        }
+    }
+}

@@ -1,0 +1,51 @@
+using System;
+using LitJson;
+using Xilium.CefGlue;
+using GaldaVex.Lib;
+
+namespace GaldaVex.Plugin
+{
+    /// <summary>
+    /// Reports network availability to the page and keeps reporting later changes through the same
+    /// callback id.
+    /// </summary>
+    public sealed class NetworkStatus : PluginBase
+    {
+        [Async(true)]
+        public void getConnectionInfo(PluginTaskInfo info)
+        {
+            if (!info.Context.IsValid)
+            {
+                Console.WriteLine("context is invalid");
+                return;
+            }
+
+            UpdateNetworkAvailable(info, GaldaVex.Lib.NetworkStatus.IsAvailable);
+
+            // Each change event sends a new result to the callback id of this call.
+            GaldaVex.Lib.NetworkStatus.AvailabilityChanged += delegate(object o, GaldaVex.Lib.NetworkStatus.NetworkStatusChangedArgs e)
+            {
+                UpdateNetworkAvailable(info, e.IsAvailable);
+            };
+        }
+
+        private void UpdateNetworkAvailable(PluginTaskInfo info, bool available)
+        {
+            if (info != null)
+            {
+                V8Task.Execute(info.Context, delegate(CefV8Context context)
+                {
+                    if (context.IsValid && context.Enter())
+                    {
+                        CefV8Value outvalue;
+                        CefV8Exception outexception;
+                        // keepCallback:true keeps the page callback open for later reports. Only
+                        // "ethernet" or "none" is ever sent, whatever the connection type.
+                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:'{2}'}});", info.CallbackID, 1, available ? "ethernet" : "none"), out outvalue, out outexception);
+                        context.Exit();
+                    }
+                });
+            }
+        }
+    }
+}
