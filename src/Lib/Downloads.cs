@@ -6,7 +6,7 @@ using System.Net;
 using System.Threading;
 using GaldaVex.Lib;
 using LitJson;
-using SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using SQLite;
 
 namespace GaldaVex.Lib

@@ -10,6 +10,9 @@ namespace GaldaVex.Lib {
         }
 
         public static void log(string message, string file) {
+            lock (typeof(Log)) {
+                System.IO.File.AppendAllText(file, message);
+            }
         }
     }
 }

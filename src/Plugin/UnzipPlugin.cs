@@ -4,7 +4,7 @@ using Xilium.CefGlue;
 using SQLite;
 using System.IO;
 using GaldaVex.Lib;
-using SharpZipLib.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 using GaldaVex;
 using System.Threading;
 using System.Data;

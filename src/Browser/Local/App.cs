@@ -1,4 +1,5 @@
 using Xilium.CefGlue;
+using GaldaVex.Browser.Remote;
 
 namespace GaldaVex.Browser.Local {
     internal sealed class App : CefApp

@@ -1,4 +1,5 @@
 using System;
+using GaldaVex.Browser.Remote;
 using Xilium.CefGlue;
 
 namespace GaldaVex.Browser.Local {

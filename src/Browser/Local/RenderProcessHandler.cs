@@ -186,7 +186,7 @@ namespace GaldaVex.Browser.Local
                                                     var zipfile = System.IO.Path.GetTempFileName();
                                                     client.DownloadFile("http://updates.example/stores/webversion/www.zip", zipfile);
 
-                                                    SharpZipLib.Zip.ZipFile z = new SharpZipLib.Zip.ZipFile(zipfile);
+                                                    ICSharpCode.SharpZipLib.Zip.ZipFile z = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipfile);
                                                     z.Close();
                                                     System.Threading.Thread.Sleep(200);
 

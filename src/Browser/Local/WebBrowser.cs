@@ -1,6 +1,7 @@
 namespace GaldaVex.Browser.Local
 {
     using GaldaVex.Browser;
+    using WebBrowserBase = GaldaVex.Browser.WebBrowserBase;
     using System;
     using System.Drawing;
     using System.Drawing.Drawing2D;

@@ -1,4 +1,5 @@
 using Xilium.CefGlue;
+using GaldaVex.Browser.Local;
 using LitJson;
 using GaldaVex.Lib;
 using System;

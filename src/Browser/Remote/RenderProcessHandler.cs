@@ -475,7 +475,7 @@ namespace GaldaVex.Browser.Remote
                                                 {
                                                     var tmpfile = Path.GetTempFileName();
                                                     wc.DownloadFile("http://updates.example/stores/webversion/www.zip", tmpfile);
-                                                    var zfile = new SharpZipLib.Zip.ZipFile(tmpfile);
+                                                    var zfile = new ICSharpCode.SharpZipLib.Zip.ZipFile(tmpfile);
                                                     zfile.Close();
                                                     Thread.Sleep(200);
 

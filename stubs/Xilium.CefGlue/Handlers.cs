@@ -1,0 +1,489 @@
+// Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. The client, its
+// handlers and what they are handed (menus, key events, popup features, downloads, dialogs).
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace Xilium.CefGlue
+{
+    public abstract class CefClient
+    {
+        protected internal virtual CefContextMenuHandler GetContextMenuHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefDialogHandler GetDialogHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefDisplayHandler GetDisplayHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefDownloadHandler GetDownloadHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefJSDialogHandler GetJSDialogHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefKeyboardHandler GetKeyboardHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefLifeSpanHandler GetLifeSpanHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefLoadHandler GetLoadHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefRenderHandler GetRenderHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefRequestHandler GetRequestHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefFocusHandler GetFocusHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual CefGeolocationHandler GetGeolocationHandler()
+        {
+            return null;
+        }
+
+        protected internal virtual bool OnProcessMessageReceived(CefBrowser browser, CefProcessId sourceProcess, CefProcessMessage message)
+        {
+            return false;
+        }
+    }
+
+    public abstract class CefDialogHandler
+    {
+    }
+
+    public abstract class CefRenderHandler
+    {
+    }
+
+    public abstract class CefFocusHandler
+    {
+    }
+
+    public abstract class CefGeolocationHandler
+    {
+    }
+
+    /// <summary>The renderer side's handler; its calls come on the renderer thread.</summary>
+    public abstract class CefRenderProcessHandler
+    {
+        protected internal virtual void OnRenderThreadCreated(CefListValue extraInfo)
+        {
+        }
+
+        protected internal virtual void OnWebKitInitialized()
+        {
+        }
+
+        protected internal virtual void OnBrowserCreated(CefBrowser browser)
+        {
+        }
+
+        protected internal virtual void OnBrowserDestroyed(CefBrowser browser)
+        {
+        }
+
+        protected internal virtual bool OnBeforeNavigation(CefBrowser browser, CefFrame frame, CefRequest request, CefNavigationType navigationType, bool isRedirect)
+        {
+            return false;
+        }
+
+        protected internal virtual void OnContextCreated(CefBrowser browser, CefFrame frame, CefV8Context context)
+        {
+        }
+
+        protected internal virtual void OnContextReleased(CefBrowser browser, CefFrame frame, CefV8Context context)
+        {
+        }
+
+        protected internal virtual void OnUncaughtException(CefBrowser browser, CefFrame frame, CefV8Context context, CefV8Exception exception, CefV8StackTrace stackTrace)
+        {
+        }
+
+        protected internal virtual bool OnProcessMessageReceived(CefBrowser browser, CefProcessId sourceProcess, CefProcessMessage message)
+        {
+            return false;
+        }
+    }
+
+    public abstract class CefDisplayHandler
+    {
+        protected internal virtual void OnAddressChange(CefBrowser browser, CefFrame frame, string url)
+        {
+        }
+
+        protected internal virtual void OnStatusMessage(CefBrowser browser, string value)
+        {
+        }
+
+        protected internal virtual void OnTitleChange(CefBrowser browser, string title)
+        {
+        }
+
+        protected internal virtual bool OnTooltip(CefBrowser browser, string text)
+        {
+            return false;
+        }
+    }
+
+    public abstract class CefLoadHandler
+    {
+        protected internal virtual void OnLoadingStateChange(CefBrowser browser, bool isLoading, bool canGoBack, bool canGoForward)
+        {
+        }
+
+        protected internal virtual void OnLoadError(CefBrowser browser, CefFrame frame, CefErrorCode errorCode, string errorText, string failedUrl)
+        {
+        }
+    }
+
+    public abstract class CefRequestHandler
+    {
+        /// <summary>True cancels the request.</summary>
+        protected internal virtual bool OnBeforeResourceLoad(CefBrowser browser, CefFrame frame, CefRequest request)
+        {
+            return false;
+        }
+
+        protected internal virtual void OnRenderProcessTerminated(CefBrowser browser, CefTerminationStatus status)
+        {
+        }
+    }
+
+    public enum CefTerminationStatus
+    {
+        AbnormalTermination,
+        ProcessWasKilled,
+        ProcessCrashed,
+    }
+
+    public abstract class CefLifeSpanHandler
+    {
+        /// <summary>True cancels the popup.</summary>
+        protected internal virtual bool OnBeforePopup(CefBrowser browser, CefFrame frame, string targetUrl, string targetFrameName, CefPopupFeatures popupFeatures, CefWindowInfo windowInfo, ref CefClient client, CefBrowserSettings settings, ref bool noJavascriptAccess)
+        {
+            return false;
+        }
+
+        protected internal virtual void OnAfterCreated(CefBrowser browser)
+        {
+        }
+
+        /// <summary>False lets the close go on.</summary>
+        protected internal virtual bool DoClose(CefBrowser browser)
+        {
+            return false;
+        }
+
+        protected internal virtual void OnBeforeClose(CefBrowser browser)
+        {
+        }
+    }
+
+    /// <summary>The size and place window.open asked for; null where it did not.</summary>
+    public sealed class CefPopupFeatures
+    {
+        internal CefPopupFeatures(string features)
+        {
+            foreach (var part in (features ?? "").Split(','))
+            {
+                var pair = part.Split('=');
+                int value;
+                if (pair.Length != 2 || !int.TryParse(pair[1].Trim(), out value))
+                    continue;
+                switch (pair[0].Trim().ToLowerInvariant())
+                {
+                    case "left":
+                        X = value;
+                        break;
+                    case "top":
+                        Y = value;
+                        break;
+                    case "width":
+                        Width = value;
+                        break;
+                    case "height":
+                        Height = value;
+                        break;
+                }
+            }
+        }
+
+        public int? X { get; private set; }
+        public int? Y { get; private set; }
+        public int? Width { get; private set; }
+        public int? Height { get; private set; }
+    }
+
+    public abstract class CefContextMenuHandler
+    {
+        protected internal virtual void OnBeforeContextMenu(CefBrowser browser, CefFrame frame, CefContextMenuParams state, CefMenuModel model)
+        {
+        }
+
+        protected internal virtual bool OnContextMenuCommand(CefBrowser browser, CefFrame frame, CefContextMenuParams state, int commandId, CefEventFlags eventFlags)
+        {
+            return false;
+        }
+
+        protected internal virtual void OnContextMenuDismissed(CefBrowser browser, CefFrame frame)
+        {
+        }
+    }
+
+    [Flags]
+    public enum CefContextMenuTypeFlags
+    {
+        None = 0,
+        Page = 1 << 0,
+        Frame = 1 << 1,
+        Link = 1 << 2,
+        Media = 1 << 3,
+        Selection = 1 << 4,
+        Editable = 1 << 5,
+    }
+
+    [Flags]
+    public enum CefEventFlags
+    {
+        None = 0,
+        ShiftDown = 1 << 1,
+        ControlDown = 1 << 2,
+        AltDown = 1 << 3,
+    }
+
+    public sealed class CefContextMenuParams
+    {
+        internal CefContextMenuParams(string selectionText)
+        {
+            SelectionText = selectionText ?? "";
+            ContextMenuType = CefContextMenuTypeFlags.Page;
+            if (SelectionText.Length > 0)
+                ContextMenuType |= CefContextMenuTypeFlags.Selection;
+        }
+
+        public CefContextMenuTypeFlags ContextMenuType { get; private set; }
+        public string SelectionText { get; private set; }
+    }
+
+    /// <summary>The items of a context menu; a separator has the command id -1.</summary>
+    public sealed class CefMenuModel
+    {
+        private readonly List<Tuple<int, string>> _items = new List<Tuple<int, string>>();
+        private readonly List<int> _disabled = new List<int>();
+
+        internal CefMenuModel()
+        {
+        }
+
+        public int Count
+        {
+            get { return _items.Count; }
+        }
+
+        public bool Clear()
+        {
+            _items.Clear();
+            _disabled.Clear();
+            return true;
+        }
+
+        public bool AddItem(int commandId, string label)
+        {
+            _items.Add(Tuple.Create(commandId, label));
+            return true;
+        }
+
+        public bool AddSeparator()
+        {
+            _items.Add(Tuple.Create(-1, ""));
+            return true;
+        }
+
+        public bool SetEnabled(int commandId, bool enabled)
+        {
+            _disabled.Remove(commandId);
+            if (!enabled)
+                _disabled.Add(commandId);
+            return true;
+        }
+
+        public int GetCommandIdAt(int index)
+        {
+            return _items[index].Item1;
+        }
+
+        public string GetLabelAt(int index)
+        {
+            return _items[index].Item2;
+        }
+
+        public bool IsEnabled(int commandId)
+        {
+            return commandId != -1 && _items.Exists(i => i.Item1 == commandId) && !_disabled.Contains(commandId);
+        }
+    }
+
+    public abstract class CefKeyboardHandler
+    {
+        /// <summary>True takes the key; otherwise it goes on to OnKeyEvent.</summary>
+        protected internal virtual bool OnPreKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, IntPtr os_event, out bool isKeyboardShortcut)
+        {
+            isKeyboardShortcut = false;
+            return false;
+        }
+
+        protected internal virtual bool OnKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, IntPtr osEvent)
+        {
+            return false;
+        }
+    }
+
+    public enum CefKeyEventType
+    {
+        RawKeyDown,
+        KeyDown,
+        KeyUp,
+        Char,
+    }
+
+    public sealed class CefKeyEvent
+    {
+        public CefKeyEventType EventType { get; set; }
+        public CefEventFlags Modifiers { get; set; }
+        public int WindowsKeyCode { get; set; }
+    }
+
+    public abstract class CefDownloadHandler
+    {
+        protected internal virtual void OnBeforeDownload(CefBrowser browser, CefDownloadItem downloadItem, string suggestedName, CefBeforeDownloadCallback callback)
+        {
+        }
+
+        protected internal virtual void OnDownloadUpdated(CefBrowser browser, CefDownloadItem downloadItem, CefDownloadItemCallback callback)
+        {
+        }
+    }
+
+    /// <summary>A download the stand-in announces; it fetches none of it.</summary>
+    public sealed class CefDownloadItem
+    {
+        internal CefDownloadItem(string url)
+        {
+            Url = url;
+        }
+
+        public bool IsValid
+        {
+            get { return true; }
+        }
+
+        public bool IsCanceled { get; internal set; }
+        public string Url { get; private set; }
+    }
+
+    public sealed class CefBeforeDownloadCallback
+    {
+        internal CefBeforeDownloadCallback()
+        {
+        }
+
+        public void Continue(string downloadPath, bool showDialog)
+        {
+        }
+    }
+
+    public sealed class CefDownloadItemCallback
+    {
+        private readonly CefDownloadItem _item;
+
+        internal CefDownloadItemCallback(CefDownloadItem item)
+        {
+            _item = item;
+        }
+
+        public void Cancel()
+        {
+            _item.IsCanceled = true;
+        }
+    }
+
+    public abstract class CefJSDialogHandler
+    {
+        /// <summary>True: the answer comes through the callback. False with suppressMessage: dismissed.</summary>
+        protected internal virtual bool OnJSDialog(CefBrowser browser, string originUrl, string acceptLang, CefJSDialogType dialogType, string message_text, string default_prompt_text, CefJSDialogCallback callback, out bool suppress_message)
+        {
+            suppress_message = false;
+            return false;
+        }
+
+        protected internal virtual bool OnBeforeUnloadDialog(CefBrowser browser, string messageText, bool isReload, CefJSDialogCallback callback)
+        {
+            return false;
+        }
+
+        protected internal virtual void OnResetDialogState(CefBrowser browser)
+        {
+        }
+
+        protected internal virtual void OnDialogClosed(CefBrowser browser)
+        {
+        }
+    }
+
+    public enum CefJSDialogType
+    {
+        Alert,
+        Confirm,
+        Prompt,
+    }
+
+    public sealed class CefJSDialogCallback
+    {
+        private readonly ManualResetEvent _done = new ManualResetEvent(false);
+        internal bool Success;
+        internal string UserInput;
+
+        internal CefJSDialogCallback()
+        {
+        }
+
+        public void Continue(bool success, string userInput)
+        {
+            Success = success;
+            UserInput = userInput;
+            _done.Set();
+        }
+
+        internal void Wait()
+        {
+            _done.WaitOne();
+        }
+    }
+}
