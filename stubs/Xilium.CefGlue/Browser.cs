@@ -1,5 +1,5 @@
 // Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. Browsers, their
-// host and main frame, navigation, and the plain view that shows a page's address, title and text.
+// host and main frame, loading, and the plain view that shows a page's address, title and text.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -26,41 +26,32 @@ namespace Xilium.CefGlue
     public sealed class CefWindowInfo
     {
         internal bool Child;
+        internal IntPtr Parent;
 
         private CefWindowInfo()
         {
         }
 
-        public static CefWindowInfo Create()
-        {
-            return new CefWindowInfo();
-        }
+        public static CefWindowInfo Create() => new CefWindowInfo();
 
-        public IntPtr ParentHandle { get; set; }
         public string Name { get; set; }
-        public int X { get; set; }
-        public int Y { get; set; }
         public int Width { get; set; }
         public int Height { get; set; }
         public WindowStyleEx StyleEx { get; set; }
         public bool TransparentPainting { get; set; }
 
-        /// <summary>The view is docked in the control whose handle is given.</summary>
+        /// <summary>The view docks in the control with this handle.</summary>
         public void SetAsChild(IntPtr parentHandle, CefRectangle rect)
         {
             Child = true;
-            ParentHandle = parentHandle;
-            X = rect.X;
-            Y = rect.Y;
-            Width = rect.Width;
-            Height = rect.Height;
+            Parent = parentHandle;
         }
 
-        /// <summary>The view is in a top-level window of its own, titled by the name.</summary>
+        /// <summary>The view gets a top-level window of its own, titled by the name.</summary>
         public void SetAsPopup(IntPtr parentHandle, string name)
         {
             Child = false;
-            ParentHandle = parentHandle;
+            Parent = parentHandle;
             Name = name;
         }
 
@@ -81,8 +72,8 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>
-        /// Makes the browser and its window, then (in order, off the caller's thread) the client's
-        /// OnAfterCreated, the renderer's OnBrowserCreated and the load of url. Nothing before Initialize.
+        /// The browser and its view now; then, in order off the caller's thread, OnAfterCreated,
+        /// the renderer's OnBrowserCreated and the load of url. Nothing before Initialize.
         /// </summary>
         public static void CreateBrowser(CefWindowInfo windowInfo, CefClient client, CefBrowserSettings settings, string url)
         {
@@ -97,23 +88,16 @@ namespace Xilium.CefGlue
                 return;
             var browser = new CefBrowser(client, isPopup);
             var host = browser.GetHost();
+            var parent = windowInfo.Child ? Control.FromHandle(windowInfo.Parent) : null;
             if (!windowInfo.Child)
-            {
-                ui.Call(() => host._handle = BrowserView.OpenWindow(browser, windowInfo.Name, windowInfo.Width, windowInfo.Height));
-            }
-            else
-            {
-                var parent = Control.FromHandle(windowInfo.ParentHandle);
-                if (parent != null && parent.InvokeRequired)
-                    parent.Invoke(new MethodInvoker(() => host._handle = BrowserView.DockIn(browser, parent)));
-                else if (parent != null)
-                    host._handle = BrowserView.DockIn(browser, parent);
-            }
+                ui.Call(() => host._handle = BrowserView.OpenWindow(browser, windowInfo.Name, windowInfo.Width, windowInfo.Height, true));
+            else if (parent != null && parent.InvokeRequired)
+                parent.Invoke(new MethodInvoker(() => host._handle = BrowserView.DockIn(browser, parent)));
+            else if (parent != null)
+                host._handle = BrowserView.DockIn(browser, parent);
             browser.Enqueue(() =>
             {
-                var life = client.GetLifeSpanHandler();
-                if (life != null)
-                    ui.Call(() => life.OnAfterCreated(browser));
+                ui.Call(() => client.GetLifeSpanHandler()?.OnAfterCreated(browser));
                 var render = CefRuntime.RenderHandler;
                 if (render != null)
                     renderer.Call(() => render.OnBrowserCreated(browser));
@@ -122,39 +106,24 @@ namespace Xilium.CefGlue
                 browser.GetMainFrame().LoadUrl(url);
         }
 
-        public CefBrowser GetBrowser()
-        {
-            return _browser;
-        }
+        public CefBrowser GetBrowser() => _browser;
 
-        public CefClient GetClient()
-        {
-            return _browser.Client;
-        }
+        public CefClient GetClient() => _browser.Client;
 
-        public IntPtr GetWindowHandle()
-        {
-            return _handle;
-        }
+        public IntPtr GetWindowHandle() => _handle;
 
         public void ParentWindowWillClose()
         {
         }
 
-        /// <summary>On the UI thread: DoClose (true there and not force keeps the browser), then OnBeforeClose; its window goes.</summary>
+        /// <summary>On the UI thread: DoClose (true there keeps the browser unless force), OnBeforeClose; its view goes.</summary>
         public void CloseBrowser(bool force = false)
         {
-            var ui = CefRuntime.UI;
-            if (ui == null)
-                return;
-            ui.Post(() =>
+            CefRuntime.UI?.Post(() =>
             {
-                if (_browser.Closed)
-                    return;
                 var life = _browser.Client.GetLifeSpanHandler();
-                if (life != null && life.DoClose(_browser) && !force)
-                    return;
-                Destroy();
+                if (!_browser.Closed && !(life != null && life.DoClose(_browser) && !force))
+                    Destroy();
             });
         }
 
@@ -163,39 +132,27 @@ namespace Xilium.CefGlue
             if (_browser.Closed)
                 return;
             _browser.Stop();
-            var life = _browser.Client.GetLifeSpanHandler();
-            if (life != null)
-                life.OnBeforeClose(_browser);
-            var renderer = CefRuntime.Renderer;
+            _browser.Client.GetLifeSpanHandler()?.OnBeforeClose(_browser);
             var render = CefRuntime.RenderHandler;
-            if (renderer != null)
+            CefRuntime.Renderer?.Post(() =>
             {
-                renderer.Post(() =>
-                {
-                    _browser.GetMainFrame().ReleaseContext(render);
-                    if (render != null)
-                        render.OnBrowserDestroyed(_browser);
-                });
-            }
-            foreach (var view in _browser.ViewList())
+                _browser.GetMainFrame().ReleaseContext(render);
+                render?.OnBrowserDestroyed(_browser);
+            });
+            foreach (var view in _browser.Views())
                 view.CloseView();
         }
 
         /// <summary>The same plain view, in a top-level window titled by windowInfo.Name.</summary>
         public void ShowDevTools(CefWindowInfo windowInfo, CefClient client, CefBrowserSettings browserSettings)
         {
-            var ui = CefRuntime.UI;
-            if (ui != null)
-                ui.Post(() => BrowserView.OpenWindow(_browser, windowInfo.Name, windowInfo.Width, windowInfo.Height, false));
+            CefRuntime.UI?.Post(() => BrowserView.OpenWindow(_browser, windowInfo.Name, windowInfo.Width, windowInfo.Height, false));
         }
 
-        /// <summary>On the UI thread: the keyboard handler's OnPreKeyEvent, then OnKeyEvent unless that took it.</summary>
+        /// <summary>On the UI thread: the keyboard handler's OnPreKeyEvent, then OnKeyEvent unless that took the key.</summary>
         public void SendKeyEvent(CefKeyEvent keyEvent)
         {
-            var ui = CefRuntime.UI;
-            if (ui == null)
-                return;
-            ui.Post(() =>
+            CefRuntime.UI?.Post(() =>
             {
                 var handler = _browser.Client.GetKeyboardHandler();
                 bool isKeyboardShortcut;
@@ -206,83 +163,61 @@ namespace Xilium.CefGlue
 
         /// <summary>
         /// Stand-in only, for tests: what a right click on the view does with selectionText selected,
-        /// then a pick of commandId (one not in the menu, or disabled, just dismisses it). Returns the
+        /// then a pick of commandId (one not in the menu, or disabled, only dismisses it). Returns the
         /// menu the handler filled; the command runs after this returns (WaitForLoad waits for it).
         /// </summary>
         public CefMenuModel RunContextMenu(string selectionText, int commandId, CefEventFlags eventFlags)
         {
             var state = new CefContextMenuParams(selectionText);
-            var model = new CefMenuModel();
-            var ui = CefRuntime.UI;
-            if (ui == null)
-                return model;
-            var handler = _browser.Client.GetContextMenuHandler();
-            if (handler != null)
-                ui.Call(() => handler.OnBeforeContextMenu(_browser, _browser.GetMainFrame(), state, model));
-            if (model.IsEnabled(commandId))
-                MenuCommand(state, commandId, eventFlags);
-            else
-                MenuDismissed();
+            var model = CefRuntime.UI?.Call(() => BuildMenu(state)) ?? new CefMenuModel();
+            EndMenu(state, model.IsEnabled(commandId) ? commandId : -1, eventFlags);
             return model;
         }
 
         internal void ShowContextMenu(BrowserView view, string selectionText, Point at)
         {
-            var ui = CefRuntime.UI;
-            if (ui == null)
-                return;
-            ui.Post(() =>
+            var state = new CefContextMenuParams(selectionText);
+            CefRuntime.UI?.Post(() =>
             {
-                var state = new CefContextMenuParams(selectionText);
-                var model = new CefMenuModel();
-                var handler = _browser.Client.GetContextMenuHandler();
-                if (handler != null)
-                    handler.OnBeforeContextMenu(_browser, _browser.GetMainFrame(), state, model);
+                var model = BuildMenu(state);
                 if (model.Count == 0)
-                    MenuDismissed();
+                    EndMenu(state, -1, CefEventFlags.None);
                 else
                     BrowserView.Run(view, () => view.ShowMenu(model, state, at));
             });
         }
 
-        internal void MenuCommand(CefContextMenuParams state, int commandId, CefEventFlags eventFlags)
+        private CefMenuModel BuildMenu(CefContextMenuParams state)
         {
-            CefRuntime.UI.Post(() =>
-            {
-                var handler = _browser.Client.GetContextMenuHandler();
-                if (handler == null)
-                    return;
-                handler.OnContextMenuCommand(_browser, _browser.GetMainFrame(), state, commandId, eventFlags);
-                handler.OnContextMenuDismissed(_browser, _browser.GetMainFrame());
-            });
+            var model = new CefMenuModel();
+            _browser.Client.GetContextMenuHandler()?.OnBeforeContextMenu(_browser, _browser.GetMainFrame(), state, model);
+            return model;
         }
 
-        internal void MenuDismissed()
+        /// <summary>On the UI thread: OnContextMenuCommand (unless commandId is -1), then OnContextMenuDismissed.</summary>
+        internal void EndMenu(CefContextMenuParams state, int commandId, CefEventFlags eventFlags)
         {
-            CefRuntime.UI.Post(() =>
+            CefRuntime.UI?.Post(() =>
             {
                 var handler = _browser.Client.GetContextMenuHandler();
-                if (handler != null)
-                    handler.OnContextMenuDismissed(_browser, _browser.GetMainFrame());
+                if (commandId != -1)
+                    handler?.OnContextMenuCommand(_browser, _browser.GetMainFrame(), state, commandId, eventFlags);
+                handler?.OnContextMenuDismissed(_browser, _browser.GetMainFrame());
             });
         }
 
         /// <summary>window.open, on the UI thread: OnBeforePopup, then a popup browser unless cancelled.</summary>
         internal void OpenPopup(string url, string name, CefPopupFeatures features)
         {
-            if (_browser.Closed)
-                return;
             var info = CefWindowInfo.Create();
             info.SetAsPopup(_handle, name);
             info.Width = features.Width ?? 0;
             info.Height = features.Height ?? 0;
             var client = _browser.Client;
-            var settings = new CefBrowserSettings();
             var noJavascriptAccess = false;
             var life = client.GetLifeSpanHandler();
-            if (life != null && life.OnBeforePopup(_browser, _browser.GetMainFrame(), url, name, features, info, ref client, settings, ref noJavascriptAccess))
-                return;
-            Create(info, client, url, true);
+            if (!_browser.Closed && !(life != null && life.OnBeforePopup(_browser, _browser.GetMainFrame(), url, name, features, info, ref client, new CefBrowserSettings(), ref noJavascriptAccess)))
+                Create(info, client, url, true);
         }
     }
 
@@ -291,7 +226,7 @@ namespace Xilium.CefGlue
         private static int _lastId;
         private readonly CefBrowserHost _host;
         private readonly CefFrame _frame;
-        private readonly TaskThread _worker;
+        private readonly TaskThread _loader;
         private readonly List<BrowserView> _views = new List<BrowserView>();
         private int _pending;
         internal readonly CefClient Client;
@@ -307,40 +242,29 @@ namespace Xilium.CefGlue
             Identifier = Interlocked.Increment(ref _lastId);
             _host = new CefBrowserHost(this);
             _frame = new CefFrame(this);
-            _worker = new TaskThread("CEF browser " + Identifier, false);
+            _loader = new TaskThread("CEF browser " + Identifier, false);
             lock (CefRuntime.Browsers)
                 CefRuntime.Browsers.Add(this);
         }
 
-        public int Identifier { get; private set; }
+        public int Identifier { get; }
 
-        /// <summary>True for a browser opened by a page's window.open.</summary>
-        public bool IsPopup { get; private set; }
+        /// <summary>True for a browser a page opened with window.open.</summary>
+        public bool IsPopup { get; }
 
         public bool HasDocument { get; internal set; }
 
-        public CefBrowserHost GetHost()
-        {
-            return _host;
-        }
+        public CefBrowserHost GetHost() => _host;
 
-        public CefFrame GetMainFrame()
-        {
-            return _frame;
-        }
+        public CefFrame GetMainFrame() => _frame;
 
-        public bool IsSame(CefBrowser that)
-        {
-            return ReferenceEquals(this, that);
-        }
+        public bool IsSame(CefBrowser that) => ReferenceEquals(this, that);
 
-        /// <summary>Stops the load in progress and any queued before now (OnLoadError with Aborted).</summary>
+        /// <summary>Ends the load in progress and those queued before now, each with OnLoadError(Aborted).</summary>
         public void StopLoad()
         {
             Interlocked.Increment(ref StopCount);
-            var request = CurrentRequest;
-            if (request != null)
-                request.Abort();
+            CurrentRequest?.Abort();
         }
 
         public void Reload()
@@ -354,29 +278,21 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>
-        /// Browser: the client's OnProcessMessageReceived on the UI thread. Renderer: the render
-        /// process handler's, on the renderer thread. True when sent.
+        /// To Browser: the client's OnProcessMessageReceived, on the UI thread. To Renderer: the
+        /// render process handler's, on the renderer thread. True when sent.
         /// </summary>
         public bool SendProcessMessage(CefProcessId targetProcess, CefProcessMessage message)
         {
+            var render = CefRuntime.RenderHandler;
             if (targetProcess == CefProcessId.Browser)
-            {
-                var ui = CefRuntime.UI;
-                return ui != null && ui.Post(() => Client.OnProcessMessageReceived(this, CefProcessId.Renderer, message));
-            }
-            var renderer = CefRuntime.Renderer;
-            var handler = CefRuntime.RenderHandler;
-            return renderer != null && renderer.Post(() =>
-            {
-                if (handler != null)
-                    handler.OnProcessMessageReceived(this, CefProcessId.Browser, message);
-            });
+                return CefRuntime.UI?.Post(() => Client.OnProcessMessageReceived(this, CefProcessId.Renderer, message)) ?? false;
+            return CefRuntime.Renderer?.Post(() => render?.OnProcessMessageReceived(this, CefProcessId.Browser, message)) ?? false;
         }
 
         /// <summary>
-        /// Stand-in only, for tests: waits until this browser's loads are done and what was posted
-        /// to the UI and renderer threads meanwhile has run, pumping the caller's messages. Not for
-        /// the UI or the renderer thread. False on timeout.
+        /// Stand-in only, for tests: waits until this browser's loads are done and what was posted to
+        /// the UI and renderer threads meanwhile has run, pumping the caller's messages. Not for use
+        /// on the UI or the renderer thread. False on timeout.
         /// </summary>
         public bool WaitForLoad(int millisecondsTimeout)
         {
@@ -409,12 +325,12 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>Runs the action on this browser's own worker, after what was queued before.</summary>
+        /// <summary>Runs the action on this browser's own loading thread, after what was queued before.</summary>
         internal void Enqueue(Action action)
         {
             Interlocked.Increment(ref _pending);
             Interlocked.Increment(ref CefRuntime.Posted);
-            if (!_worker.Post(() =>
+            if (!_loader.Post(() =>
             {
                 try
                 {
@@ -432,7 +348,7 @@ namespace Xilium.CefGlue
         {
             Closed = true;
             StopLoad();
-            _worker.Stop();
+            _loader.Stop();
             lock (CefRuntime.Browsers)
                 CefRuntime.Browsers.Remove(this);
         }
@@ -448,7 +364,7 @@ namespace Xilium.CefGlue
             }
         }
 
-        internal BrowserView[] ViewList()
+        internal BrowserView[] Views()
         {
             lock (_views)
                 return _views.ToArray();
@@ -467,21 +383,14 @@ namespace Xilium.CefGlue
         internal CefFrame(CefBrowser browser)
         {
             _browser = browser;
-            Url = "";
         }
 
-        public bool IsMain
-        {
-            get { return true; }
-        }
+        public bool IsMain => true;
 
-        public bool IsValid
-        {
-            get { return !_browser.Closed; }
-        }
+        public bool IsValid => !_browser.Closed;
 
-        /// <summary>The address of the document shown.</summary>
-        public string Url { get; private set; }
+        /// <summary>The address of the document shown ("" before the first).</summary>
+        public string Url { get; private set; } = "";
 
         public void LoadUrl(string url)
         {
@@ -499,11 +408,8 @@ namespace Xilium.CefGlue
             AddScript(code);
         }
 
-        /// <summary>The frame's current V8 context (null before the first document).</summary>
-        public CefV8Context GetV8Context()
-        {
-            return _context;
-        }
+        /// <summary>The V8 context of the document shown (null before the first), for a test that plays the page.</summary>
+        public CefV8Context GetV8Context() => _context;
 
         /// <summary>Stand-in only: the scripts given to ExecuteJavaScript and to its contexts' TryEval, in order.</summary>
         public IList<string> ExecutedScripts
@@ -523,19 +429,8 @@ namespace Xilium.CefGlue
 
         internal void Reload()
         {
-            var url = Url;
-            if (url.Length > 0)
-                Navigate(url, null);
-        }
-
-        private bool CanGoBack
-        {
-            get { return _index > 0; }
-        }
-
-        private bool CanGoForward
-        {
-            get { return _index < _history.Count - 1; }
+            if (Url.Length > 0)
+                Navigate(Url, null);
         }
 
         private void Navigate(string url, string html)
@@ -546,17 +441,14 @@ namespace Xilium.CefGlue
 
         private void OnUI(Action action)
         {
-            var ui = CefRuntime.UI;
-            if (ui != null)
+            CefRuntime.UI?.Call(() =>
             {
-                ui.Call(() =>
-                {
-                    if (!_browser.Closed)
-                        action();
-                });
-            }
+                if (!_browser.Closed)
+                    action();
+            });
         }
 
+        /// <summary>On the browser's loading thread; the handlers' calls go to the UI thread, the renderer's to the renderer thread.</summary>
         private void Load(string url, string html, int stop)
         {
             var browser = _browser;
@@ -568,17 +460,11 @@ namespace Xilium.CefGlue
             var requests = browser.Client.GetRequestHandler();
             OnUI(() =>
             {
-                if (load != null)
-                    load.OnLoadingStateChange(browser, true, CanGoBack, CanGoForward);
-                if (display != null)
-                    display.OnAddressChange(browser, this, url);
+                load?.OnLoadingStateChange(browser, true, _index > 0, _index < _history.Count - 1);
+                display?.OnAddressChange(browser, this, url);
             });
-            Resource resource;
-            if (html != null)
-            {
-                resource = new Resource { Url = url, Html = html };
-            }
-            else
+            var resource = new Resource { Url = url, Html = html };
+            if (html == null)
             {
                 var request = new CefRequest(url);
                 var cancel = false;
@@ -591,47 +477,31 @@ namespace Xilium.CefGlue
                     resource = Resource.Fetch(browser, this, request, stopped);
                 }
             }
-            if (browser.Closed)
-                return;
             if (stopped())
                 resource = Resource.Failure(url, CefErrorCode.Aborted, "ERR_ABORTED");
             if (resource.Error != CefErrorCode.None)
             {
-                OnUI(() =>
-                {
-                    if (load != null)
-                        load.OnLoadError(browser, this, resource.Error, resource.ErrorText, url);
-                });
+                OnUI(() => load?.OnLoadError(browser, this, resource.Error, resource.ErrorText, url));
             }
             else if (resource.Download)
             {
                 OnUI(() =>
                 {
-                    var downloads = browser.Client.GetDownloadHandler();
-                    if (downloads == null)
-                        return;
                     var item = new CefDownloadItem(resource.Url);
-                    downloads.OnBeforeDownload(browser, item, Path.GetFileName(new Uri(resource.Url).LocalPath), new CefBeforeDownloadCallback());
-                    downloads.OnDownloadUpdated(browser, item, new CefDownloadItemCallback(item));
+                    var downloads = browser.Client.GetDownloadHandler();
+                    downloads?.OnBeforeDownload(browser, item, Path.GetFileName(new Uri(resource.Url).LocalPath), new CefBeforeDownloadCallback());
+                    downloads?.OnDownloadUpdated(browser, item, new CefDownloadItemCallback(item));
                 });
             }
             else
             {
                 Commit(resource);
-                OnUI(() =>
-                {
-                    if (display != null)
-                        display.OnTitleChange(browser, browser.Title);
-                });
+                OnUI(() => display?.OnTitleChange(browser, browser.Title));
             }
-            OnUI(() =>
-            {
-                if (load != null)
-                    load.OnLoadingStateChange(browser, false, CanGoBack, CanGoForward);
-            });
+            OnUI(() => load?.OnLoadingStateChange(browser, false, _index > 0, _index < _history.Count - 1));
         }
 
-        /// <summary>The document replaces the old one: a new V8 context for it on the renderer thread.</summary>
+        /// <summary>The document replaces the old one, with a new V8 context made on the renderer thread.</summary>
         private void Commit(Resource resource)
         {
             var browser = _browser;
@@ -645,41 +515,37 @@ namespace Xilium.CefGlue
             Text = Resource.TextOf(resource.Html);
             browser.Title = Resource.TitleOf(resource.Html) ?? resource.Url;
             browser.HasDocument = true;
-            var renderer = CefRuntime.Renderer;
             var render = CefRuntime.RenderHandler;
-            if (renderer != null)
+            CefRuntime.Renderer?.Call(() =>
             {
-                renderer.Call(() =>
+                ReleaseContext(render);
+                if (browser.Closed)
+                    return;
+                var context = new CefV8Context(browser, this);
+                _context = context;
+                if (render != null && context.Enter())
                 {
-                    ReleaseContext(render);
-                    if (browser.Closed)
-                        return;
-                    var context = new CefV8Context(browser, this);
-                    _context = context;
-                    if (render != null && context.Enter())
+                    try
                     {
-                        try
-                        {
-                            render.OnContextCreated(browser, this, context);
-                        }
-                        finally
-                        {
-                            context.Exit();
-                        }
+                        render.OnContextCreated(browser, this, context);
                     }
-                });
-            }
-            foreach (var view in browser.ViewList())
+                    finally
+                    {
+                        context.Exit();
+                    }
+                }
+            });
+            foreach (var view in browser.Views())
                 view.ShowPage();
         }
 
-        /// <summary>On the renderer thread: OnContextReleased for the current context, which is then no longer valid.</summary>
+        /// <summary>On the renderer thread: OnContextReleased for the current context, invalid from then on.</summary>
         internal void ReleaseContext(CefRenderProcessHandler render)
         {
             var context = _context;
+            _context = null;
             if (context == null)
                 return;
-            _context = null;
             if (render != null && context.Enter())
             {
                 try
@@ -695,20 +561,18 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>The plain view of a browser: its address and title above the text of its document.</summary>
+    /// <summary>The plain view of a browser: its address and title above its document's text.</summary>
     internal sealed class BrowserView : Panel
     {
         private readonly CefBrowser _browser;
-        private readonly Label _address;
-        private readonly TextBox _text;
+        private readonly Label _address = new Label { Dock = DockStyle.Top, Height = 40 };
+        private readonly TextBox _text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, ContextMenu = new ContextMenu() };
         private Form _window;
 
         private BrowserView(CefBrowser browser)
         {
             _browser = browser;
             Dock = DockStyle.Fill;
-            _address = new Label { Dock = DockStyle.Top, Height = 40 };
-            _text = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, ContextMenu = new ContextMenu() };
             _text.KeyDown += (sender, e) => SendKey(CefKeyEventType.RawKeyDown, (int)e.KeyCode);
             _text.KeyUp += (sender, e) => SendKey(CefKeyEventType.KeyUp, (int)e.KeyCode);
             _text.KeyPress += (sender, e) => SendKey(CefKeyEventType.Char, e.KeyChar);
@@ -733,7 +597,7 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>On the UI thread: the view in a top-level window; closing the browser's own window closes the browser.</summary>
-        internal static IntPtr OpenWindow(CefBrowser browser, string name, int width, int height, bool own = true)
+        internal static IntPtr OpenWindow(CefBrowser browser, string name, int width, int height, bool own)
         {
             var form = new Form { Text = name ?? "", ClientSize = new Size(width > 0 ? width : 800, height > 0 ? height : 600) };
             var view = new BrowserView(browser) { _window = form };
@@ -756,7 +620,6 @@ namespace Xilium.CefGlue
             ShowPageNow();
         }
 
-        /// <summary>From any thread: shows the browser's current page.</summary>
         internal void ShowPage()
         {
             Run(this, ShowPageNow);
@@ -786,20 +649,14 @@ namespace Xilium.CefGlue
 
         private static CefEventFlags FlagsOf(Keys keys)
         {
-            var flags = CefEventFlags.None;
-            if ((keys & Keys.Control) != 0)
-                flags |= CefEventFlags.ControlDown;
-            if ((keys & Keys.Shift) != 0)
-                flags |= CefEventFlags.ShiftDown;
-            if ((keys & Keys.Alt) != 0)
-                flags |= CefEventFlags.AltDown;
-            return flags;
+            return ((keys & Keys.Control) != 0 ? CefEventFlags.ControlDown : 0)
+                | ((keys & Keys.Shift) != 0 ? CefEventFlags.ShiftDown : 0)
+                | ((keys & Keys.Alt) != 0 ? CefEventFlags.AltDown : 0);
         }
 
-        /// <summary>On the view's thread: the handler's menu; a pick goes back to the UI thread.</summary>
+        /// <summary>On the view's thread: the handler's menu; a pick or a dismissal goes back to the UI thread.</summary>
         internal void ShowMenu(CefMenuModel model, CefContextMenuParams state, Point at)
         {
-            var host = _browser.GetHost();
             var menu = new ContextMenuStrip();
             for (var i = 0; i < model.Count; i++)
             {
@@ -811,18 +668,18 @@ namespace Xilium.CefGlue
             }
             menu.ItemClicked += (sender, e) =>
             {
-                if (e.ClickedItem.Tag is int && e.ClickedItem.Enabled)
-                    host.MenuCommand(state, (int)e.ClickedItem.Tag, FlagsOf(ModifierKeys));
+                if (e.ClickedItem.Enabled && e.ClickedItem.Tag is int)
+                    _browser.GetHost().EndMenu(state, (int)e.ClickedItem.Tag, FlagsOf(ModifierKeys));
             };
             menu.Closed += (sender, e) =>
             {
                 if (e.CloseReason != ToolStripDropDownCloseReason.ItemClicked)
-                    host.MenuDismissed();
+                    _browser.GetHost().EndMenu(state, -1, CefEventFlags.None);
             };
             menu.Show(_text, at);
         }
 
-        /// <summary>Runs the action on the control's thread (now when already on it); nothing once it is gone.</summary>
+        /// <summary>Runs the action on the control's thread (at once when on it); nothing once the control is gone.</summary>
         internal static void Run(Control control, Action action)
         {
             if (control.IsDisposed || !control.IsHandleCreated)
@@ -856,7 +713,7 @@ namespace Xilium.CefGlue.Platform.Windows
 
 namespace Xilium.CefGlue.Interop
 {
-    /// <summary>The native CEF library's name; nothing here calls it.</summary>
+    /// <summary>The native library's name; nothing here calls it.</summary>
     internal static class libcef
     {
         internal const string DllName = "libcef";

@@ -1,5 +1,6 @@
 // Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. The client, its
-// handlers and what they are handed (menus, key events, popup features, downloads, dialogs).
+// handlers (all called on the UI thread, the render process handler on the renderer thread) and
+// what they are handed: menus, key events, popup features, downloads, dialog callbacks.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -8,70 +9,31 @@ namespace Xilium.CefGlue
 {
     public abstract class CefClient
     {
-        protected internal virtual CefContextMenuHandler GetContextMenuHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefContextMenuHandler GetContextMenuHandler() => null;
 
-        protected internal virtual CefDialogHandler GetDialogHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefDialogHandler GetDialogHandler() => null;
 
-        protected internal virtual CefDisplayHandler GetDisplayHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefDisplayHandler GetDisplayHandler() => null;
 
-        protected internal virtual CefDownloadHandler GetDownloadHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefDownloadHandler GetDownloadHandler() => null;
 
-        protected internal virtual CefJSDialogHandler GetJSDialogHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefJSDialogHandler GetJSDialogHandler() => null;
 
-        protected internal virtual CefKeyboardHandler GetKeyboardHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefKeyboardHandler GetKeyboardHandler() => null;
 
-        protected internal virtual CefLifeSpanHandler GetLifeSpanHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefLifeSpanHandler GetLifeSpanHandler() => null;
 
-        protected internal virtual CefLoadHandler GetLoadHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefLoadHandler GetLoadHandler() => null;
 
-        protected internal virtual CefRenderHandler GetRenderHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefRenderHandler GetRenderHandler() => null;
 
-        protected internal virtual CefRequestHandler GetRequestHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefRequestHandler GetRequestHandler() => null;
 
-        protected internal virtual CefFocusHandler GetFocusHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefFocusHandler GetFocusHandler() => null;
 
-        protected internal virtual CefGeolocationHandler GetGeolocationHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefGeolocationHandler GetGeolocationHandler() => null;
 
-        protected internal virtual bool OnProcessMessageReceived(CefBrowser browser, CefProcessId sourceProcess, CefProcessMessage message)
-        {
-            return false;
-        }
+        protected internal virtual bool OnProcessMessageReceived(CefBrowser browser, CefProcessId sourceProcess, CefProcessMessage message) => false;
     }
 
     public abstract class CefDialogHandler
@@ -90,7 +52,6 @@ namespace Xilium.CefGlue
     {
     }
 
-    /// <summary>The renderer side's handler; its calls come on the renderer thread.</summary>
     public abstract class CefRenderProcessHandler
     {
         protected internal virtual void OnRenderThreadCreated(CefListValue extraInfo)
@@ -109,10 +70,8 @@ namespace Xilium.CefGlue
         {
         }
 
-        protected internal virtual bool OnBeforeNavigation(CefBrowser browser, CefFrame frame, CefRequest request, CefNavigationType navigationType, bool isRedirect)
-        {
-            return false;
-        }
+        /// <summary>Not called here: no page follows links.</summary>
+        protected internal virtual bool OnBeforeNavigation(CefBrowser browser, CefFrame frame, CefRequest request, CefNavigationType navigationType, bool isRedirect) => false;
 
         protected internal virtual void OnContextCreated(CefBrowser browser, CefFrame frame, CefV8Context context)
         {
@@ -122,14 +81,12 @@ namespace Xilium.CefGlue
         {
         }
 
+        /// <summary>Not called here: no script runs.</summary>
         protected internal virtual void OnUncaughtException(CefBrowser browser, CefFrame frame, CefV8Context context, CefV8Exception exception, CefV8StackTrace stackTrace)
         {
         }
 
-        protected internal virtual bool OnProcessMessageReceived(CefBrowser browser, CefProcessId sourceProcess, CefProcessMessage message)
-        {
-            return false;
-        }
+        protected internal virtual bool OnProcessMessageReceived(CefBrowser browser, CefProcessId sourceProcess, CefProcessMessage message) => false;
     }
 
     public abstract class CefDisplayHandler
@@ -146,10 +103,7 @@ namespace Xilium.CefGlue
         {
         }
 
-        protected internal virtual bool OnTooltip(CefBrowser browser, string text)
-        {
-            return false;
-        }
+        protected internal virtual bool OnTooltip(CefBrowser browser, string text) => false;
     }
 
     public abstract class CefLoadHandler
@@ -166,79 +120,60 @@ namespace Xilium.CefGlue
     public abstract class CefRequestHandler
     {
         /// <summary>True cancels the request.</summary>
-        protected internal virtual bool OnBeforeResourceLoad(CefBrowser browser, CefFrame frame, CefRequest request)
-        {
-            return false;
-        }
+        protected internal virtual bool OnBeforeResourceLoad(CefBrowser browser, CefFrame frame, CefRequest request) => false;
 
+        /// <summary>Not called here: the renderer does not end.</summary>
         protected internal virtual void OnRenderProcessTerminated(CefBrowser browser, CefTerminationStatus status)
         {
         }
     }
 
-    public enum CefTerminationStatus
-    {
-        AbnormalTermination,
-        ProcessWasKilled,
-        ProcessCrashed,
-    }
+    public enum CefTerminationStatus { AbnormalTermination, ProcessWasKilled, ProcessCrashed }
 
     public abstract class CefLifeSpanHandler
     {
         /// <summary>True cancels the popup.</summary>
-        protected internal virtual bool OnBeforePopup(CefBrowser browser, CefFrame frame, string targetUrl, string targetFrameName, CefPopupFeatures popupFeatures, CefWindowInfo windowInfo, ref CefClient client, CefBrowserSettings settings, ref bool noJavascriptAccess)
-        {
-            return false;
-        }
+        protected internal virtual bool OnBeforePopup(CefBrowser browser, CefFrame frame, string targetUrl, string targetFrameName, CefPopupFeatures popupFeatures, CefWindowInfo windowInfo, ref CefClient client, CefBrowserSettings settings, ref bool noJavascriptAccess) => false;
 
         protected internal virtual void OnAfterCreated(CefBrowser browser)
         {
         }
 
         /// <summary>False lets the close go on.</summary>
-        protected internal virtual bool DoClose(CefBrowser browser)
-        {
-            return false;
-        }
+        protected internal virtual bool DoClose(CefBrowser browser) => false;
 
         protected internal virtual void OnBeforeClose(CefBrowser browser)
         {
         }
     }
 
-    /// <summary>The size and place window.open asked for; null where it did not.</summary>
+    /// <summary>The place and size window.open asked for (left, top, width, height); null where not.</summary>
     public sealed class CefPopupFeatures
     {
         internal CefPopupFeatures(string features)
         {
-            foreach (var part in (features ?? "").Split(','))
+            foreach (var part in features.Split(','))
             {
                 var pair = part.Split('=');
                 int value;
                 if (pair.Length != 2 || !int.TryParse(pair[1].Trim(), out value))
                     continue;
-                switch (pair[0].Trim().ToLowerInvariant())
-                {
-                    case "left":
-                        X = value;
-                        break;
-                    case "top":
-                        Y = value;
-                        break;
-                    case "width":
-                        Width = value;
-                        break;
-                    case "height":
-                        Height = value;
-                        break;
-                }
+                var name = pair[0].Trim().ToLowerInvariant();
+                if (name == "left")
+                    X = value;
+                else if (name == "top")
+                    Y = value;
+                else if (name == "width")
+                    Width = value;
+                else if (name == "height")
+                    Height = value;
             }
         }
 
-        public int? X { get; private set; }
-        public int? Y { get; private set; }
-        public int? Width { get; private set; }
-        public int? Height { get; private set; }
+        public int? X { get; }
+        public int? Y { get; }
+        public int? Width { get; }
+        public int? Height { get; }
     }
 
     public abstract class CefContextMenuHandler
@@ -247,10 +182,7 @@ namespace Xilium.CefGlue
         {
         }
 
-        protected internal virtual bool OnContextMenuCommand(CefBrowser browser, CefFrame frame, CefContextMenuParams state, int commandId, CefEventFlags eventFlags)
-        {
-            return false;
-        }
+        protected internal virtual bool OnContextMenuCommand(CefBrowser browser, CefFrame frame, CefContextMenuParams state, int commandId, CefEventFlags eventFlags) => false;
 
         protected internal virtual void OnContextMenuDismissed(CefBrowser browser, CefFrame frame)
         {
@@ -258,41 +190,24 @@ namespace Xilium.CefGlue
     }
 
     [Flags]
-    public enum CefContextMenuTypeFlags
-    {
-        None = 0,
-        Page = 1 << 0,
-        Frame = 1 << 1,
-        Link = 1 << 2,
-        Media = 1 << 3,
-        Selection = 1 << 4,
-        Editable = 1 << 5,
-    }
+    public enum CefContextMenuTypeFlags { None = 0, Page = 1, Frame = 2, Link = 4, Media = 8, Selection = 16, Editable = 32 }
 
     [Flags]
-    public enum CefEventFlags
-    {
-        None = 0,
-        ShiftDown = 1 << 1,
-        ControlDown = 1 << 2,
-        AltDown = 1 << 3,
-    }
+    public enum CefEventFlags { None = 0, ShiftDown = 2, ControlDown = 4, AltDown = 8 }
 
     public sealed class CefContextMenuParams
     {
         internal CefContextMenuParams(string selectionText)
         {
             SelectionText = selectionText ?? "";
-            ContextMenuType = CefContextMenuTypeFlags.Page;
-            if (SelectionText.Length > 0)
-                ContextMenuType |= CefContextMenuTypeFlags.Selection;
+            ContextMenuType = SelectionText.Length > 0 ? CefContextMenuTypeFlags.Page | CefContextMenuTypeFlags.Selection : CefContextMenuTypeFlags.Page;
         }
 
-        public CefContextMenuTypeFlags ContextMenuType { get; private set; }
-        public string SelectionText { get; private set; }
+        public CefContextMenuTypeFlags ContextMenuType { get; }
+        public string SelectionText { get; }
     }
 
-    /// <summary>The items of a context menu; a separator has the command id -1.</summary>
+    /// <summary>A context menu's items; a separator's command id is -1.</summary>
     public sealed class CefMenuModel
     {
         private readonly List<Tuple<int, string>> _items = new List<Tuple<int, string>>();
@@ -302,10 +217,7 @@ namespace Xilium.CefGlue
         {
         }
 
-        public int Count
-        {
-            get { return _items.Count; }
-        }
+        public int Count => _items.Count;
 
         public bool Clear()
         {
@@ -320,11 +232,7 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        public bool AddSeparator()
-        {
-            _items.Add(Tuple.Create(-1, ""));
-            return true;
-        }
+        public bool AddSeparator() => AddItem(-1, "");
 
         public bool SetEnabled(int commandId, bool enabled)
         {
@@ -334,44 +242,26 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        public int GetCommandIdAt(int index)
-        {
-            return _items[index].Item1;
-        }
+        public int GetCommandIdAt(int index) => _items[index].Item1;
 
-        public string GetLabelAt(int index)
-        {
-            return _items[index].Item2;
-        }
+        public string GetLabelAt(int index) => _items[index].Item2;
 
-        public bool IsEnabled(int commandId)
-        {
-            return commandId != -1 && _items.Exists(i => i.Item1 == commandId) && !_disabled.Contains(commandId);
-        }
+        public bool IsEnabled(int commandId) => commandId != -1 && _items.Exists(i => i.Item1 == commandId) && !_disabled.Contains(commandId);
     }
 
     public abstract class CefKeyboardHandler
     {
-        /// <summary>True takes the key; otherwise it goes on to OnKeyEvent.</summary>
+        /// <summary>True takes the key; otherwise OnKeyEvent follows.</summary>
         protected internal virtual bool OnPreKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, IntPtr os_event, out bool isKeyboardShortcut)
         {
             isKeyboardShortcut = false;
             return false;
         }
 
-        protected internal virtual bool OnKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, IntPtr osEvent)
-        {
-            return false;
-        }
+        protected internal virtual bool OnKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, IntPtr osEvent) => false;
     }
 
-    public enum CefKeyEventType
-    {
-        RawKeyDown,
-        KeyDown,
-        KeyUp,
-        Char,
-    }
+    public enum CefKeyEventType { RawKeyDown, KeyDown, KeyUp, Char }
 
     public sealed class CefKeyEvent
     {
@@ -391,7 +281,7 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>A download the stand-in announces; it fetches none of it.</summary>
+    /// <summary>A download announced to the handler; the stand-in fetches none of it.</summary>
     public sealed class CefDownloadItem
     {
         internal CefDownloadItem(string url)
@@ -399,13 +289,9 @@ namespace Xilium.CefGlue
             Url = url;
         }
 
-        public bool IsValid
-        {
-            get { return true; }
-        }
-
+        public bool IsValid => true;
         public bool IsCanceled { get; internal set; }
-        public string Url { get; private set; }
+        public string Url { get; }
     }
 
     public sealed class CefBeforeDownloadCallback
@@ -436,17 +322,15 @@ namespace Xilium.CefGlue
 
     public abstract class CefJSDialogHandler
     {
-        /// <summary>True: the answer comes through the callback. False with suppressMessage: dismissed.</summary>
+        /// <summary>True: the answer comes through the callback. False: dismissed (no dialog of CEF's own here).</summary>
         protected internal virtual bool OnJSDialog(CefBrowser browser, string originUrl, string acceptLang, CefJSDialogType dialogType, string message_text, string default_prompt_text, CefJSDialogCallback callback, out bool suppress_message)
         {
             suppress_message = false;
             return false;
         }
 
-        protected internal virtual bool OnBeforeUnloadDialog(CefBrowser browser, string messageText, bool isReload, CefJSDialogCallback callback)
-        {
-            return false;
-        }
+        /// <summary>Not called here: no page has an unload handler.</summary>
+        protected internal virtual bool OnBeforeUnloadDialog(CefBrowser browser, string messageText, bool isReload, CefJSDialogCallback callback) => false;
 
         protected internal virtual void OnResetDialogState(CefBrowser browser)
         {
@@ -457,16 +341,11 @@ namespace Xilium.CefGlue
         }
     }
 
-    public enum CefJSDialogType
-    {
-        Alert,
-        Confirm,
-        Prompt,
-    }
+    public enum CefJSDialogType { Alert, Confirm, Prompt }
 
     public sealed class CefJSDialogCallback
     {
-        private readonly ManualResetEvent _done = new ManualResetEvent(false);
+        internal readonly ManualResetEvent Done = new ManualResetEvent(false);
         internal bool Success;
         internal string UserInput;
 
@@ -478,12 +357,7 @@ namespace Xilium.CefGlue
         {
             Success = success;
             UserInput = userInput;
-            _done.Set();
-        }
-
-        internal void Wait()
-        {
-            _done.WaitOne();
+            Done.Set();
         }
     }
 }

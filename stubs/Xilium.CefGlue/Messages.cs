@@ -18,17 +18,11 @@ namespace Xilium.CefGlue
             Arguments = new CefListValue();
         }
 
-        public static CefProcessMessage Create(string name)
-        {
-            return new CefProcessMessage(name);
-        }
+        public static CefProcessMessage Create(string name) => new CefProcessMessage(name);
 
         public string Name { get; private set; }
 
-        public bool IsValid
-        {
-            get { return true; }
-        }
+        public bool IsValid => true;
 
         public CefListValue Arguments { get; private set; }
     }
@@ -42,30 +36,15 @@ namespace Xilium.CefGlue
         {
         }
 
-        public int Count
-        {
-            get { return _values.Count; }
-        }
+        public int Count => _values.Count;
 
-        public string GetString(int index)
-        {
-            return index < _values.Count ? _values[index] as string : null;
-        }
+        public string GetString(int index) => index < _values.Count ? _values[index] as string : null;
 
-        public int GetInt(int index)
-        {
-            return index < _values.Count && _values[index] is int ? (int)_values[index] : 0;
-        }
+        public int GetInt(int index) => index < _values.Count && _values[index] is int ? (int)_values[index] : 0;
 
-        public bool SetString(int index, string value)
-        {
-            return Set(index, value);
-        }
+        public bool SetString(int index, string value) => Set(index, value);
 
-        public bool SetInt(int index, int value)
-        {
-            return Set(index, value);
-        }
+        public bool SetInt(int index, int value) => Set(index, value);
 
         private bool Set(int index, object value)
         {

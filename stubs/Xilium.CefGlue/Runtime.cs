@@ -1,5 +1,5 @@
 // Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. No browser engine
-// runs here; this file holds the runtime, its threads and tasks, the app and its process handlers.
+// runs here. This file: the runtime, its UI and renderer threads, tasks, the app and its handlers.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -8,27 +8,9 @@ using System.Windows.Forms;
 
 namespace Xilium.CefGlue
 {
-    public enum CefThreadId
-    {
-        UI,
-        DB,
-        File,
-        FileUserBlocking,
-        ProcessLauncher,
-        Cache,
-        IO,
-        Renderer,
-    }
+    public enum CefThreadId { UI, DB, File, FileUserBlocking, ProcessLauncher, Cache, IO, Renderer }
 
-    public enum CefLogSeverity
-    {
-        Default,
-        Verbose,
-        Info,
-        Warning,
-        Error,
-        Disable = 99,
-    }
+    public enum CefLogSeverity { Default, Verbose, Info, Warning, Error, Disable = 99 }
 
     public sealed class CefRuntimeException : Exception
     {
@@ -44,7 +26,7 @@ namespace Xilium.CefGlue
             Args = args;
         }
 
-        public string[] Args { get; private set; }
+        public string[] Args { get; }
     }
 
     public sealed class CefSettings
@@ -63,15 +45,13 @@ namespace Xilium.CefGlue
     }
 
     /// <summary>
-    /// One process plays both sides: the browser's UI thread and the renderer thread are threads of
-    /// the stand-in's own (CEF with MultiThreadedMessageLoop).
+    /// One process plays both sides: CEF's UI thread (MultiThreadedMessageLoop) and the renderer
+    /// thread are threads of the stand-in's own, started by Initialize (again after Shutdown).
     /// </summary>
     public static class CefRuntime
     {
-        private static readonly object Sync = new object();
         private static readonly List<Tuple<string, string, CefSchemeHandlerFactory>> Factories = new List<Tuple<string, string, CefSchemeHandlerFactory>>();
-        private static readonly List<string> Whitelist = new List<string>();
-        private static readonly List<string> Extensions = new List<string>();
+        private static readonly List<string> Kept = new List<string>();
         internal static readonly List<CefBrowser> Browsers = new List<CefBrowser>();
         internal static CefSettings Settings;
         internal static TaskThread UI;
@@ -84,59 +64,49 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>Always -1: this is the browser process.</summary>
-        public static int ExecuteProcess(CefMainArgs args, CefApp application, IntPtr windowsSandboxInfo)
-        {
-            return -1;
-        }
+        public static int ExecuteProcess(CefMainArgs args, CefApp application, IntPtr windowsSandboxInfo) => -1;
 
-        /// <summary>Starts the UI and renderer threads (again after Shutdown) and calls the app's handlers.</summary>
         public static void Initialize(CefMainArgs args, CefSettings settings, CefApp application, IntPtr windowsSandboxInfo)
         {
-            lock (Sync)
+            Settings = settings;
+            if (UI == null)
             {
-                Settings = settings;
-                if (UI == null)
-                {
-                    UI = new TaskThread("CEF UI", true);
-                    Renderer = new TaskThread("CEF Renderer", false);
-                }
+                UI = new TaskThread("CEF UI", true);
+                Renderer = new TaskThread("CEF Renderer", false);
             }
-            RenderHandler = null;
+            RenderHandler = application?.GetRenderProcessHandler();
             if (application == null)
                 return;
             application.OnBeforeCommandLineProcessing("", new CefCommandLine());
             application.OnRegisterCustomSchemes(new CefSchemeRegistrar());
             var browserHandler = application.GetBrowserProcessHandler();
-            var renderHandler = application.GetRenderProcessHandler();
-            RenderHandler = renderHandler;
+            var render = RenderHandler;
             if (browserHandler != null)
                 UI.Post(browserHandler.OnContextInitialized);
-            if (renderHandler != null)
+            if (render != null)
             {
                 Renderer.Post(() =>
                 {
-                    renderHandler.OnRenderThreadCreated(new CefListValue());
-                    renderHandler.OnWebKitInitialized();
+                    render.OnRenderThreadCreated(new CefListValue());
+                    render.OnWebKitInitialized();
                 });
             }
         }
 
-        /// <summary>Forgets the browsers and registrations and ends the stand-in's threads.</summary>
+        /// <summary>Forgets the browsers and what was registered, and ends the stand-in's threads.</summary>
         public static void Shutdown()
         {
-            TaskThread ui, renderer;
-            CefBrowser[] browsers;
-            lock (Sync)
+            var ui = UI;
+            var renderer = Renderer;
+            UI = null;
+            Renderer = null;
+            RenderHandler = null;
+            lock (Kept)
             {
-                ui = UI;
-                renderer = Renderer;
-                UI = null;
-                Renderer = null;
                 Factories.Clear();
-                Whitelist.Clear();
-                Extensions.Clear();
-                RenderHandler = null;
+                Kept.Clear();
             }
+            CefBrowser[] browsers;
             lock (Browsers)
                 browsers = Browsers.ToArray();
             foreach (var browser in browsers)
@@ -156,55 +126,37 @@ namespace Xilium.CefGlue
 
         public static bool RegisterSchemeHandlerFactory(string schemeName, string domainName, CefSchemeHandlerFactory factory)
         {
-            lock (Sync)
+            lock (Kept)
                 Factories.Add(Tuple.Create(schemeName.ToLowerInvariant(), domainName ?? "", factory));
             return true;
         }
 
         internal static CefSchemeHandlerFactory FindFactory(string scheme, string host)
         {
-            lock (Sync)
-            {
-                var found = Factories.FindLast(f => f.Item1 == scheme.ToLowerInvariant()
-                    && (f.Item2.Length == 0 || string.Equals(f.Item2, host, StringComparison.OrdinalIgnoreCase)));
-                return found == null ? null : found.Item3;
-            }
+            lock (Kept)
+                return Factories.FindLast(f => f.Item1 == scheme && (f.Item2.Length == 0 || f.Item2 == host))?.Item3;
         }
 
         public static bool AddCrossOriginWhitelistEntry(string sourceOrigin, string targetProtocol, string targetDomain, bool allowTargetSubdomains)
         {
-            lock (Sync)
-                Whitelist.Add(sourceOrigin + " " + targetProtocol + "://" + targetDomain);
+            lock (Kept)
+                Kept.Add("whitelist " + sourceOrigin + " " + targetProtocol + "://" + targetDomain);
             return true;
         }
 
         public static bool RegisterExtension(string extensionName, string javascriptCode, CefV8Handler handler)
         {
-            lock (Sync)
-                Extensions.Add(extensionName);
+            lock (Kept)
+                Kept.Add("extension " + extensionName);
             return true;
         }
 
-        public static bool CurrentlyOn(CefThreadId threadId)
-        {
-            var thread = ThreadOf(threadId);
-            return thread != null && thread.IsCurrent;
-        }
+        /// <summary>Only UI and Renderer are ever current.</summary>
+        public static bool CurrentlyOn(CefThreadId threadId) => ThreadOf(threadId)?.IsCurrent ?? false;
 
-        public static bool PostTask(CefThreadId threadId, CefTask task)
-        {
-            var thread = ThreadOf(threadId);
-            return thread != null && thread.Post(task.Execute);
-        }
+        public static bool PostTask(CefThreadId threadId, CefTask task) => ThreadOf(threadId)?.Post(task.Execute) ?? false;
 
-        private static TaskThread ThreadOf(CefThreadId threadId)
-        {
-            if (threadId == CefThreadId.UI)
-                return UI;
-            if (threadId == CefThreadId.Renderer)
-                return Renderer;
-            return null;
-        }
+        private static TaskThread ThreadOf(CefThreadId threadId) => threadId == CefThreadId.UI ? UI : threadId == CefThreadId.Renderer ? Renderer : null;
 
         internal static void Report(Exception e)
         {
@@ -213,53 +165,47 @@ namespace Xilium.CefGlue
     }
 
     /// <summary>
-    /// A thread that runs what is posted to it in order. The UI one runs a Windows Forms message
-    /// loop with no form and takes its work through a hidden control made on it.
+    /// A thread running what is posted to it, in order; an exception does not stop it. The UI one
+    /// runs a Windows Forms message loop, posted to through a never-shown main form (Mono ends a
+    /// loop run with no form only on the first thread that ran one).
     /// </summary>
     internal sealed class TaskThread
     {
-        private readonly bool _ui;
         private readonly Thread _thread;
         private readonly BlockingCollection<Action> _queue = new BlockingCollection<Action>();
         private readonly ManualResetEvent _exited = new ManualResetEvent(false);
-        private Control _control;
+        private HiddenForm _window;
+        private ApplicationContext _loop;
         private volatile bool _stopped;
 
         public TaskThread(string name, bool ui)
         {
-            _ui = ui;
             var ready = new ManualResetEvent(false);
-            _thread = new Thread(() => Run(ready)) { Name = name, IsBackground = true };
+            _thread = new Thread(() =>
+            {
+                if (ui)
+                {
+                    _window = new HiddenForm();
+                    _loop = new ApplicationContext(_window);
+                    ready.Set();
+                    Application.Run(_loop);
+                    _window.Dispose();
+                }
+                else
+                {
+                    ready.Set();
+                    foreach (var action in _queue.GetConsumingEnumerable())
+                        RunSafe(action);
+                }
+                _exited.Set();
+            }) { Name = name, IsBackground = true };
             if (ui)
                 _thread.SetApartmentState(ApartmentState.STA);
             _thread.Start();
             ready.WaitOne();
         }
 
-        public bool IsCurrent
-        {
-            get { return Thread.CurrentThread == _thread; }
-        }
-
-        private void Run(ManualResetEvent ready)
-        {
-            if (_ui)
-            {
-                _control = new Control();
-                _control.CreateControl();
-                var handle = _control.Handle;
-                ready.Set();
-                Application.Run();
-                _control.Dispose();
-            }
-            else
-            {
-                ready.Set();
-                foreach (var action in _queue.GetConsumingEnumerable())
-                    RunSafe(action);
-            }
-            _exited.Set();
-        }
+        public bool IsCurrent => Thread.CurrentThread == _thread;
 
         private static void RunSafe(Action action)
         {
@@ -273,7 +219,7 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>Queues the action; false once the thread is stopped.</summary>
+        /// <summary>False once stopped. Uncounted posts are WaitForLoad's own markers.</summary>
         public bool Post(Action action, bool counted = true)
         {
             if (_stopped)
@@ -282,8 +228,8 @@ namespace Xilium.CefGlue
                 Interlocked.Increment(ref CefRuntime.Posted);
             try
             {
-                if (_ui)
-                    _control.BeginInvoke(new MethodInvoker(() => RunSafe(action)));
+                if (_window != null)
+                    _window.BeginInvoke(new MethodInvoker(() => RunSafe(action)));
                 else
                     _queue.Add(action);
                 return true;
@@ -294,7 +240,7 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>Runs the function on this thread (inline when already on it) and waits for its result.</summary>
+        /// <summary>Runs the function on this thread (at once when already on it) and waits for it.</summary>
         public T Call<T>(Func<T> func)
         {
             var result = default(T);
@@ -303,22 +249,19 @@ namespace Xilium.CefGlue
                 RunSafe(() => result = func());
                 return result;
             }
-            using (var done = new ManualResetEvent(false))
+            var done = new ManualResetEvent(false);
+            if (Post(() =>
             {
-                if (!Post(() =>
+                try
                 {
-                    try
-                    {
-                        result = func();
-                    }
-                    finally
-                    {
-                        done.Set();
-                    }
-                }))
-                    return result;
+                    result = func();
+                }
+                finally
+                {
+                    done.Set();
+                }
+            }))
                 WaitHandle.WaitAny(new WaitHandle[] { done, _exited });
-            }
             return result;
         }
 
@@ -331,38 +274,39 @@ namespace Xilium.CefGlue
             });
         }
 
-        /// <summary>Waits, pumping the caller's messages, until all posted before now has run.</summary>
+        /// <summary>Waits, pumping the caller's messages, until what was posted before has run.</summary>
         public bool Flush(DateTime deadline)
         {
-            if (IsCurrent)
-                return true;
             var done = new ManualResetEvent(false);
-            if (!Post(() => done.Set(), false))
-                return true;
-            return CefBrowser.Pump(() => done.WaitOne(0), deadline);
+            return IsCurrent || !Post(() => done.Set(), false) || CefBrowser.Pump(() => done.WaitOne(0), deadline);
         }
 
         public void Stop()
         {
+            if (_window != null)
+                Post(_loop.ExitThread, false);
             _stopped = true;
-            if (!_ui)
-            {
+            if (_window == null)
                 _queue.CompleteAdding();
-                return;
-            }
-            try
-            {
-                _control.BeginInvoke(new MethodInvoker(Application.ExitThread));
-            }
-            catch (InvalidOperationException)
-            {
-            }
         }
 
         public void Join()
         {
             if (!IsCurrent)
                 _thread.Join(2000);
+        }
+    }
+
+    internal sealed class HiddenForm : Form
+    {
+        public HiddenForm()
+        {
+            CreateHandle();
+        }
+
+        protected override void SetVisibleCore(bool value)
+        {
+            base.SetVisibleCore(false);
         }
     }
 
@@ -380,22 +324,15 @@ namespace Xilium.CefGlue
             _thread = thread;
         }
 
-        /// <summary>The runner of the UI or the renderer thread; null on any other thread.</summary>
+        /// <summary>The UI or the renderer thread's runner; null on any other thread.</summary>
         public static CefTaskRunner GetForCurrentThread()
         {
             var ui = CefRuntime.UI;
-            if (ui != null && ui.IsCurrent)
-                return new CefTaskRunner(ui);
             var renderer = CefRuntime.Renderer;
-            if (renderer != null && renderer.IsCurrent)
-                return new CefTaskRunner(renderer);
-            return null;
+            return ui != null && ui.IsCurrent ? new CefTaskRunner(ui) : renderer != null && renderer.IsCurrent ? new CefTaskRunner(renderer) : null;
         }
 
-        public bool PostTask(CefTask task)
-        {
-            return _thread.Post(task.Execute);
-        }
+        public bool PostTask(CefTask task) => _thread.Post(task.Execute);
     }
 
     public abstract class CefApp
@@ -408,20 +345,14 @@ namespace Xilium.CefGlue
         {
         }
 
-        protected internal virtual CefBrowserProcessHandler GetBrowserProcessHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefBrowserProcessHandler GetBrowserProcessHandler() => null;
 
-        protected internal virtual CefRenderProcessHandler GetRenderProcessHandler()
-        {
-            return null;
-        }
+        protected internal virtual CefRenderProcessHandler GetRenderProcessHandler() => null;
     }
 
     public sealed class CefCommandLine
     {
-        private readonly List<string> _switches = new List<string>();
+        internal readonly List<string> Switches = new List<string>();
 
         internal CefCommandLine()
         {
@@ -429,13 +360,13 @@ namespace Xilium.CefGlue
 
         public void AppendSwitch(string name)
         {
-            _switches.Add(name);
+            Switches.Add(name);
         }
     }
 
     public sealed class CefSchemeRegistrar
     {
-        private readonly List<string> _schemes = new List<string>();
+        internal readonly List<string> Schemes = new List<string>();
 
         internal CefSchemeRegistrar()
         {
@@ -443,7 +374,7 @@ namespace Xilium.CefGlue
 
         public bool AddCustomScheme(string schemeName, bool isStandard, bool isLocal, bool isDisplayIsolated)
         {
-            _schemes.Add(schemeName);
+            Schemes.Add(schemeName);
             return true;
         }
     }
@@ -457,17 +388,13 @@ namespace Xilium.CefGlue
 
     public sealed class CefCookieManager
     {
-        private static readonly CefCookieManager GlobalManager = new CefCookieManager();
         internal string[] SupportedSchemes;
 
         private CefCookieManager()
         {
         }
 
-        public static CefCookieManager Global
-        {
-            get { return GlobalManager; }
-        }
+        public static CefCookieManager Global { get; } = new CefCookieManager();
 
         public void SetSupportedSchemes(params string[] schemes)
         {

@@ -1,6 +1,6 @@
 // Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. Requests,
-// responses, scheme handlers, and the fetching of a document (a registered scheme's handler, or
-// System.Net.WebRequest for the rest).
+// responses, scheme handlers, and fetching a document: through the handler a registered scheme
+// factory makes, else through System.Net.WebRequest (so WebRequest.DefaultWebProxy applies).
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -23,15 +23,7 @@ namespace Xilium.CefGlue
         UnknownUrlScheme = -302,
     }
 
-    public enum CefNavigationType
-    {
-        LinkClicked,
-        FormSubmitted,
-        BackForward,
-        Reload,
-        FormResubmitted,
-        Other,
-    }
+    public enum CefNavigationType { LinkClicked, FormSubmitted, BackForward, Reload, FormResubmitted, Other }
 
     public sealed class CefRequest
     {
@@ -40,16 +32,11 @@ namespace Xilium.CefGlue
         internal CefRequest(string url)
         {
             Url = url;
-            Method = "GET";
         }
 
         public string Url { get; set; }
-        public string Method { get; set; }
 
-        public NameValueCollection GetHeaderMap()
-        {
-            return new NameValueCollection(_headers);
-        }
+        public NameValueCollection GetHeaderMap() => new NameValueCollection(_headers);
 
         public void SetHeaderMap(NameValueCollection headers)
         {
@@ -59,42 +46,20 @@ namespace Xilium.CefGlue
 
     public sealed class CefResponse
     {
-        private NameValueCollection _headers = new NameValueCollection();
-
         internal CefResponse()
         {
-            Status = 200;
         }
 
         public int Status { get; set; }
         public string StatusText { get; set; }
         public string MimeType { get; set; }
-
-        public string GetHeader(string name)
-        {
-            return _headers[name];
-        }
-
-        public NameValueCollection GetHeaderMap()
-        {
-            return new NameValueCollection(_headers);
-        }
-
-        public void SetHeaderMap(NameValueCollection headers)
-        {
-            _headers = new NameValueCollection(headers);
-        }
     }
 
     public sealed class CefCookie
     {
-        public string Name { get; set; }
-        public string Value { get; set; }
-        public string Domain { get; set; }
-        public string Path { get; set; }
     }
 
-    /// <summary>Tells the stand-in that a resource handler's asynchronous step is done.</summary>
+    /// <summary>Tells the stand-in that a resource handler's step is done (Continue) or failed (Cancel).</summary>
     public sealed class CefCallback
     {
         private readonly ManualResetEvent _done = new ManualResetEvent(false);
@@ -115,7 +80,7 @@ namespace Xilium.CefGlue
             _done.Set();
         }
 
-        /// <summary>False when canceled or when the load was stopped first.</summary>
+        /// <summary>False when canceled, or when the load stopped first.</summary>
         internal bool Wait(Func<bool> stopped)
         {
             while (!_done.WaitOne(50))
@@ -132,24 +97,27 @@ namespace Xilium.CefGlue
         protected internal abstract CefResourceHandler Create(CefBrowser browser, CefFrame frame, string schemeName, CefRequest request);
     }
 
+    /// <summary>Called in order on the browser's own loading thread: ProcessRequest, GetResponseHeaders, ReadResponse until false.</summary>
     public abstract class CefResourceHandler
     {
-        /// <summary>True to go on: then callback.Continue() once the headers are there; false cancels.</summary>
+        /// <summary>True, then callback.Continue() once the headers are ready; false cancels.</summary>
         protected internal abstract bool ProcessRequest(CefRequest request, CefCallback callback);
 
         protected internal abstract void GetResponseHeaders(CefResponse response, out long responseLength, out string redirectUrl);
 
-        /// <summary>True with bytesRead > 0 for data, true with 0 and a later callback.Continue() to wait; false at the end.</summary>
+        /// <summary>True with bytesRead above 0: data; true with 0: callback.Continue() comes later; false: the end.</summary>
         protected internal abstract bool ReadResponse(Stream response, int bytesToRead, out int bytesRead, CefCallback callback);
 
+        /// <summary>Not called here: the stand-in keeps no cookies.</summary>
         protected internal abstract bool CanGetCookie(CefCookie cookie);
 
+        /// <summary>Not called here: the stand-in keeps no cookies.</summary>
         protected internal abstract bool CanSetCookie(CefCookie cookie);
 
         protected internal abstract void Cancel();
     }
 
-    /// <summary>What a navigation fetched: a document, a download, a redirect, or an error.</summary>
+    /// <summary>What a load got: a document (Html), a download, a redirect, or an error.</summary>
     internal sealed class Resource
     {
         public string Url;
@@ -159,18 +127,14 @@ namespace Xilium.CefGlue
         public bool Download;
         public string Html;
 
-        public static Resource Failure(string url, CefErrorCode error, string text)
-        {
-            return new Resource { Url = url, Error = error, ErrorText = text };
-        }
+        public static Resource Failure(string url, CefErrorCode error, string text) => new Resource { Url = url, Error = error, ErrorText = text };
 
-        public static bool IsDocument(string mimeType, string disposition)
+        /// <summary>Text, or a type that is not a file: an attachment or any other type is a download.</summary>
+        private static bool IsDocument(string mimeType, string disposition)
         {
-            if (disposition != null && disposition.TrimStart().StartsWith("attachment", StringComparison.OrdinalIgnoreCase))
-                return false;
             var mime = (mimeType ?? "").ToLowerInvariant();
-            return mime.Length == 0 || mime.StartsWith("text/") || mime.Contains("html") || mime.Contains("xml")
-                || mime.Contains("json") || mime.Contains("javascript");
+            return !(disposition ?? "").TrimStart().StartsWith("attachment", StringComparison.OrdinalIgnoreCase)
+                && (mime.Length == 0 || mime.StartsWith("text/") || mime.Contains("html") || mime.Contains("xml") || mime.Contains("json") || mime.Contains("javascript"));
         }
 
         public static Resource Fetch(CefBrowser browser, CefFrame frame, CefRequest request, Func<bool> stopped)
@@ -181,106 +145,86 @@ namespace Xilium.CefGlue
             if (uri.Scheme == "about")
                 return new Resource { Url = request.Url, Html = "" };
             var factory = CefRuntime.FindFactory(uri.Scheme, uri.Host);
-            if (factory != null)
-                return FromHandler(factory.Create(browser, frame, uri.Scheme, request), request, stopped);
-            return FromWeb(browser, uri, request);
+            return factory != null ? FromHandler(factory.Create(browser, frame, uri.Scheme, request), request.Url, request, stopped) : FromWeb(browser, uri, request);
         }
 
-        private static Resource FromHandler(CefResourceHandler handler, CefRequest request, Func<bool> stopped)
+        private static Resource FromHandler(CefResourceHandler handler, string url, CefRequest request, Func<bool> stopped)
         {
-            var url = request.Url;
             if (handler == null)
                 return Failure(url, CefErrorCode.UnknownUrlScheme, "ERR_UNKNOWN_URL_SCHEME");
+            var aborted = Failure(url, CefErrorCode.Aborted, "ERR_ABORTED");
             var callback = new CefCallback();
             if (!handler.ProcessRequest(request, callback) || !callback.Wait(stopped))
             {
                 handler.Cancel();
-                return Failure(url, CefErrorCode.Aborted, "ERR_ABORTED");
+                return aborted;
             }
-            var response = new CefResponse();
+            var response = new CefResponse { Status = 200 };
             long length;
             string redirect;
             handler.GetResponseHeaders(response, out length, out redirect);
             if (!string.IsNullOrEmpty(redirect))
                 return new Resource { Url = url, Redirect = redirect };
-            if (!IsDocument(response.MimeType, response.GetHeader("Content-Disposition")))
+            if (!IsDocument(response.MimeType, null))
             {
                 handler.Cancel();
                 return new Resource { Url = url, Download = true };
             }
             var body = new MemoryStream();
             var buffer = new byte[65536];
-            while (true)
+            int read;
+            while (handler.ReadResponse(new MemoryStream(buffer, true), buffer.Length, out read, callback = new CefCallback()))
             {
-                int read;
-                callback = new CefCallback();
-                if (!handler.ReadResponse(new MemoryStream(buffer, true), buffer.Length, out read, callback))
-                    break;
-                if (read > 0)
-                    body.Write(buffer, 0, read);
-                else if (!callback.Wait(stopped))
+                body.Write(buffer, 0, read);
+                if (read == 0 && !callback.Wait(stopped))
                 {
                     handler.Cancel();
-                    return Failure(url, CefErrorCode.Aborted, "ERR_ABORTED");
+                    return aborted;
                 }
             }
             return new Resource { Url = url, Html = Encoding.UTF8.GetString(body.ToArray()) };
         }
 
+        /// <summary>A server's error page is a document too; only a failed exchange is an error.</summary>
         private static Resource FromWeb(CefBrowser browser, Uri uri, CefRequest request)
         {
-            WebRequest web;
-            try
-            {
-                web = WebRequest.Create(uri);
-            }
-            catch (NotSupportedException)
-            {
-                return Failure(request.Url, CefErrorCode.UnknownUrlScheme, "ERR_UNKNOWN_URL_SCHEME");
-            }
-            web.Method = request.Method;
-            var http = web as HttpWebRequest;
-            var headers = request.GetHeaderMap();
-            if (http != null)
-            {
-                foreach (string name in headers)
-                {
-                    switch (name.ToLowerInvariant())
-                    {
-                        case "accept":
-                            http.Accept = headers[name];
-                            break;
-                        case "user-agent":
-                            http.UserAgent = headers[name];
-                            break;
-                        case "referer":
-                            http.Referer = headers[name];
-                            break;
-                        default:
-                            try
-                            {
-                                http.Headers[name] = headers[name];
-                            }
-                            catch (ArgumentException)
-                            {
-                            }
-                            break;
-                    }
-                }
-                if (string.IsNullOrEmpty(http.UserAgent) && CefRuntime.Settings != null)
-                    http.UserAgent = CefRuntime.Settings.UserAgent;
-            }
-            browser.CurrentRequest = web;
             WebResponse response;
             try
             {
+                var web = WebRequest.Create(uri);
+                var http = web as HttpWebRequest;
+                var headers = request.GetHeaderMap();
+                foreach (string name in http == null ? new string[0] : headers.AllKeys)
+                {
+                    if (string.Equals(name, "User-Agent", StringComparison.OrdinalIgnoreCase))
+                        http.UserAgent = headers[name];
+                    else if (string.Equals(name, "Accept", StringComparison.OrdinalIgnoreCase))
+                        http.Accept = headers[name];
+                    else if (string.Equals(name, "Referer", StringComparison.OrdinalIgnoreCase))
+                        http.Referer = headers[name];
+                    else
+                        http.Headers[name] = headers[name];
+                }
+                if (http != null && http.UserAgent == null)
+                    http.UserAgent = CefRuntime.Settings?.UserAgent;
+                browser.CurrentRequest = web;
                 response = web.GetResponse();
+            }
+            catch (WebException e) when (e.Response == null)
+            {
+                var code = e.Status == WebExceptionStatus.RequestCanceled ? CefErrorCode.Aborted
+                    : e.Status == WebExceptionStatus.NameResolutionFailure || e.Status == WebExceptionStatus.ProxyNameResolutionFailure ? CefErrorCode.NameNotResolved
+                    : e.Status == WebExceptionStatus.ConnectFailure ? CefErrorCode.ConnectionFailed
+                    : e.Status == WebExceptionStatus.Timeout ? CefErrorCode.TimedOut : CefErrorCode.Failed;
+                return Failure(request.Url, code, e.Message);
             }
             catch (WebException e)
             {
-                if (e.Response == null)
-                    return Failure(request.Url, ErrorOf(e.Status), e.Message);
                 response = e.Response;
+            }
+            catch (NotSupportedException e)
+            {
+                return Failure(request.Url, CefErrorCode.UnknownUrlScheme, e.Message);
             }
             catch (Exception e)
             {
@@ -292,7 +236,7 @@ namespace Xilium.CefGlue
             }
             using (response)
             {
-                var url = response.ResponseUri == null ? request.Url : response.ResponseUri.ToString();
+                var url = response.ResponseUri?.ToString() ?? request.Url;
                 if (!uri.IsFile && !IsDocument(response.ContentType, response.Headers["Content-Disposition"]))
                     return new Resource { Url = url, Download = true };
                 var body = new MemoryStream();
@@ -302,40 +246,19 @@ namespace Xilium.CefGlue
                 }
                 catch (Exception e)
                 {
-                    return Failure(request.Url, e is WebException ? ErrorOf(((WebException)e).Status) : CefErrorCode.Failed, e.Message);
+                    return Failure(request.Url, CefErrorCode.Failed, e.Message);
                 }
-                return new Resource { Url = url, Html = EncodingOf(response.ContentType).GetString(body.ToArray()) };
-            }
-        }
-
-        private static CefErrorCode ErrorOf(WebExceptionStatus status)
-        {
-            switch (status)
-            {
-                case WebExceptionStatus.RequestCanceled:
-                    return CefErrorCode.Aborted;
-                case WebExceptionStatus.NameResolutionFailure:
-                case WebExceptionStatus.ProxyNameResolutionFailure:
-                    return CefErrorCode.NameNotResolved;
-                case WebExceptionStatus.ConnectFailure:
-                    return CefErrorCode.ConnectionFailed;
-                case WebExceptionStatus.Timeout:
-                    return CefErrorCode.TimedOut;
-                default:
-                    return CefErrorCode.Failed;
-            }
-        }
-
-        private static Encoding EncodingOf(string contentType)
-        {
-            var match = Regex.Match(contentType ?? "", @"charset=""?([\w-]+)", RegexOptions.IgnoreCase);
-            try
-            {
-                return match.Success ? Encoding.GetEncoding(match.Groups[1].Value) : Encoding.UTF8;
-            }
-            catch (ArgumentException)
-            {
-                return Encoding.UTF8;
+                var charset = Regex.Match(response.ContentType ?? "", @"charset=""?([\w-]+)", RegexOptions.IgnoreCase);
+                Encoding encoding;
+                try
+                {
+                    encoding = charset.Success ? Encoding.GetEncoding(charset.Groups[1].Value) : Encoding.UTF8;
+                }
+                catch (ArgumentException)
+                {
+                    encoding = Encoding.UTF8;
+                }
+                return new Resource { Url = url, Html = encoding.GetString(body.ToArray()) };
             }
         }
 
@@ -347,7 +270,7 @@ namespace Xilium.CefGlue
             return title.Length > 0 ? title : null;
         }
 
-        /// <summary>The document's text: tags, scripts and styles stripped, one line per block.</summary>
+        /// <summary>The document's text: tags, scripts and styles stripped, a line per block.</summary>
         public static string TextOf(string html)
         {
             var text = Regex.Replace(html, @"<(script|style|title)\b[^>]*>.*?</\1\s*>", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);

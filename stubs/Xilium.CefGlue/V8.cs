@@ -1,28 +1,16 @@
-// Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. V8 without a
-// script engine: in-memory values, contexts, and functions that run their handler on the renderer
-// thread. Scripts cannot run here; they are kept in the frame's ExecutedScripts.
+// Stand-in for Xilium.CefGlue (CEF), written for GaldaVex: not the real library. V8 with no script
+// engine: in-memory values, contexts, and functions whose handler runs on the renderer thread.
+// Scripts cannot run here; TryEval and ExecuteJavaScript keep them in the frame's ExecutedScripts.
 using System;
 using System.Collections.Generic;
 
 namespace Xilium.CefGlue
 {
     [Flags]
-    public enum CefV8PropertyAttribute
-    {
-        None = 0,
-        ReadOnly = 1 << 0,
-        DontEnum = 1 << 1,
-        DontDelete = 1 << 2,
-    }
+    public enum CefV8PropertyAttribute { None = 0, ReadOnly = 1, DontEnum = 2, DontDelete = 4 }
 
     [Flags]
-    public enum CefV8AccessControl
-    {
-        Default = 0,
-        AllCanRead = 1 << 0,
-        AllCanWrite = 1 << 1,
-        ProhibitsOverwriting = 1 << 2,
-    }
+    public enum CefV8AccessControl { Default = 0, AllCanRead = 1, AllCanWrite = 2, ProhibitsOverwriting = 4 }
 
     public abstract class CefV8Handler
     {
@@ -44,7 +32,7 @@ namespace Xilium.CefGlue
             Message = message;
         }
 
-        public string Message { get; private set; }
+        public string Message { get; }
 
         public void Dispose()
         {
@@ -61,17 +49,7 @@ namespace Xilium.CefGlue
     /// <summary>An in-memory value: undefined, null, bool, int, double, string, object or function.</summary>
     public sealed class CefV8Value
     {
-        private enum Kind
-        {
-            Undefined,
-            Null,
-            Bool,
-            Int,
-            Double,
-            String,
-            Object,
-            Function,
-        }
+        private enum Kind { Undefined, Null, Bool, Int, Double, String, Object, Function }
 
         private readonly Kind _kind;
         private readonly object _value;
@@ -90,110 +68,42 @@ namespace Xilium.CefGlue
             _context = context;
         }
 
-        public static CefV8Value CreateUndefined()
-        {
-            return new CefV8Value(Kind.Undefined, null);
-        }
+        public static CefV8Value CreateUndefined() => new CefV8Value(Kind.Undefined, null);
 
-        public static CefV8Value CreateNull()
-        {
-            return new CefV8Value(Kind.Null, null);
-        }
+        public static CefV8Value CreateNull() => new CefV8Value(Kind.Null, null);
 
-        public static CefV8Value CreateBool(bool value)
-        {
-            return new CefV8Value(Kind.Bool, value);
-        }
+        public static CefV8Value CreateBool(bool value) => new CefV8Value(Kind.Bool, value);
 
-        public static CefV8Value CreateInt(int value)
-        {
-            return new CefV8Value(Kind.Int, value);
-        }
+        public static CefV8Value CreateInt(int value) => new CefV8Value(Kind.Int, value);
 
-        public static CefV8Value CreateDouble(double value)
-        {
-            return new CefV8Value(Kind.Double, value);
-        }
+        public static CefV8Value CreateDouble(double value) => new CefV8Value(Kind.Double, value);
 
-        public static CefV8Value CreateString(string value)
-        {
-            return new CefV8Value(Kind.String, value ?? "");
-        }
+        public static CefV8Value CreateString(string value) => new CefV8Value(Kind.String, value ?? "");
 
-        public static CefV8Value CreateObject(CefV8Accessor accessor)
-        {
-            return new CefV8Value(Kind.Object, null, accessor, null, CefV8Context.GetCurrentContext());
-        }
+        /// <summary>Its accessor properties are read through accessor.Get.</summary>
+        public static CefV8Value CreateObject(CefV8Accessor accessor) => new CefV8Value(Kind.Object, null, accessor);
 
-        public static CefV8Value CreateFunction(string name, CefV8Handler handler)
-        {
-            return CreateFunction(name, handler, CefV8Context.GetCurrentContext());
-        }
+        /// <summary>Runs in the context current when it was made unless the call gives or enters another.</summary>
+        public static CefV8Value CreateFunction(string name, CefV8Handler handler) => CreateFunction(name, handler, CefV8Context.GetCurrentContext());
 
-        internal static CefV8Value CreateFunction(string name, CefV8Handler handler, CefV8Context context)
-        {
-            return new CefV8Value(Kind.Function, name, null, handler, context);
-        }
+        internal static CefV8Value CreateFunction(string name, CefV8Handler handler, CefV8Context context) => new CefV8Value(Kind.Function, name, null, handler, context);
 
-        public bool IsUndefined
-        {
-            get { return _kind == Kind.Undefined; }
-        }
+        public bool IsUndefined => _kind == Kind.Undefined;
+        public bool IsNull => _kind == Kind.Null;
+        public bool IsBool => _kind == Kind.Bool;
+        public bool IsInt => _kind == Kind.Int;
+        public bool IsDouble => _kind == Kind.Int || _kind == Kind.Double;
+        public bool IsString => _kind == Kind.String;
+        public bool IsObject => _kind == Kind.Object || _kind == Kind.Function;
+        public bool IsFunction => _kind == Kind.Function;
 
-        public bool IsNull
-        {
-            get { return _kind == Kind.Null; }
-        }
+        public bool GetBoolValue() => _kind == Kind.Bool && (bool)_value;
 
-        public bool IsBool
-        {
-            get { return _kind == Kind.Bool; }
-        }
+        public int GetIntValue() => IsDouble ? Convert.ToInt32(_value) : 0;
 
-        public bool IsInt
-        {
-            get { return _kind == Kind.Int; }
-        }
+        public double GetDoubleValue() => IsDouble ? Convert.ToDouble(_value) : 0;
 
-        public bool IsDouble
-        {
-            get { return _kind == Kind.Int || _kind == Kind.Double; }
-        }
-
-        public bool IsString
-        {
-            get { return _kind == Kind.String; }
-        }
-
-        public bool IsObject
-        {
-            get { return _kind == Kind.Object || _kind == Kind.Function; }
-        }
-
-        public bool IsFunction
-        {
-            get { return _kind == Kind.Function; }
-        }
-
-        public bool GetBoolValue()
-        {
-            return _kind == Kind.Bool && (bool)_value;
-        }
-
-        public int GetIntValue()
-        {
-            return IsDouble ? Convert.ToInt32(_value) : 0;
-        }
-
-        public double GetDoubleValue()
-        {
-            return IsDouble ? Convert.ToDouble(_value) : 0;
-        }
-
-        public string GetStringValue()
-        {
-            return _kind == Kind.String ? (string)_value : "";
-        }
+        public string GetStringValue() => _kind == Kind.String ? (string)_value : "";
 
         public bool HasValue(string key)
         {
@@ -201,23 +111,20 @@ namespace Xilium.CefGlue
                 return _properties.ContainsKey(key);
         }
 
-        /// <summary>The named value; an accessor property is read through the object's accessor.</summary>
+        /// <summary>Undefined when missing; an accessor property is read through the object's accessor.</summary>
         public CefV8Value GetValue(string key)
         {
             CefV8Value value;
             lock (_properties)
-                _properties.TryGetValue(key, out value);
-            if (value != null || !HasValue(key))
-                return value ?? CreateUndefined();
-            string exception;
-            if (_accessor == null || !_accessor.Get(key, this, out value, out exception))
-                return CreateUndefined();
-            if (exception != null)
             {
-                _exception = new CefV8Exception(exception);
-                return null;
+                if (!_properties.TryGetValue(key, out value))
+                    return CreateUndefined();
             }
-            return value ?? CreateUndefined();
+            string exception;
+            if (value != null || _accessor == null || !_accessor.Get(key, this, out value, out exception))
+                return value ?? CreateUndefined();
+            _exception = exception == null ? null : new CefV8Exception(exception);
+            return exception == null ? value ?? CreateUndefined() : null;
         }
 
         public bool SetValue(string key, CefV8Value value, CefV8PropertyAttribute attribute)
@@ -227,35 +134,21 @@ namespace Xilium.CefGlue
             return IsObject;
         }
 
-        /// <summary>An accessor property: read and written through the object's CefV8Accessor.</summary>
-        public bool SetValue(string key, CefV8AccessControl settings, CefV8PropertyAttribute attribute)
-        {
-            lock (_properties)
-                _properties[key] = null;
-            return IsObject;
-        }
+        /// <summary>An accessor property, read and written through the object's CefV8Accessor.</summary>
+        public bool SetValue(string key, CefV8AccessControl settings, CefV8PropertyAttribute attribute) => SetValue(key, null, attribute);
 
-        public bool HasException
-        {
-            get { return _exception != null; }
-        }
+        public bool HasException => _exception != null;
 
-        public CefV8Exception GetException()
-        {
-            return _exception;
-        }
+        public CefV8Exception GetException() => _exception;
 
-        /// <summary>Runs the handler on the renderer thread; null when it set an exception.</summary>
-        public CefV8Value ExecuteFunction(CefV8Value obj, CefV8Value[] arguments)
-        {
-            return ExecuteFunctionWithContext(null, obj, arguments);
-        }
+        /// <summary>Runs the handler on the renderer thread (waiting for it); null when it gave an exception.</summary>
+        public CefV8Value ExecuteFunction(CefV8Value obj, CefV8Value[] arguments) => ExecuteFunctionWithContext(null, obj, arguments);
 
         public CefV8Value ExecuteFunctionWithContext(CefV8Context context, CefV8Value obj, CefV8Value[] arguments)
         {
+            var renderer = CefRuntime.Renderer;
             if (_handler == null)
                 return null;
-            var renderer = CefRuntime.Renderer;
             if (renderer == null || renderer.IsCurrent)
                 return Run(context, obj, arguments);
             return renderer.Call(() => Run(context, obj, arguments));
@@ -267,16 +160,11 @@ namespace Xilium.CefGlue
             var entered = context != null && context.Enter();
             try
             {
-                _exception = null;
                 CefV8Value returnValue;
                 string exception;
-                var handled = _handler.Execute((string)_value, obj ?? (context == null ? null : context.GetGlobal()), arguments ?? new CefV8Value[0], out returnValue, out exception);
-                if (exception != null)
-                {
-                    _exception = new CefV8Exception(exception);
-                    return null;
-                }
-                return handled && returnValue != null ? returnValue : CreateUndefined();
+                var handled = _handler.Execute((string)_value, obj ?? context?.GetGlobal(), arguments ?? new CefV8Value[0], out returnValue, out exception);
+                _exception = exception == null ? null : new CefV8Exception(exception);
+                return exception != null ? null : handled && returnValue != null ? returnValue : CreateUndefined();
             }
             finally
             {
@@ -292,52 +180,34 @@ namespace Xilium.CefGlue
         private static Stack<CefV8Context> _entered;
         private readonly CefBrowser _browser;
         private readonly CefFrame _frame;
-        private readonly CefV8Value _global;
+        private readonly CefV8Value _global = CefV8Value.CreateObject(null);
 
+        /// <summary>Its global holds the browser's own open, alert, confirm, prompt and close.</summary>
         internal CefV8Context(CefBrowser browser, CefFrame frame)
         {
             _browser = browser;
             _frame = frame;
-            _global = CefV8Value.CreateObject(null);
             var functions = new WindowFunctions(this);
             foreach (var name in new[] { "open", "alert", "confirm", "prompt", "close" })
                 _global.SetValue(name, CefV8Value.CreateFunction(name, functions, this), CefV8PropertyAttribute.None);
             IsValid = true;
         }
 
-        /// <summary>False once the context has been released (its frame navigated or its browser closed).</summary>
+        /// <summary>False once released: its frame went on to another document or its browser closed.</summary>
         public bool IsValid { get; internal set; }
 
-        public static bool InContext
-        {
-            get { return _entered != null && _entered.Count > 0; }
-        }
+        public static bool InContext => _entered != null && _entered.Count > 0;
 
-        public static CefV8Context GetCurrentContext()
-        {
-            return InContext ? _entered.Peek() : null;
-        }
+        public static CefV8Context GetCurrentContext() => InContext ? _entered.Peek() : null;
 
-        public CefV8Value GetGlobal()
-        {
-            return _global;
-        }
+        public CefV8Value GetGlobal() => _global;
 
-        public CefBrowser GetBrowser()
-        {
-            return _browser;
-        }
+        public CefBrowser GetBrowser() => _browser;
 
-        public CefFrame GetFrame()
-        {
-            return _frame;
-        }
+        public CefFrame GetFrame() => _frame;
 
-        public CefTaskRunner GetTaskRunner()
-        {
-            var renderer = CefRuntime.Renderer;
-            return renderer == null ? null : new CefTaskRunner(renderer);
-        }
+        /// <summary>The renderer thread's runner.</summary>
+        public CefTaskRunner GetTaskRunner() => CefRuntime.Renderer == null ? null : new CefTaskRunner(CefRuntime.Renderer);
 
         public bool Enter()
         {
@@ -357,7 +227,7 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>No script runs: the code goes to the frame's ExecutedScripts; the result is undefined.</summary>
+        /// <summary>No script runs: the code goes to the frame's ExecutedScripts; true with undefined.</summary>
         public bool TryEval(string code, out CefV8Value retval, out CefV8Exception exception)
         {
             _frame.AddScript(code);
@@ -366,14 +236,14 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>Stand-in only: the frame's list of scripts given to TryEval and ExecuteJavaScript, in order.</summary>
-        public IList<string> ExecutedScripts
-        {
-            get { return _frame.ExecutedScripts; }
-        }
+        /// <summary>Stand-in only: the frame's ExecutedScripts.</summary>
+        public IList<string> ExecutedScripts => _frame.ExecutedScripts;
     }
 
-    /// <summary>The browser's own functions on a context's global: open, alert, confirm, prompt, close.</summary>
+    /// <summary>
+    /// open(url, name, features): OnBeforePopup, then a popup browser unless cancelled. alert,
+    /// confirm, prompt: OnJSDialog, waiting for its callback when it returns true. close(): CloseBrowser.
+    /// </summary>
     internal sealed class WindowFunctions : CefV8Handler
     {
         private readonly CefV8Context _context;
@@ -387,39 +257,33 @@ namespace Xilium.CefGlue
         {
             var browser = _context.GetBrowser();
             var frame = _context.GetFrame();
-            var text = arguments.Length > 0 ? arguments[0].GetStringValue() : "";
+            var first = arguments.Length > 0 ? arguments[0].GetStringValue() : "";
             var second = arguments.Length > 1 ? arguments[1].GetStringValue() : "";
             returnValue = CefV8Value.CreateUndefined();
             exception = null;
-            switch (name)
+            if (name == "open")
             {
-                case "open":
-                    var url = text;
-                    Uri page, target;
-                    if (Uri.TryCreate(frame.Url, UriKind.Absolute, out page) && Uri.TryCreate(page, text, out target))
-                        url = target.ToString();
-                    var features = new CefPopupFeatures(arguments.Length > 2 ? arguments[2].GetStringValue() : "");
-                    CefRuntime.UI.Call(() => browser.GetHost().OpenPopup(url, second, features));
-                    break;
-                case "close":
-                    browser.GetHost().CloseBrowser(false);
-                    break;
-                default:
-                    var type = name == "alert" ? CefJSDialogType.Alert : name == "confirm" ? CefJSDialogType.Confirm : CefJSDialogType.Prompt;
-                    var handler = browser.Client.GetJSDialogHandler();
-                    var callback = new CefJSDialogCallback();
-                    var handled = CefRuntime.UI.Call(() =>
-                    {
-                        bool suppress;
-                        return handler != null && handler.OnJSDialog(browser, frame.Url, "", type, text, second, callback, out suppress);
-                    });
-                    if (handled)
-                        callback.Wait();
-                    if (type == CefJSDialogType.Confirm)
-                        returnValue = CefV8Value.CreateBool(callback.Success);
-                    else if (type == CefJSDialogType.Prompt)
-                        returnValue = callback.Success ? CefV8Value.CreateString(callback.UserInput) : CefV8Value.CreateNull();
-                    break;
+                Uri page, target;
+                var url = Uri.TryCreate(frame.Url, UriKind.Absolute, out page) && Uri.TryCreate(page, first, out target) ? target.ToString() : first;
+                var features = new CefPopupFeatures(arguments.Length > 2 ? arguments[2].GetStringValue() : "");
+                CefRuntime.UI.Call(() => browser.GetHost().OpenPopup(url, second, features));
+            }
+            else if (name == "close")
+            {
+                browser.GetHost().CloseBrowser(false);
+            }
+            else
+            {
+                var type = name == "alert" ? CefJSDialogType.Alert : name == "confirm" ? CefJSDialogType.Confirm : CefJSDialogType.Prompt;
+                var handler = browser.Client.GetJSDialogHandler();
+                var callback = new CefJSDialogCallback();
+                bool suppress;
+                if (CefRuntime.UI.Call(() => handler != null && handler.OnJSDialog(browser, frame.Url, "", type, first, second, callback, out suppress)))
+                    callback.Done.WaitOne();
+                if (type == CefJSDialogType.Confirm)
+                    returnValue = CefV8Value.CreateBool(callback.Success);
+                else if (type == CefJSDialogType.Prompt)
+                    returnValue = callback.Success ? CefV8Value.CreateString(callback.UserInput) : CefV8Value.CreateNull();
             }
             return true;
         }

@@ -24,7 +24,9 @@ namespace GaldaVex.Browser.Remote
 
         protected override bool OnBeforePopup(CefBrowser browser, CefFrame frame, string targetUrl, string targetFrameName, CefPopupFeatures popupFeatures, CefWindowInfo windowInfo, ref CefClient client, CefBrowserSettings settings, ref bool noJavascriptAccess)
         {
-            return false;
+            var task = new OpenReaderTask(targetFrameName, targetUrl) { Width = popupFeatures.Width, Height = popupFeatures.Height, X = popupFeatures.X, Y = popupFeatures.Y };
+            CefRuntime.PostTask(CefThreadId.UI, task);
+            return true;
         }
 
         protected override bool DoClose(CefBrowser browser)

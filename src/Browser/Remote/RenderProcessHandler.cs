@@ -383,6 +383,20 @@ namespace GaldaVex.Browser.Remote
             appObj.SetValue("fullscreen", CefV8Value.CreateFunction("fullscreen", handler), CefV8PropertyAttribute.ReadOnly);
             appObj.SetValue("window_mode", CefV8AccessControl.AllCanRead, CefV8PropertyAttribute.ReadOnly);
             appObj.SetValue("release_memory", CefV8Value.CreateFunction("release_memory", handler), CefV8PropertyAttribute.ReadOnly);
+
+            var bookid = "0";
+            if (frame.Url.StartsWith("xxt://book/") || frame.Url.StartsWith("xxt://www/android_asset/book/"))
+            {
+                var uri = new Uri(frame.Url);
+                bookid = uri.Segments[uri.Host == "book" ? 1 : 3].TrimEnd('/');
+            }
+            global.SetValue("prompt", CefV8Value.CreateFunction("prompt", new BookV8Handler(context, bookid)), CefV8PropertyAttribute.ReadOnly);
+            if (!global.HasValue("external"))
+            {
+                global.SetValue("external", CefV8Value.CreateObject(null), CefV8PropertyAttribute.ReadOnly);
+            }
+            global.GetValue("external").SetValue("CordovaExec", CefV8Value.CreateFunction("CordovaExec", new V8Handler(context)), CefV8PropertyAttribute.ReadOnly);
+            global.SetValue("_nativeReady", CefV8Value.CreateBool(true), CefV8PropertyAttribute.None);
         }
 
         private static CefV8Value JSON2CefV8Value(CefV8Context context, string json)
