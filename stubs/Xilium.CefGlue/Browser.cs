@@ -40,14 +40,12 @@ namespace Xilium.CefGlue
         public WindowStyleEx StyleEx { get; set; }
         public bool TransparentPainting { get; set; }
 
-        /// <summary>The view docks in the control with this handle.</summary>
         public void SetAsChild(IntPtr parentHandle, CefRectangle rect)
         {
             Child = true;
             Parent = parentHandle;
         }
 
-        /// <summary>The view gets a top-level window of its own, titled by the name.</summary>
         public void SetAsPopup(IntPtr parentHandle, string name)
         {
             Child = false;
@@ -71,10 +69,8 @@ namespace Xilium.CefGlue
             _browser = browser;
         }
 
-        /// <summary>
-        /// The browser and its view now; then, in order off the caller's thread, OnAfterCreated,
-        /// the renderer's OnBrowserCreated and the load of url. Nothing before Initialize.
-        /// </summary>
+        // The browser and its view now; then, in order off the caller's thread, OnAfterCreated,
+        // the renderer's OnBrowserCreated and the load of url. Nothing before Initialize.
         public static void CreateBrowser(CefWindowInfo windowInfo, CefClient client, CefBrowserSettings settings, string url)
         {
             Create(windowInfo, client, url, false);
@@ -116,7 +112,7 @@ namespace Xilium.CefGlue
         {
         }
 
-        /// <summary>On the UI thread: DoClose (true there keeps the browser unless force), OnBeforeClose; its view goes.</summary>
+        // On the UI thread: DoClose (true there keeps the browser unless force), OnBeforeClose; its view goes.
         public void CloseBrowser(bool force = false)
         {
             CefRuntime.UI?.Post(() =>
@@ -143,13 +139,13 @@ namespace Xilium.CefGlue
                 view.CloseView();
         }
 
-        /// <summary>The same plain view, in a top-level window titled by windowInfo.Name.</summary>
+        // The same plain view, in a top-level window titled by windowInfo.Name.
         public void ShowDevTools(CefWindowInfo windowInfo, CefClient client, CefBrowserSettings browserSettings)
         {
             CefRuntime.UI?.Post(() => BrowserView.OpenWindow(_browser, windowInfo.Name, windowInfo.Width, windowInfo.Height, false));
         }
 
-        /// <summary>On the UI thread: the keyboard handler's OnPreKeyEvent, then OnKeyEvent unless that took the key.</summary>
+        // On the UI thread: the keyboard handler's OnPreKeyEvent, then OnKeyEvent unless that took the key.
         public void SendKeyEvent(CefKeyEvent keyEvent)
         {
             CefRuntime.UI?.Post(() =>
@@ -194,7 +190,7 @@ namespace Xilium.CefGlue
             return model;
         }
 
-        /// <summary>On the UI thread: OnContextMenuCommand (unless commandId is -1), then OnContextMenuDismissed.</summary>
+        // On the UI thread: OnContextMenuCommand (unless commandId is -1), then OnContextMenuDismissed.
         internal void EndMenu(CefContextMenuParams state, int commandId, CefEventFlags eventFlags)
         {
             CefRuntime.UI?.Post(() =>
@@ -206,7 +202,7 @@ namespace Xilium.CefGlue
             });
         }
 
-        /// <summary>window.open, on the UI thread: OnBeforePopup, then a popup browser unless cancelled.</summary>
+        // window.open, on the UI thread: OnBeforePopup, then a popup browser unless cancelled.
         internal void OpenPopup(string url, string name, CefPopupFeatures features)
         {
             var info = CefWindowInfo.Create();
@@ -249,7 +245,6 @@ namespace Xilium.CefGlue
 
         public int Identifier { get; }
 
-        /// <summary>True for a browser a page opened with window.open.</summary>
         public bool IsPopup { get; }
 
         public bool HasDocument { get; internal set; }
@@ -260,7 +255,7 @@ namespace Xilium.CefGlue
 
         public bool IsSame(CefBrowser that) => ReferenceEquals(this, that);
 
-        /// <summary>Ends the load in progress and those queued before now, each with OnLoadError(Aborted).</summary>
+        // Ends the load in progress and those queued before now, each with OnLoadError(Aborted).
         public void StopLoad()
         {
             Interlocked.Increment(ref StopCount);
@@ -277,10 +272,8 @@ namespace Xilium.CefGlue
             _frame.Reload();
         }
 
-        /// <summary>
-        /// To Browser: the client's OnProcessMessageReceived, on the UI thread. To Renderer: the
-        /// render process handler's, on the renderer thread. True when sent.
-        /// </summary>
+        // To Browser: the client's OnProcessMessageReceived, on the UI thread. To Renderer: the
+        // render process handler's, on the renderer thread. True when sent.
         public bool SendProcessMessage(CefProcessId targetProcess, CefProcessMessage message)
         {
             var render = CefRuntime.RenderHandler;
@@ -325,7 +318,6 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>Runs the action on this browser's own loading thread, after what was queued before.</summary>
         internal void Enqueue(Action action)
         {
             Interlocked.Increment(ref _pending);
@@ -389,7 +381,6 @@ namespace Xilium.CefGlue
 
         public bool IsValid => !_browser.Closed;
 
-        /// <summary>The address of the document shown ("" before the first).</summary>
         public string Url { get; private set; } = "";
 
         public void LoadUrl(string url)
@@ -402,13 +393,13 @@ namespace Xilium.CefGlue
             Navigate(url, stringVal);
         }
 
-        /// <summary>No script runs: the code goes to ExecutedScripts.</summary>
+        // No script runs: the code goes to ExecutedScripts.
         public void ExecuteJavaScript(string code, string url, int line)
         {
             AddScript(code);
         }
 
-        /// <summary>The V8 context of the document shown (null before the first), for a test that plays the page.</summary>
+        // The V8 context of the document shown (null before the first), for a test that plays the page.
         public CefV8Context GetV8Context() => _context;
 
         /// <summary>Stand-in only: the scripts given to ExecuteJavaScript and to its contexts' TryEval, in order.</summary>
@@ -448,7 +439,7 @@ namespace Xilium.CefGlue
             });
         }
 
-        /// <summary>On the browser's loading thread; the handlers' calls go to the UI thread, the renderer's to the renderer thread.</summary>
+        // On the browser's loading thread; the handlers' calls go to the UI thread, the renderer's to the renderer thread.
         private void Load(string url, string html, int stop)
         {
             var browser = _browser;
@@ -471,11 +462,6 @@ namespace Xilium.CefGlue
                 if (requests != null)
                     OnUI(() => cancel = requests.OnBeforeResourceLoad(browser, this, request));
                 resource = cancel ? Resource.Failure(url, CefErrorCode.Aborted, "ERR_ABORTED") : Resource.Fetch(browser, this, request, stopped);
-                while (resource.Redirect != null)
-                {
-                    request.Url = resource.Redirect;
-                    resource = Resource.Fetch(browser, this, request, stopped);
-                }
             }
             if (stopped())
                 resource = Resource.Failure(url, CefErrorCode.Aborted, "ERR_ABORTED");
@@ -501,7 +487,7 @@ namespace Xilium.CefGlue
             OnUI(() => load?.OnLoadingStateChange(browser, false, _index > 0, _index < _history.Count - 1));
         }
 
-        /// <summary>The document replaces the old one, with a new V8 context made on the renderer thread.</summary>
+        // The document replaces the old one, with a new V8 context made on the renderer thread.
         private void Commit(Resource resource)
         {
             var browser = _browser;
@@ -539,7 +525,7 @@ namespace Xilium.CefGlue
                 view.ShowPage();
         }
 
-        /// <summary>On the renderer thread: OnContextReleased for the current context, invalid from then on.</summary>
+        // On the renderer thread: OnContextReleased for the current context, invalid from then on.
         internal void ReleaseContext(CefRenderProcessHandler render)
         {
             var context = _context;
@@ -561,7 +547,7 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>The plain view of a browser: its address and title above its document's text.</summary>
+    // The plain view of a browser: its address and title above its document's text.
     internal sealed class BrowserView : Panel
     {
         private readonly CefBrowser _browser;
@@ -573,9 +559,7 @@ namespace Xilium.CefGlue
         {
             _browser = browser;
             Dock = DockStyle.Fill;
-            _text.KeyDown += (sender, e) => SendKey(CefKeyEventType.RawKeyDown, (int)e.KeyCode);
-            _text.KeyUp += (sender, e) => SendKey(CefKeyEventType.KeyUp, (int)e.KeyCode);
-            _text.KeyPress += (sender, e) => SendKey(CefKeyEventType.Char, e.KeyChar);
+            _text.KeyDown += (sender, e) => _browser.GetHost().SendKeyEvent(new CefKeyEvent { EventType = CefKeyEventType.RawKeyDown, WindowsKeyCode = (int)e.KeyCode, Modifiers = FlagsOf(ModifierKeys) });
             _text.MouseUp += (sender, e) =>
             {
                 if (e.Button == MouseButtons.Right)
@@ -587,7 +571,6 @@ namespace Xilium.CefGlue
             Disposed += (sender, e) => browser.AddView(this, false);
         }
 
-        /// <summary>On the parent's thread: the view docked in the parent.</summary>
         internal static IntPtr DockIn(CefBrowser browser, Control parent)
         {
             var view = new BrowserView(browser);
@@ -596,7 +579,7 @@ namespace Xilium.CefGlue
             return view.Handle;
         }
 
-        /// <summary>On the UI thread: the view in a top-level window; closing the browser's own window closes the browser.</summary>
+        // On the UI thread: the view in a top-level window; closing the browser's own window closes the browser.
         internal static IntPtr OpenWindow(CefBrowser browser, string name, int width, int height, bool own)
         {
             var form = new Form { Text = name ?? "", ClientSize = new Size(width > 0 ? width : 800, height > 0 ? height : 600) };
@@ -642,11 +625,6 @@ namespace Xilium.CefGlue
             });
         }
 
-        private void SendKey(CefKeyEventType type, int code)
-        {
-            _browser.GetHost().SendKeyEvent(new CefKeyEvent { EventType = type, WindowsKeyCode = code, Modifiers = FlagsOf(ModifierKeys) });
-        }
-
         private static CefEventFlags FlagsOf(Keys keys)
         {
             return ((keys & Keys.Control) != 0 ? CefEventFlags.ControlDown : 0)
@@ -654,7 +632,7 @@ namespace Xilium.CefGlue
                 | ((keys & Keys.Alt) != 0 ? CefEventFlags.AltDown : 0);
         }
 
-        /// <summary>On the view's thread: the handler's menu; a pick or a dismissal goes back to the UI thread.</summary>
+        // On the view's thread: the handler's menu; a pick or a dismissal goes back to the UI thread.
         internal void ShowMenu(CefMenuModel model, CefContextMenuParams state, Point at)
         {
             var menu = new ContextMenuStrip();
@@ -679,7 +657,6 @@ namespace Xilium.CefGlue
             menu.Show(_text, at);
         }
 
-        /// <summary>Runs the action on the control's thread (at once when on it); nothing once the control is gone.</summary>
         internal static void Run(Control control, Action action)
         {
             if (control.IsDisposed || !control.IsHandleCreated)
@@ -713,7 +690,6 @@ namespace Xilium.CefGlue.Platform.Windows
 
 namespace Xilium.CefGlue.Interop
 {
-    /// <summary>The native library's name; nothing here calls it.</summary>
     internal static class libcef
     {
         internal const string DllName = "libcef";

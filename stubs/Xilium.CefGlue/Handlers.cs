@@ -3,6 +3,7 @@
 // what they are handed: menus, key events, popup features, downloads, dialog callbacks.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Xilium.CefGlue
@@ -70,7 +71,7 @@ namespace Xilium.CefGlue
         {
         }
 
-        /// <summary>Not called here: no page follows links.</summary>
+        // Not called here: no page follows links.
         protected internal virtual bool OnBeforeNavigation(CefBrowser browser, CefFrame frame, CefRequest request, CefNavigationType navigationType, bool isRedirect) => false;
 
         protected internal virtual void OnContextCreated(CefBrowser browser, CefFrame frame, CefV8Context context)
@@ -81,7 +82,7 @@ namespace Xilium.CefGlue
         {
         }
 
-        /// <summary>Not called here: no script runs.</summary>
+        // Not called here: no script runs.
         protected internal virtual void OnUncaughtException(CefBrowser browser, CefFrame frame, CefV8Context context, CefV8Exception exception, CefV8StackTrace stackTrace)
         {
         }
@@ -119,10 +120,10 @@ namespace Xilium.CefGlue
 
     public abstract class CefRequestHandler
     {
-        /// <summary>True cancels the request.</summary>
+        // True cancels the request.
         protected internal virtual bool OnBeforeResourceLoad(CefBrowser browser, CefFrame frame, CefRequest request) => false;
 
-        /// <summary>Not called here: the renderer does not end.</summary>
+        // Not called here: the renderer does not end.
         protected internal virtual void OnRenderProcessTerminated(CefBrowser browser, CefTerminationStatus status)
         {
         }
@@ -132,14 +133,14 @@ namespace Xilium.CefGlue
 
     public abstract class CefLifeSpanHandler
     {
-        /// <summary>True cancels the popup.</summary>
+        // True cancels the popup.
         protected internal virtual bool OnBeforePopup(CefBrowser browser, CefFrame frame, string targetUrl, string targetFrameName, CefPopupFeatures popupFeatures, CefWindowInfo windowInfo, ref CefClient client, CefBrowserSettings settings, ref bool noJavascriptAccess) => false;
 
         protected internal virtual void OnAfterCreated(CefBrowser browser)
         {
         }
 
-        /// <summary>False lets the close go on.</summary>
+        // False lets the close go on.
         protected internal virtual bool DoClose(CefBrowser browser) => false;
 
         protected internal virtual void OnBeforeClose(CefBrowser browser)
@@ -147,27 +148,21 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>The place and size window.open asked for (left, top, width, height); null where not.</summary>
+    // The place and size window.open asked for (left, top, width, height); null where not.
     public sealed class CefPopupFeatures
     {
         internal CefPopupFeatures(string features)
         {
-            foreach (var part in features.Split(','))
-            {
-                var pair = part.Split('=');
-                int value;
-                if (pair.Length != 2 || !int.TryParse(pair[1].Trim(), out value))
-                    continue;
-                var name = pair[0].Trim().ToLowerInvariant();
-                if (name == "left")
-                    X = value;
-                else if (name == "top")
-                    Y = value;
-                else if (name == "width")
-                    Width = value;
-                else if (name == "height")
-                    Height = value;
-            }
+            X = Feature(features, "left");
+            Y = Feature(features, "top");
+            Width = Feature(features, "width");
+            Height = Feature(features, "height");
+        }
+
+        private static int? Feature(string features, string name)
+        {
+            var match = Regex.Match(features, @"\b" + name + @"\s*=\s*(-?\d+)", RegexOptions.IgnoreCase);
+            return match.Success ? int.Parse(match.Groups[1].Value) : (int?)null;
         }
 
         public int? X { get; }
@@ -207,7 +202,7 @@ namespace Xilium.CefGlue
         public string SelectionText { get; }
     }
 
-    /// <summary>A context menu's items; a separator's command id is -1.</summary>
+    // A context menu's items; a separator's command id is -1.
     public sealed class CefMenuModel
     {
         private readonly List<Tuple<int, string>> _items = new List<Tuple<int, string>>();
@@ -251,7 +246,7 @@ namespace Xilium.CefGlue
 
     public abstract class CefKeyboardHandler
     {
-        /// <summary>True takes the key; otherwise OnKeyEvent follows.</summary>
+        // True takes the key; otherwise OnKeyEvent follows.
         protected internal virtual bool OnPreKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, IntPtr os_event, out bool isKeyboardShortcut)
         {
             isKeyboardShortcut = false;
@@ -281,7 +276,7 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>A download announced to the handler; the stand-in fetches none of it.</summary>
+    // A download announced to the handler; the stand-in fetches none of it.
     public sealed class CefDownloadItem
     {
         internal CefDownloadItem(string url)
@@ -322,14 +317,14 @@ namespace Xilium.CefGlue
 
     public abstract class CefJSDialogHandler
     {
-        /// <summary>True: the answer comes through the callback. False: dismissed (no dialog of CEF's own here).</summary>
+        // True: the answer comes through the callback. False: dismissed (no dialog of CEF's own here).
         protected internal virtual bool OnJSDialog(CefBrowser browser, string originUrl, string acceptLang, CefJSDialogType dialogType, string message_text, string default_prompt_text, CefJSDialogCallback callback, out bool suppress_message)
         {
             suppress_message = false;
             return false;
         }
 
-        /// <summary>Not called here: no page has an unload handler.</summary>
+        // Not called here: no page has an unload handler.
         protected internal virtual bool OnBeforeUnloadDialog(CefBrowser browser, string messageText, bool isReload, CefJSDialogCallback callback) => false;
 
         protected internal virtual void OnResetDialogState(CefBrowser browser)

@@ -27,7 +27,7 @@ namespace Xilium.CefGlue
         public CefListValue Arguments { get; private set; }
     }
 
-    /// <summary>A list of values; setting an index past the end grows it with nulls.</summary>
+    // A list of values; setting an index past the end grows it with nulls.
     public sealed class CefListValue
     {
         private readonly List<object> _values = new List<object>();

@@ -44,16 +44,15 @@ namespace Xilium.CefGlue
         public bool NoSandbox { get; set; }
     }
 
-    /// <summary>
-    /// One process plays both sides: CEF's UI thread (MultiThreadedMessageLoop) and the renderer
-    /// thread are threads of the stand-in's own, started by Initialize (again after Shutdown).
-    /// </summary>
+    // One process plays both sides: CEF's UI thread (MultiThreadedMessageLoop) and the renderer
+    // thread are threads of the stand-in's own, started by Initialize (again after Shutdown).
     public static class CefRuntime
     {
         private static readonly List<Tuple<string, string, CefSchemeHandlerFactory>> Factories = new List<Tuple<string, string, CefSchemeHandlerFactory>>();
         private static readonly List<string> Kept = new List<string>();
         internal static readonly List<CefBrowser> Browsers = new List<CefBrowser>();
         internal static CefSettings Settings;
+        internal static CefApp App;
         internal static TaskThread UI;
         internal static TaskThread Renderer;
         internal static CefRenderProcessHandler RenderHandler;
@@ -63,12 +62,12 @@ namespace Xilium.CefGlue
         {
         }
 
-        /// <summary>Always -1: this is the browser process.</summary>
         public static int ExecuteProcess(CefMainArgs args, CefApp application, IntPtr windowsSandboxInfo) => -1;
 
         public static void Initialize(CefMainArgs args, CefSettings settings, CefApp application, IntPtr windowsSandboxInfo)
         {
             Settings = settings;
+            App = application;
             if (UI == null)
             {
                 UI = new TaskThread("CEF UI", true);
@@ -93,7 +92,7 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>Forgets the browsers and what was registered, and ends the stand-in's threads.</summary>
+        // Forgets the browsers and what was registered, and ends the stand-in's threads.
         public static void Shutdown()
         {
             var ui = UI;
@@ -101,6 +100,7 @@ namespace Xilium.CefGlue
             UI = null;
             Renderer = null;
             RenderHandler = null;
+            App = null;
             lock (Kept)
             {
                 Factories.Clear();
@@ -151,7 +151,7 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>Only UI and Renderer are ever current.</summary>
+        // Only UI and Renderer are ever current.
         public static bool CurrentlyOn(CefThreadId threadId) => ThreadOf(threadId)?.IsCurrent ?? false;
 
         public static bool PostTask(CefThreadId threadId, CefTask task) => ThreadOf(threadId)?.Post(task.Execute) ?? false;
@@ -164,11 +164,9 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>
-    /// A thread running what is posted to it, in order; an exception does not stop it. The UI one
-    /// runs a Windows Forms message loop, posted to through a never-shown main form (Mono ends a
-    /// loop run with no form only on the first thread that ran one).
-    /// </summary>
+    // A thread running what is posted to it, in order; an exception does not stop it. The UI one
+    // runs a Windows Forms message loop, posted to through a never-shown main form (Mono ends a
+    // loop run with no form only on the first thread that ran one).
     internal sealed class TaskThread
     {
         private readonly Thread _thread;
@@ -219,7 +217,7 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>False once stopped. Uncounted posts are WaitForLoad's own markers.</summary>
+        // False once stopped. Uncounted posts are WaitForLoad's own markers.
         public bool Post(Action action, bool counted = true)
         {
             if (_stopped)
@@ -240,7 +238,7 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>Runs the function on this thread (at once when already on it) and waits for it.</summary>
+        // Runs the function on this thread (at once when already on it) and waits for it.
         public T Call<T>(Func<T> func)
         {
             var result = default(T);
@@ -274,7 +272,7 @@ namespace Xilium.CefGlue
             });
         }
 
-        /// <summary>Waits, pumping the caller's messages, until what was posted before has run.</summary>
+        // Waits, pumping the caller's messages, until what was posted before has run.
         public bool Flush(DateTime deadline)
         {
             var done = new ManualResetEvent(false);
@@ -324,7 +322,6 @@ namespace Xilium.CefGlue
             _thread = thread;
         }
 
-        /// <summary>The UI or the renderer thread's runner; null on any other thread.</summary>
         public static CefTaskRunner GetForCurrentThread()
         {
             var ui = CefRuntime.UI;

@@ -59,7 +59,7 @@ namespace Xilium.CefGlue
     {
     }
 
-    /// <summary>Tells the stand-in that a resource handler's step is done (Continue) or failed (Cancel).</summary>
+    // Tells the stand-in that a resource handler's step is done (Continue) or failed (Cancel).
     public sealed class CefCallback
     {
         private readonly ManualResetEvent _done = new ManualResetEvent(false);
@@ -80,7 +80,6 @@ namespace Xilium.CefGlue
             _done.Set();
         }
 
-        /// <summary>False when canceled, or when the load stopped first.</summary>
         internal bool Wait(Func<bool> stopped)
         {
             while (!_done.WaitOne(50))
@@ -97,39 +96,36 @@ namespace Xilium.CefGlue
         protected internal abstract CefResourceHandler Create(CefBrowser browser, CefFrame frame, string schemeName, CefRequest request);
     }
 
-    /// <summary>Called in order on the browser's own loading thread: ProcessRequest, GetResponseHeaders, ReadResponse until false.</summary>
+    // Called in order on the browser's own loading thread: ProcessRequest, GetResponseHeaders, ReadResponse until false.
     public abstract class CefResourceHandler
     {
-        /// <summary>True, then callback.Continue() once the headers are ready; false cancels.</summary>
+        // True, then callback.Continue() once the headers are ready; false cancels.
         protected internal abstract bool ProcessRequest(CefRequest request, CefCallback callback);
 
         protected internal abstract void GetResponseHeaders(CefResponse response, out long responseLength, out string redirectUrl);
 
-        /// <summary>True with bytesRead above 0: data; true with 0: callback.Continue() comes later; false: the end.</summary>
+        // True with bytesRead above 0: data; true with 0: callback.Continue() comes later; false: the end.
         protected internal abstract bool ReadResponse(Stream response, int bytesToRead, out int bytesRead, CefCallback callback);
 
-        /// <summary>Not called here: the stand-in keeps no cookies.</summary>
         protected internal abstract bool CanGetCookie(CefCookie cookie);
 
-        /// <summary>Not called here: the stand-in keeps no cookies.</summary>
         protected internal abstract bool CanSetCookie(CefCookie cookie);
 
         protected internal abstract void Cancel();
     }
 
-    /// <summary>What a load got: a document (Html), a download, a redirect, or an error.</summary>
+    // What a load got: a document (Html), a download, or an error.
     internal sealed class Resource
     {
         public string Url;
         public CefErrorCode Error;
         public string ErrorText;
-        public string Redirect;
         public bool Download;
         public string Html;
 
         public static Resource Failure(string url, CefErrorCode error, string text) => new Resource { Url = url, Error = error, ErrorText = text };
 
-        /// <summary>Text, or a type that is not a file: an attachment or any other type is a download.</summary>
+        // Text, or a type that is not a file: an attachment or any other type is a download.
         private static bool IsDocument(string mimeType, string disposition)
         {
             var mime = (mimeType ?? "").ToLowerInvariant();
@@ -163,8 +159,6 @@ namespace Xilium.CefGlue
             long length;
             string redirect;
             handler.GetResponseHeaders(response, out length, out redirect);
-            if (!string.IsNullOrEmpty(redirect))
-                return new Resource { Url = url, Redirect = redirect };
             if (!IsDocument(response.MimeType, null))
             {
                 handler.Cancel();
@@ -185,7 +179,7 @@ namespace Xilium.CefGlue
             return new Resource { Url = url, Html = Encoding.UTF8.GetString(body.ToArray()) };
         }
 
-        /// <summary>A server's error page is a document too; only a failed exchange is an error.</summary>
+        // A server's error page is a document too; only a failed exchange is an error.
         private static Resource FromWeb(CefBrowser browser, Uri uri, CefRequest request)
         {
             WebResponse response;
@@ -193,20 +187,11 @@ namespace Xilium.CefGlue
             {
                 var web = WebRequest.Create(uri);
                 var http = web as HttpWebRequest;
-                var headers = request.GetHeaderMap();
-                foreach (string name in http == null ? new string[0] : headers.AllKeys)
+                if (http != null)
                 {
-                    if (string.Equals(name, "User-Agent", StringComparison.OrdinalIgnoreCase))
-                        http.UserAgent = headers[name];
-                    else if (string.Equals(name, "Accept", StringComparison.OrdinalIgnoreCase))
-                        http.Accept = headers[name];
-                    else if (string.Equals(name, "Referer", StringComparison.OrdinalIgnoreCase))
-                        http.Referer = headers[name];
-                    else
-                        http.Headers[name] = headers[name];
-                }
-                if (http != null && http.UserAgent == null)
                     http.UserAgent = CefRuntime.Settings?.UserAgent;
+                    http.Headers.Add(request.GetHeaderMap());
+                }
                 browser.CurrentRequest = web;
                 response = web.GetResponse();
             }
@@ -262,7 +247,6 @@ namespace Xilium.CefGlue
             }
         }
 
-        /// <summary>The document's &lt;title&gt;, or null.</summary>
         public static string TitleOf(string html)
         {
             var match = Regex.Match(html, @"<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
@@ -270,7 +254,7 @@ namespace Xilium.CefGlue
             return title.Length > 0 ? title : null;
         }
 
-        /// <summary>The document's text: tags, scripts and styles stripped, a line per block.</summary>
+        // The document's text: tags, scripts and styles stripped, a line per block.
         public static string TextOf(string html)
         {
             var text = Regex.Replace(html, @"<(script|style|title)\b[^>]*>.*?</\1\s*>", " ", RegexOptions.IgnoreCase | RegexOptions.Singleline);

@@ -14,7 +14,7 @@ namespace Xilium.CefGlue
 
     public abstract class CefV8Handler
     {
-        /// <summary>A non-null exception makes the call throw it.</summary>
+        // A non-null exception makes the call throw it.
         protected internal abstract bool Execute(string name, CefV8Value obj, CefV8Value[] arguments, out CefV8Value returnValue, out string exception);
     }
 
@@ -46,7 +46,7 @@ namespace Xilium.CefGlue
         }
     }
 
-    /// <summary>An in-memory value: undefined, null, bool, int, double, string, object or function.</summary>
+    // An in-memory value: undefined, null, bool, int, double, string, object or function.
     public sealed class CefV8Value
     {
         private enum Kind { Undefined, Null, Bool, Int, Double, String, Object, Function }
@@ -80,10 +80,9 @@ namespace Xilium.CefGlue
 
         public static CefV8Value CreateString(string value) => new CefV8Value(Kind.String, value ?? "");
 
-        /// <summary>Its accessor properties are read through accessor.Get.</summary>
         public static CefV8Value CreateObject(CefV8Accessor accessor) => new CefV8Value(Kind.Object, null, accessor);
 
-        /// <summary>Runs in the context current when it was made unless the call gives or enters another.</summary>
+        // Runs in the context current when it was made unless the call gives or enters another.
         public static CefV8Value CreateFunction(string name, CefV8Handler handler) => CreateFunction(name, handler, CefV8Context.GetCurrentContext());
 
         internal static CefV8Value CreateFunction(string name, CefV8Handler handler, CefV8Context context) => new CefV8Value(Kind.Function, name, null, handler, context);
@@ -111,7 +110,7 @@ namespace Xilium.CefGlue
                 return _properties.ContainsKey(key);
         }
 
-        /// <summary>Undefined when missing; an accessor property is read through the object's accessor.</summary>
+        // Undefined when missing; an accessor property is read through the object's accessor.
         public CefV8Value GetValue(string key)
         {
             CefV8Value value;
@@ -134,14 +133,14 @@ namespace Xilium.CefGlue
             return IsObject;
         }
 
-        /// <summary>An accessor property, read and written through the object's CefV8Accessor.</summary>
+        // An accessor property, read and written through the object's CefV8Accessor.
         public bool SetValue(string key, CefV8AccessControl settings, CefV8PropertyAttribute attribute) => SetValue(key, null, attribute);
 
         public bool HasException => _exception != null;
 
         public CefV8Exception GetException() => _exception;
 
-        /// <summary>Runs the handler on the renderer thread (waiting for it); null when it gave an exception.</summary>
+        // Runs the handler on the renderer thread (waiting for it); null when it gave an exception.
         public CefV8Value ExecuteFunction(CefV8Value obj, CefV8Value[] arguments) => ExecuteFunctionWithContext(null, obj, arguments);
 
         public CefV8Value ExecuteFunctionWithContext(CefV8Context context, CefV8Value obj, CefV8Value[] arguments)
@@ -182,7 +181,7 @@ namespace Xilium.CefGlue
         private readonly CefFrame _frame;
         private readonly CefV8Value _global = CefV8Value.CreateObject(null);
 
-        /// <summary>Its global holds the browser's own open, alert, confirm, prompt and close.</summary>
+        // Its global holds the browser's own open, alert, confirm, prompt and close.
         internal CefV8Context(CefBrowser browser, CefFrame frame)
         {
             _browser = browser;
@@ -193,7 +192,7 @@ namespace Xilium.CefGlue
             IsValid = true;
         }
 
-        /// <summary>False once released: its frame went on to another document or its browser closed.</summary>
+        // False once released: its frame went on to another document or its browser closed.
         public bool IsValid { get; internal set; }
 
         public static bool InContext => _entered != null && _entered.Count > 0;
@@ -206,7 +205,6 @@ namespace Xilium.CefGlue
 
         public CefFrame GetFrame() => _frame;
 
-        /// <summary>The renderer thread's runner.</summary>
         public CefTaskRunner GetTaskRunner() => CefRuntime.Renderer == null ? null : new CefTaskRunner(CefRuntime.Renderer);
 
         public bool Enter()
@@ -227,7 +225,7 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>No script runs: the code goes to the frame's ExecutedScripts; true with undefined.</summary>
+        // No script runs: the code goes to the frame's ExecutedScripts; true with undefined.
         public bool TryEval(string code, out CefV8Value retval, out CefV8Exception exception)
         {
             _frame.AddScript(code);
@@ -236,14 +234,11 @@ namespace Xilium.CefGlue
             return true;
         }
 
-        /// <summary>Stand-in only: the frame's ExecutedScripts.</summary>
         public IList<string> ExecutedScripts => _frame.ExecutedScripts;
     }
 
-    /// <summary>
-    /// open(url, name, features): OnBeforePopup, then a popup browser unless cancelled. alert,
-    /// confirm, prompt: OnJSDialog, waiting for its callback when it returns true. close(): CloseBrowser.
-    /// </summary>
+    // open(url, name, features): OnBeforePopup, then a popup browser unless cancelled. alert,
+    // confirm, prompt: OnJSDialog, waiting for its callback when it returns true. close(): CloseBrowser.
     internal sealed class WindowFunctions : CefV8Handler
     {
         private readonly CefV8Context _context;
