@@ -17,7 +17,8 @@ namespace GaldaVex.Tests
 {
     /// <summary>
     /// The program started as its users start it (Program.Main with -fromlink), its fixed hosts
-    /// pointed at a local server through the proxy setting and its data in a folder of its own.
+    /// pointed at a local server through the proxy setting (but hosts under .invalid, which fail)
+    /// and its data in a folder of its own.
     /// </summary>
     public sealed class ProgramFixture : IDisposable
     {
@@ -30,7 +31,7 @@ namespace GaldaVex.Tests
         public ProgramFixture()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataPath);
-            WebRequest.DefaultWebProxy = new WebProxy(Server.Url);
+            WebRequest.DefaultWebProxy = new WebProxy(Server.Url, false, new[] { @"\.invalid" });
             Server.Add("http://www.quatarex.com/", "<html><head><title>秒秒学商城</title></head><body>store</body></html>");
             var entry = typeof(MainForm).Assembly.GetType("GaldaVex.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             thread = new Thread(() => ExitCode = (int)entry.Invoke(null, new object[] { new[] { "-fromlink", "7|p" } }));
@@ -38,7 +39,10 @@ namespace GaldaVex.Tests
             thread.Start();
             Main = Wait(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible), 30000);
             Browser.WaitForLoad(10000);
+            StartTitle = Wait(() => Main.Text == "" ? null : Main.Text);
         }
+
+        public readonly string StartTitle;
 
         public CefBrowser Browser
         {

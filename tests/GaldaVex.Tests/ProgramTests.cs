@@ -20,7 +20,7 @@ namespace GaldaVex.Tests
         public void StartShowsTheStorePageAfterTheSplashAndChecksForUpdatesDaily()
         {
             Assert.True(program.Server.Asked("http://www.quatarex.com/"));
-            Assert.Equal("秒秒学商城", ProgramFixture.Wait(() => program.Main.Text == "秒秒学商城" ? program.Main.Text : null));
+            Assert.Equal("秒秒学商城", program.StartTitle);
             Assert.Empty(Application.OpenForms.OfType<SplashForm>());
             Assert.True(File.Exists(Path.Combine(program.DataPath, "GaldaVex", "chkver")));
         }
