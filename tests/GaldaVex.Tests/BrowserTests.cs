@@ -169,7 +169,8 @@ namespace GaldaVex.Tests
             try
             {
                 Assert.Equal("阅读", reader.Text);
-                Assert.Equal(new System.Drawing.Rectangle(10, 20, 300, 200), ProgramFixture.Wait(() => reader.Bounds.Width == 300 ? reader.Bounds : System.Drawing.Rectangle.Empty));
+                var place = new System.Drawing.Rectangle(10, 20, 300, 200);
+                Assert.True(ProgramFixture.Wait(() => reader.Bounds == place), reader.Bounds.ToString());
                 ProgramFixture.Call(context, "open", url, "r1", "");
                 Thread.Sleep(500);
                 Assert.Single(Application.OpenForms.OfType<ReaderForm>());
