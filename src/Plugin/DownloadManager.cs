@@ -115,7 +115,7 @@ namespace GaldaVex.Plugin
             String message = "read data error";
             try
             {
-                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject(info.Args);
+                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject("[" + info.Args + "]")[0];
                 if (taskidJson.IsString)
                 {
                     message = "args ok: " + info.Args;
@@ -152,7 +152,7 @@ namespace GaldaVex.Plugin
             String message = "read data error";
             try
             {
-                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject(info.Args);
+                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject("[" + info.Args + "]")[0];
                 if (taskidJson.IsString)
                 {
                     message = "args ok";
@@ -201,7 +201,7 @@ namespace GaldaVex.Plugin
             String message = "read data error";
             try
             {
-                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject(info.Args);
+                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject("[" + info.Args + "]")[0];
                 if (taskidJson.IsString)
                 {
                     message = "args ok";
@@ -242,7 +242,7 @@ namespace GaldaVex.Plugin
             String message = "read data error";
             try
             {
-                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject(info.Args);
+                LitJson.JsonData taskidJson = LitJson.JsonMapper.ToObject("[" + info.Args + "]")[0];
                 if (taskidJson.IsString)
                 {
                     message = "args ok";

@@ -24,7 +24,7 @@ namespace GaldaVex.Plugin
 
 			info.Context.Enter ();
 
-			JsonData data = JsonMapper.ToObject (info.Args);
+			JsonData data = JsonMapper.ToObject ("[" + info.Args + "]")[0];
 			if (data.IsString) {
 				message = "args ok";
 				string path = (string)data;

@@ -25,7 +25,7 @@ namespace GaldaVex.Plugin
         /// </summary>
         private static string JsString(string s)
         {
-            return JsonMapper.ToJson(s ?? string.Empty);
+            return JsonMapper.ToJson(new[] { s ?? string.Empty }).TrimStart('[').TrimEnd(']');
         }
 
         public static SQLiteConnection GetBookDB(string bookid)
