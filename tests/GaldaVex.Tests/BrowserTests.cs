@@ -160,7 +160,7 @@ namespace GaldaVex.Tests
         }
 
         [Fact]
-        public void PopupOpensOneReaderPerFrameNameWithDialogsAndF5()
+        public async Task PopupOpensOneReaderPerFrameNameWithDialogsAndF5()
         {
             var url = Serve("reader.html", "reader");
             var context = program.Open(Serve("popup.html", "popup"));
@@ -181,7 +181,7 @@ namespace GaldaVex.Tests
                 var confirm = Task.Run(() => ProgramFixture.Call(readerContext, "confirm", "继续阅读?"));
                 var box = ProgramFixture.Wait(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "系统提示"));
                 box.Invoke(new Action(() => box.DialogResult = DialogResult.Yes));
-                Assert.True(confirm.Result.GetBoolValue());
+                Assert.True((await confirm).GetBoolValue());
 
                 browser.GetHost().SendKeyEvent(new CefKeyEvent { WindowsKeyCode = 0x74, EventType = CefKeyEventType.RawKeyDown });
                 Assert.Equal(2, ProgramFixture.Wait(() => Asks(url) == 2 ? 2 : 0));
