@@ -104,13 +104,16 @@ namespace GaldaVex.Tests
     }
 
     /// <summary>
-    /// A local HTTP server that answers, as a proxy would, the absolute URLs it has been given;
-    /// "Range: bytes=N-" gets the rest from N.
+    /// A local HTTP server that answers the absolute URLs it has been given, asked as a proxy or
+    /// directly; "Range: bytes=N-" gets the rest from N, and a file added with a hold sends that
+    /// many bytes first and the rest once released.
     /// </summary>
     public sealed class LocalServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         private readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
+        private readonly Dictionary<string, int> holds = new Dictionary<string, int>();
+        private readonly ManualResetEvent released = new ManualResetEvent(true);
         public readonly List<HttpListenerRequest> Requests = new List<HttpListenerRequest>();
         public readonly string Url;
 
@@ -125,25 +128,41 @@ namespace GaldaVex.Tests
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        public void Add(string url, string text)
+        public string Add(string url, string text)
         {
-            Add(url, Encoding.UTF8.GetBytes(text));
+            return Add(url, Encoding.UTF8.GetBytes(text));
         }
 
-        public void Add(string url, byte[] data)
+        public string Add(string url, byte[] data, int hold = 0)
         {
             lock (files)
             {
                 files[url] = data;
+                holds[url] = hold;
+                if (hold > 0)
+                {
+                    released.Reset();
+                }
             }
+            return url;
         }
 
-        public bool Asked(string url)
+        public void Release()
+        {
+            released.Set();
+        }
+
+        public bool Asked(string url, string range = null)
         {
             lock (Requests)
             {
-                return Requests.Any(r => r.RawUrl == url);
+                return Requests.Any(r => UrlOf(r) == url && (range == null || r.Headers["Range"] == range));
             }
+        }
+
+        private string UrlOf(HttpListenerRequest request)
+        {
+            return request.RawUrl.StartsWith("/") ? Url + request.RawUrl.Substring(1) : request.RawUrl;
         }
 
         private void Serve()
@@ -159,47 +178,64 @@ namespace GaldaVex.Tests
                 {
                     return;
                 }
-                var request = context.Request;
-                lock (Requests)
+                ThreadPool.QueueUserWorkItem(_ => Answer(context));
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            var request = context.Request;
+            var url = UrlOf(request);
+            lock (Requests)
+            {
+                Requests.Add(request);
+            }
+            byte[] data;
+            int hold;
+            lock (files)
+            {
+                files.TryGetValue(url, out data);
+                holds.TryGetValue(url, out hold);
+                holds.Remove(url);
+            }
+            var response = context.Response;
+            try
+            {
+                if (data == null)
                 {
-                    Requests.Add(request);
+                    response.StatusCode = 404;
                 }
-                byte[] data;
-                lock (files)
+                else
                 {
-                    files.TryGetValue(request.RawUrl, out data);
-                }
-                var response = context.Response;
-                try
-                {
-                    if (data == null)
+                    int from = 0;
+                    var range = request.Headers["Range"];
+                    if (range != null && range.StartsWith("bytes="))
                     {
-                        response.StatusCode = 404;
+                        from = int.Parse(range.Substring(6).TrimEnd('-').Split('-')[0]);
+                        response.StatusCode = 206;
+                        response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, data.Length - 1, data.Length));
                     }
-                    else
+                    var split = range == null && hold > 0 ? hold : data.Length;
+                    response.ContentType = url.EndsWith("/") || url.Contains(".htm") ? "text/html; charset=utf-8" : "application/octet-stream";
+                    response.ContentLength64 = data.Length - from;
+                    response.OutputStream.Write(data, from, split - from);
+                    response.OutputStream.Flush();
+                    if (split < data.Length)
                     {
-                        long from = 0;
-                        var range = request.Headers["Range"];
-                        if (range != null && range.StartsWith("bytes="))
-                        {
-                            from = long.Parse(range.Substring(6).TrimEnd('-').Split('-')[0]);
-                            response.StatusCode = 206;
-                            response.AddHeader("Content-Range", string.Format("bytes {0}-{1}/{2}", from, data.Length - 1, data.Length));
-                        }
-                        response.ContentType = request.RawUrl.EndsWith("/") || request.RawUrl.Contains(".htm") ? "text/html; charset=utf-8" : "application/octet-stream";
-                        response.ContentLength64 = data.Length - from;
-                        response.OutputStream.Write(data, (int)from, (int)(data.Length - from));
+                        released.WaitOne(20000);
+                        response.OutputStream.Write(data, split, data.Length - split);
                     }
-                    response.Close();
                 }
-                catch
-                {
-                }
+                response.Close();
+            }
+            catch
+            {
             }
         }
 
         public void Dispose()
         {
+            released.Set();
             listener.Close();
         }
     }
