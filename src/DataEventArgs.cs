@@ -87,7 +87,7 @@ public class DownloadProgressChangedEventArgs : EventArgs
 	{
 		get
 		{
-			if (TotalBytes == -1)
+			if (TotalBytes <= 0)
 				return -1;
 			return (int)((ReceivedBytes * 100) / TotalBytes);
 		}

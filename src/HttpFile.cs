@@ -9,14 +9,14 @@ using System.Security.Cryptography;
 
 /// <summary>
 /// One instance carries one request or one download. The callbacks share its counters and buffers,
-/// and allDone is set on every path that ends the work.
+/// and allDone is set while no download runs: reset when one starts, set on every path that ends it.
 /// </summary>
 public class HttpFile : IDisposable
 {
     #region 变量
     private const int BUFFER_SIZE = 1024;
     private TaskInfo _taskinfo;
-    private ManualResetEvent allDone = new ManualResetEvent(false);
+    private ManualResetEvent allDone = new ManualResetEvent(true);
     private bool gotEncoding = false;
     private string _id = "";
     #endregion 变量
@@ -132,7 +132,7 @@ public class HttpFile : IDisposable
         // 32 uppercase hex characters: the MD5 of the URL plus the start time to the second, with
         // BitConverter's dashes removed. The same URL requested twice within one second gets the
         // same ID.
-        ID = BitConverter.ToString(md5Hash.ComputeHash(Encoding.UTF8.GetBytes(RequestURL + StartTime.ToString("yyyyMMddhhmmss")))).Replace("-", "");
+        ID = BitConverter.ToString(md5Hash.ComputeHash(Encoding.UTF8.GetBytes(RequestURL + StartTime.ToString("yyyyMMddHHmmss")))).Replace("-", "");
         md5Hash.Clear();
 
         RequestState rs = new RequestState();
@@ -147,9 +147,11 @@ public class HttpFile : IDisposable
                 int num2 = RequestData.IndexOfAny(chArray1, pos);
                 if (num2 == -1)
                 {
-                    return "";
+                    rs.RequestData.Append(WebUtility.UrlEncode(RequestData.Substring(pos)));
+                    break;
                 }
-                return "";
+                rs.RequestData.Append(WebUtility.UrlEncode(RequestData.Substring(pos, num2 - pos))).Append(RequestData[num2]);
+                pos = num2 + 1;
             }
         }
         #endregion 不URL安全
@@ -212,6 +214,10 @@ public class HttpFile : IDisposable
         {
             // A failed response is not thrown to the caller. It is reported as a finished arrival
             // at 100% with the error message appended as its text.
+            if (e.Response != null)
+            {
+                e.Response.Close();
+            }
             rs.RequestData.AppendLine("\r\n" + e.Message);
             OnDataArrival(new DataArrivalEventArgs(rs.RequestData.ToString(), true, ID, 100, rs.RequestData.ToString()));
             return;
@@ -259,7 +265,20 @@ public class HttpFile : IDisposable
     {
         RequestState rs = (RequestState)asyncResult.AsyncState;
         Stream ReceiveStream = rs.ResponseStream;
-        int read = ReceiveStream.EndRead(asyncResult);
+        int read = 0;
+        try
+        {
+            read = ReceiveStream.EndRead(asyncResult);
+        }
+        catch (System.Exception e)
+        {
+            // A dropped connection is reported as a failed response is, with its error message.
+            ReceiveStream.Close();
+            rs.RequestData.AppendLine("\r\n" + e.Message);
+            OnDataArrival(new DataArrivalEventArgs(rs.RequestData.ToString(), true, ID, 100, rs.RequestData.ToString()));
+            allDone.Set();
+            return;
+        }
 
         if (read > 0)
         {
@@ -401,6 +420,7 @@ public class HttpFile : IDisposable
             return 1;
         }
         IsWorking = true;
+        allDone.Reset();
 
         StartTime = DateTime.Now;
 
@@ -420,7 +440,7 @@ public class HttpFile : IDisposable
                 BytesDownload = MyFileStream.Length;
                 // Requests the bytes from the current partial length to the end, so the server
                 // sends only the remainder.
-                request.AddRange((int)MyFileStream.Length);
+                request.AddRange(MyFileStream.Length);
             }
             rs.FileSaveStream = MyFileStream;
         }
@@ -481,8 +501,13 @@ public class HttpFile : IDisposable
         {
             response = (HttpWebResponse)request.EndGetResponse(ar);
         }
-        catch (System.Exception)
+        catch (System.Exception e)
         {
+            WebException we = e as WebException;
+            if (we != null && we.Response != null)
+            {
+                we.Response.Close();
+            }
             //重设为初始状态
             lock (this)
             {
@@ -493,6 +518,13 @@ public class HttpFile : IDisposable
             OnDownloadProgressChanged(new DownloadProgressChangedEventArgs(ID, false, false, true, BytesTotal, BytesDownload, StartTime, rs.Info));
             allDone.Set();
             return;
+        }
+        // A server that ignores Range answers 200 with the whole file, so the partial file starts over.
+        if (BytesDownload > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+        {
+            rs.FileSaveStream.Close();
+            rs.FileSaveStream = new FileStream(_taskinfo.FullName + ".partial", System.IO.FileMode.Create);
+            BytesDownload = 0;
         }
         // A range response's length counts only the remainder. 4000 bytes on disk plus 6000 sent
         // gives a total of 10000.
@@ -543,6 +575,7 @@ public class HttpFile : IDisposable
             lock (this)
             {
                 IsWorking = false;
+                ReceiveStream.Close();
                 rs.FileSaveStream.Close();
                 rs.FileSaveStream.Dispose();
             }
@@ -637,9 +670,9 @@ public class HttpFile : IDisposable
 
     /// <summary>
     /// The waiting thread deletes the partial file only after allDone is set, which every ending
-    /// path does, so the file is not removed while still open. allDone is never reset in this
-    /// class, so after any finished run the wait returns at once. By then a completed download has
-    /// already renamed its partial file.
+    /// path does, so the file is not removed while still open. allDone stays set while no download
+    /// runs, so then the wait returns at once. By then a completed download has already renamed its
+    /// partial file.
     /// </summary>
     public void CancelDownload()
     {

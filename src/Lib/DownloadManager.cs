@@ -209,10 +209,8 @@ namespace GaldaVex.Lib
                     });
                     hf.DownloadProgressChanged += (obj, arg) =>
                     {
-                        // Looks the task up again by ID on every event. This throws if the task
-                        // has been removed from TaskList while its download is still raising
-                        // events.
-                        DownloadTask t = TaskList[arg.ID];
+                        // The task itself: its events go on after remove takes it out of TaskList.
+                        DownloadTask t = task;
                         t.IsCanceled = arg.IsCanceled;
                         t.IsComplete = arg.IsComplete;
                         t.IsError = arg.IsError;

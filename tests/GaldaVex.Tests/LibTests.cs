@@ -63,5 +63,15 @@ namespace GaldaVex.Tests
             Assert.False(FileSystem.BookDBDecrypt(src, dst));
             Assert.False(File.Exists(dst));
         }
+
+        [Fact]
+        public void CancelDownload_DeletesThePartialFileOfADownloadNotStarted()
+        {
+            // As a download reloaded at start, left by the last run, and removed before it runs.
+            string partial = Path.Combine(dir, "b1.ebook.partial");
+            File.WriteAllBytes(partial, new byte[10]);
+            new HttpFile(new TaskInfo() { ID = "b1", URL = "http://books.test/b1.ebook", FilePath = dir, FileName = "b1.ebook" }).CancelDownload();
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => !File.Exists(partial), 5000));
+        }
     }
 }

@@ -345,6 +345,77 @@ namespace GaldaVex.Tests
             }
         }
 
+        [Fact]
+        public void RemovedRestartKeepsItsPartialFileUntilItStops()
+        {
+            var url = "http://dm.test/restart.ebook";
+            var id = DM.add("s", url);
+            var partial = Books(id + ".ebook.partial");
+            Assert.NotNull(Until(id, "\"error\":true"));
+            program.Server.Add(url, new byte[3000], 1000);
+            DM.start(id);
+            Assert.NotNull(Until(id, "\"downloaded\":1000"));
+            DM.remove(id);
+            Assert.False(ProgramFixture.Wait(() => !File.Exists(partial), 1000));
+            program.Server.Release();
+            Assert.True(ProgramFixture.Wait(() => !File.Exists(partial)));
+        }
+
+        [Fact]
+        public void ResumeAsksForTheRestOfAPartialOver2GB()
+        {
+            var url = "http://dm.test/big.ebook";
+            var id = DM.SHA1(url);
+            using (var f = File.Create(Path.Combine(Directory.CreateDirectory(FileSystem.BooksPath).FullName, id + ".ebook.partial")))
+            {
+                f.SetLength(2147483748);
+            }
+            DM.add("b", url);
+            try
+            {
+                Assert.NotNull(Until(id, "\"error\":true"));
+                Assert.True(program.Server.Asked(url, "bytes=2147483748-"));
+            }
+            finally
+            {
+                DM.remove(id);
+            }
+        }
+
+        [Fact]
+        public void ResumeStartsOverWhenTheServerIgnoresRange()
+        {
+            // A server of its own that answers 200 with the whole file, whatever the Range.
+            var data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            listener.BeginGetContext(ar =>
+            {
+                var response = listener.EndGetContext(ar).Response;
+                response.ContentLength64 = data.Length;
+                response.OutputStream.Write(data, 0, data.Length);
+                response.Close();
+            }, null);
+            var id = DM.SHA1(url + "whole.ebook");
+            File.WriteAllBytes(Books(id + ".ebook.partial"), data.Take(1000).ToArray());
+            DM.add("w", url + "whole.ebook");
+            try
+            {
+                Assert.NotNull(Until(id, "\"complete\":true"));
+                Assert.Equal(data, File.ReadAllBytes(Books(id + ".ebook")));
+            }
+            finally
+            {
+                DM.remove(id);
+                listener.Close();
+            }
+        }
+
         [Theory]
         [InlineData("DownloadPlugin", "dp1")]
         [InlineData("Downloads", "dl1")]
