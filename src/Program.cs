@@ -112,7 +112,6 @@ namespace GaldaVex
                     ResourcesDirPath = Lib.FileSystem.AppPath,
                     CachePath = Lib.FileSystem.CachePath,
                     ReleaseDCheckEnabled = true,
-                    RemoteDebuggingPort = 65432,
                     NoSandbox = true
                 };
 

@@ -18,7 +18,6 @@ namespace GaldaVex.Browser.Remote
         protected override void OnBeforeCommandLineProcessing(string processType, CefCommandLine commandLine)
         {
             commandLine.AppendSwitch("no-proxy-server");
-            commandLine.AppendSwitch("disable-web-security");
         }
         protected override CefBrowserProcessHandler GetBrowserProcessHandler()
         {
