@@ -82,6 +82,41 @@ namespace GaldaVex.Tests
             {
                 Assert.Contains("zh-CN", program.Server.Requests.First(r => r.RawUrl == "http://www.quatarex.com/").Headers["Accept-Language"]);
             }
+            program.Open("http://fail.invalid/?q=a>b");
+            Assert.DoesNotContain("b'>", Shown(program.Main));
+        }
+
+        [Fact]
+        public void DownloadStartedByAPageIsHandedToTheSystemOverHttpOnly()
+        {
+            // Mono starts a URL as a program of that name on PATH: these stand in for the system.
+            var bin = Path.Combine(Path.GetTempPath(), "download-" + Guid.NewGuid().ToString("N"));
+            var seen = Path.Combine(bin, "seen");
+            var urls = new[] { "xxt://www/d.zip", program.Server.Add("http://www.quatarex.com/d.zip", new byte[] { 1 }) };
+            File.WriteAllBytes(Path.Combine(FileSystem.WWWPath, "d.zip"), new byte[] { 1 });
+            foreach (var url in urls)
+            {
+                var stand = Path.Combine(bin, url.Replace("//", "/"));
+                Directory.CreateDirectory(Path.GetDirectoryName(stand));
+                File.WriteAllText(stand, "#!/bin/sh\necho \"$0\" >> '" + seen + "'\n");
+                System.Diagnostics.Process.Start("chmod", "+x '" + stand + "'").WaitForExit();
+            }
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                program.Open(urls[0]);
+                program.Open(urls[1]);
+                Assert.True(ProgramFixture.Wait(() => File.Exists(seen)));
+                Thread.Sleep(300);
+                Assert.Equal(new[] { bin + "/http://www.quatarex.com/d.zip" }, File.ReadAllLines(seen));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(bin, true);
+                File.Delete(Path.Combine(FileSystem.WWWPath, "d.zip"));
+            }
         }
 
         [Fact]

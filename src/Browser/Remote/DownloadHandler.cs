@@ -1,4 +1,5 @@
 using Xilium.CefGlue;
+using System;
 using System.Diagnostics;
 
 
@@ -34,7 +35,12 @@ namespace GaldaVex.Browser.Remote
                 browser.GetHost().CloseBrowser(force: false);
             }
 
-            Process.Start(downloadItem.Url);
+            Uri target;
+            if (Uri.TryCreate(downloadItem.Url, UriKind.Absolute, out target)
+                && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
+            {
+                Process.Start(target.AbsoluteUri);
+            }
         }
     }
 }
