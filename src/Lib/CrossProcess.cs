@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Windows.Forms;
@@ -126,11 +127,27 @@ namespace GaldaVex.Lib
             {
                 MemoryStream mem = new MemoryStream(bytes);
                 BinaryFormatter f = new BinaryFormatter();
+                f.Binder = new StringBinder();
                 return f.Deserialize(mem);
             }
             catch
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// 只接受发送方传来的字符串，其它类型一律拒绝。
+        /// </summary>
+        private sealed class StringBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == typeof(string).FullName)
+                {
+                    return typeof(string);
+                }
+                throw new SerializationException(typeName);
             }
         }
     }
