@@ -102,6 +102,11 @@ namespace GaldaVex.Tests
 
             var expected = new[] { "[]", "[\"" + tag + "l1\"]", "[\"" + tag + "l2\"]", "[\"" + tag + "l1\",\"" + tag + "l2\"]" };
             Assert.Equal(expected.Select(e => "return " + e), replies().Select(s => s.Substring(s.IndexOf("return ["), s.IndexOf("]") + 1 - s.IndexOf("return ["))));
+
+            // Two calls before the first reply: each callback gets its own reply.
+            var other = new Callback();
+            GaldaVex.Plugin.V8Task.Execute(page, c => { Call("getLocalApp", tag, function); Call("getLocalApp", tag + "x", CefV8Value.CreateFunction("other", other)); });
+            Assert.True(ProgramFixture.Wait(() => callback.Calls == 5 && other.Calls == 1));
         }
 
         [Fact]

@@ -30,6 +30,8 @@ namespace GaldaVex.Tests
         {
             var scripts = program.Browser.GetMainFrame().ExecutedScripts;
             Assert.Contains("XXT_openFromExternal('7','p')", ProgramFixture.Wait(() => scripts.FirstOrDefault(s => s.Contains("XXT_openFromExternal"))));
+            program.Main.Invoke(new Action(() => program.Main.ProcessWeblink("8|it's")));
+            Assert.Contains(@"XXT_openFromExternal('8','it\'s')", ProgramFixture.Wait(() => program.Browser.GetMainFrame().ExecutedScripts.FirstOrDefault(s => s.Contains("'8'"))));
         }
     }
 }

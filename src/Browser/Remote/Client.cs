@@ -206,6 +206,7 @@ namespace GaldaVex.Browser.Remote
                         }
                         localappids = string.Format("[{0}]", localappids.TrimEnd(','));
                         var m = CefProcessMessage.Create("lorlalix_returnlocalapp");
+                        m.Arguments.SetString(0, message.Arguments.GetString(0));
                         m.Arguments.SetString(1, localappids);
                         browser.SendProcessMessage(CefProcessId.Renderer, m);
 

@@ -102,13 +102,15 @@ namespace GaldaVex.Browser.Remote
                             }
                             break;
                         case "getLocalApp":
-                            if (browser != null && arguments[0].IsString && arguments[1].IsFunction)
+                            if (browser != null && arguments.Length > 1 && arguments[0].IsString && arguments[1].IsFunction)
                             {
                                 var bookid = arguments[0].GetStringValue();
                                 var cbfunc = arguments[1];
-                                System.Threading.Interlocked.Increment(ref serialNo);
+                                var serial = System.Threading.Interlocked.Increment(ref serialNo).ToString();
                                 checkLocalAppTask = new Tuple<string, CefV8Value, CefV8Context>(bookid, cbfunc, _context);
+                                checkLocalAppTasks[serial] = checkLocalAppTask;
                                 var msg = CefProcessMessage.Create("lorlalix_getlocalapp");
+                                msg.Arguments.SetString(0, serial);
                                 msg.Arguments.SetString(1, bookid);
                                 browser.SendProcessMessage(CefProcessId.Browser, msg);
 
@@ -427,7 +429,7 @@ namespace GaldaVex.Browser.Remote
 
         protected override void OnBrowserDestroyed(CefBrowser browser)
         {
-            if (_browser.IsSame(browser))
+            if (_browser != null && _browser.IsSame(browser))
             {
                 _browser = null;
             }
@@ -448,7 +450,7 @@ namespace GaldaVex.Browser.Remote
                     {
                         param = receives[1];
                     }
-                    browser.GetMainFrame().ExecuteJavaScript("XXT_openFromExternal('" + receives[0] + "','" + param + "')",null,0);
+                    browser.GetMainFrame().ExecuteJavaScript("XXT_openFromExternal(" + PluginBase.JSString(receives[0], "'") + "," + PluginBase.JSString(param, "'") + ")",null,0);
                     break;
                 case "check_web_version":
                     var db = GaldaVex.Plugin.Storage.GetBookDB("0");
@@ -516,12 +518,19 @@ namespace GaldaVex.Browser.Remote
                     if (message.Arguments.Count > 1)
                     {
                         string json = message.Arguments.GetString(1);
-                        if(checkLocalAppTask != null)
+                        var serial = message.Arguments.GetString(0) ?? "";
+                        Tuple<string, CefV8Value, CefV8Context> task;
+                        if (!checkLocalAppTasks.TryGetValue(serial, out task))
                         {
-                            V8Task.Execute(checkLocalAppTask.Item3,(context)=>{
+                            task = checkLocalAppTask;
+                        }
+                        checkLocalAppTasks.Remove(serial);
+                        if(task != null)
+                        {
+                            V8Task.Execute(task.Item3,(context)=>{
                                 if (context.IsValid && context.Enter())
                                 {
-                                    checkLocalAppTask.Item2.ExecuteFunctionWithContext(context,null,new CefV8Value[] { JSON2CefV8Value(context, json) });
+                                    task.Item2.ExecuteFunctionWithContext(context,null,new CefV8Value[] { JSON2CefV8Value(context, json) });
                                     context.Exit();
                                 }
                             });
