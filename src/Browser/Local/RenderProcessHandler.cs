@@ -49,6 +49,11 @@ namespace GaldaVex.Browser.Local
         protected override void OnContextCreated(CefBrowser browser, CefFrame frame,
             CefV8Context context)
         {
+            if (!frame.Url.StartsWith("xxt://") && !frame.Url.StartsWith("mmx://"))
+            {
+                return;
+            }
+
             var globalObject = context.GetGlobal();
 
             if (frame.Url.StartsWith("xxt://book/") || frame.Url.StartsWith("xxt://www/android_asset/book/"))
@@ -132,7 +137,7 @@ namespace GaldaVex.Browser.Local
 
         protected override void OnBrowserDestroyed(CefBrowser browser)
         {
-            if (_browser.IsSame(browser))
+            if (_browser != null && _browser.IsSame(browser))
             {
                 _browser = null;
             }

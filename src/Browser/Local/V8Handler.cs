@@ -65,7 +65,7 @@ namespace GaldaVex.Browser.Local {
                         if (o.Count == 3) {
                             service = o[0].ToString();
                             action = o[1].ToString();
-                            rawargs = o[2].ToString();
+                            rawargs = o[2].IsArray || o[2].IsObject ? o[2].ToJson() : o[2].ToString();
                             session = arguments[0].GetStringValue();
                             valid = true;
                         }

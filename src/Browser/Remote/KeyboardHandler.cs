@@ -15,7 +15,7 @@ namespace GaldaVex.Browser.Remote
             if (keyEvent.WindowsKeyCode == 0x74 && keyEvent.EventType == CefKeyEventType.RawKeyDown)
             {
                 browser.StopLoad();
-                if (keyEvent.Modifiers == CefEventFlags.ControlDown)
+                if (keyEvent.Modifiers.HasFlag(CefEventFlags.ControlDown))
                 {
                     browser.ReloadIgnoreCache();
                 }

@@ -70,7 +70,7 @@ namespace GaldaVex.Browser.Remote
                         {
                             service = json[0].ToString();
                             action = json[1].ToString();
-                            args = json[2].ToString();
+                            args = json[2].IsArray || json[2].IsObject ? json[2].ToJson() : json[2].ToString();
                             cbID = arguments[0].GetStringValue();
 
                             success = true;
