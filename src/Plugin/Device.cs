@@ -39,14 +39,18 @@ namespace GaldaVex.Plugin
         {
             try
             {
-                ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia");
-                string result = null;
-                foreach (ManagementObject mo in objectSearcher.Get())
+                using (ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_PhysicalMedia"))
+                using (ManagementObjectCollection media = objectSearcher.Get())
                 {
-                    result = mo["SerialNumber"].ToString().Trim();
-                    break;
+                    string result = null;
+                    foreach (ManagementObject mo in media)
+                    {
+                        result = mo["SerialNumber"].ToString().Trim();
+                        mo.Dispose();
+                        break;
+                    }
+                    return result;
                 }
-                return result;
             }
             catch (Exception)
             {

@@ -22,11 +22,19 @@ namespace GaldaVex.Plugin
 
             UpdateNetworkAvailable(info, GaldaVex.Lib.NetworkStatus.IsAvailable);
 
-            // Each change event sends a new result to the callback id of this call.
-            GaldaVex.Lib.NetworkStatus.AvailabilityChanged += delegate(object o, GaldaVex.Lib.NetworkStatus.NetworkStatusChangedArgs e)
+            // Each change event sends a new result to the callback id of this call, until the page's
+            // context is released.
+            EventHandler<GaldaVex.Lib.NetworkStatus.NetworkStatusChangedArgs> changed = null;
+            changed = delegate(object o, GaldaVex.Lib.NetworkStatus.NetworkStatusChangedArgs e)
             {
+                if (!info.Context.IsValid)
+                {
+                    GaldaVex.Lib.NetworkStatus.AvailabilityChanged -= changed;
+                    return;
+                }
                 UpdateNetworkAvailable(info, e.IsAvailable);
             };
+            GaldaVex.Lib.NetworkStatus.AvailabilityChanged += changed;
         }
 
         private void UpdateNetworkAvailable(PluginTaskInfo info, bool available)

@@ -40,6 +40,10 @@ namespace GaldaVex.Plugin
 				return CefV8Value.CreateUndefined ();
 			}
 
+			// The call just queued is the last; async calls queued before it keep their turn.
+			for (int i = 1; i < Actions.Count; i++) {
+				Actions.Enqueue (Actions.Dequeue ());
+			}
 			var info = Actions.Dequeue ();
 			return Methods [info.Action].Method.Invoke (this, new object[] { info }) as CefV8Value;
 		}

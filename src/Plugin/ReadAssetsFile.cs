@@ -40,9 +40,9 @@ namespace GaldaVex.Plugin
 					if (path != null && File.Exists (path)) {
 						message = "args checked";
 						var svgData = File.ReadAllText (path, Encoding.UTF8);
-						svgData = svgData.Substring (svgData.IndexOf ("<svg"));
+						svgData = svgData.Substring (Math.Max (0, svgData.IndexOf ("<svg")));
 
-						info.Context.TryEval (string.Format ("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.OK, svgData.Replace("'", "\\'").Replace("\r", "").Replace("\n", "\\r\\n")), out retval, out exception);
+						info.Context.TryEval (string.Format ("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.OK, svgData.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "\\r\\n")), out retval, out exception);
 						svgData = null;
 						info.Context.Exit ();
 						return;

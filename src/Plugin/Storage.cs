@@ -169,6 +169,8 @@ namespace GaldaVex.Plugin
             CefV8Value value;
             CefV8Exception ex;
             string mess = "read data error";
+            string bookdb = null;
+            string why = "";
             try
             {
                 JsonData arrArgs = JsonMapper.ToObject(info.Args);
@@ -176,9 +178,7 @@ namespace GaldaVex.Plugin
                 {
                     mess = "args ok";
                     IntPtr tranPtr = IntPtr.Zero;
-                    string bookdb = null;
                     string sql = "";
-                    string why = "";
                     if (arrArgs[0] != null)
                     {
                         if (arrArgs[0].IsString)
@@ -222,6 +222,10 @@ namespace GaldaVex.Plugin
                         }
                         jsonWriter.WriteArrayStart();
                         DataTable dt = conn.Query(sql);
+                        if (dt == null)
+                        {
+                            throw SQLiteException.New(SQLite3.Result.Error, SQLite3.GetErrmsg(conn.Handle));
+                        }
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int j = 0; j < dt.Rows.Count; j++)
@@ -230,7 +234,7 @@ namespace GaldaVex.Plugin
                                 for (int i = 0; i < dt.Columns.Count; i++)
                                 {
                                     object obj = dt.Rows[j][i];
-                                    if (obj == null)
+                                    if (obj == null || obj is DBNull)
                                     {
                                         jsonWriter.Write((string)null, dt.Columns[i].ColumnName);
                                     }
@@ -241,6 +245,10 @@ namespace GaldaVex.Plugin
                                     else if (obj is int)
                                     {
                                         jsonWriter.Write((int)obj, dt.Columns[i].ColumnName);
+                                    }
+                                    else if (obj is long)
+                                    {
+                                        jsonWriter.Write((long)obj, dt.Columns[i].ColumnName);
                                     }
                                     else if (obj is float)
                                     {
@@ -277,6 +285,8 @@ namespace GaldaVex.Plugin
                         {
                             info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery({0},{1});", JsString("参数错误"), JsString(why)), out value, out ex);
                         }
+                        info.Context.Exit();
+                        return;
                     }
                 }
             }
@@ -285,7 +295,14 @@ namespace GaldaVex.Plugin
                 Log.log("Storage:Error!" + e.Message + "|message:" + mess + "\r\n", "_plugin.txt");
             }
 
-            info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 9, JsString(mess)), out value, out ex);
+            if (string.IsNullOrEmpty(bookdb))
+            {
+                info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 9, JsString(mess)), out value, out ex);
+            }
+            else
+            {
+                info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery({0},{1});", JsString(mess), JsString(why)), out value, out ex);
+            }
             info.Context.Exit();
         }
 
@@ -363,6 +380,10 @@ namespace GaldaVex.Plugin
                         }
                         jsonWriter.WriteArrayStart();
                         DataTable dt = conn.Query(sql);
+                        if (dt == null)
+                        {
+                            throw SQLiteException.New(SQLite3.Result.Error, SQLite3.GetErrmsg(conn.Handle));
+                        }
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int j = 0; j < dt.Rows.Count; j++)
@@ -371,7 +392,7 @@ namespace GaldaVex.Plugin
                                 for (int i = 0; i < dt.Columns.Count; i++)
                                 {
                                     object obj = dt.Rows[j][i];
-                                    if (obj == null)
+                                    if (obj == null || obj is DBNull)
                                     {
                                         jsonWriter.Write((string)null, dt.Columns[i].ColumnName);
                                     }
@@ -382,6 +403,10 @@ namespace GaldaVex.Plugin
                                     else if (obj is int)
                                     {
                                         jsonWriter.Write((int)obj, dt.Columns[i].ColumnName);
+                                    }
+                                    else if (obj is long)
+                                    {
+                                        jsonWriter.Write((long)obj, dt.Columns[i].ColumnName);
                                     }
                                     else if (obj is float)
                                     {

@@ -22,6 +22,11 @@ namespace GaldaVex.Plugin
 		/// </summary>
 		private static System.Collections.Generic.Dictionary<string,string> locks = new System.Collections.Generic.Dictionary<string, string>();
 
+		/// <summary>
+		/// Holds the ids being unpacked, from the duplicate check until their thread ends.
+		/// </summary>
+		private static System.Collections.Concurrent.ConcurrentDictionary<string,string> unpacking = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+
 		[Async(true)]
 		public void storageAction(PluginTaskInfo info)
 		{
@@ -67,7 +72,7 @@ namespace GaldaVex.Plugin
 							{
 								System.Threading.Monitor.Enter(obj, ref lockTaken);
 								// Only the duplicate check runs under the lock. The insert happens
-								// later on another thread.
+								// later on another thread, so the id is kept in unpacking until then.
 								dataTable = conn.Query("select * from Stackroom where apkId =?", new object[]
 								{
 									id
@@ -80,9 +85,9 @@ namespace GaldaVex.Plugin
 									System.Threading.Monitor.Exit(obj);
 								}
 							}
-							// If a row for this id already exists, the page gets status 9 and
-							// nothing is unpacked.
-							if (dataTable != null && dataTable.Rows.Count > 0)
+							// If a row for this id already exists or it is being unpacked, the page
+							// gets status 9 and nothing is unpacked.
+							if (dataTable != null && dataTable.Rows.Count > 0 || unpacking.ContainsKey(id))
 							{
 								info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "已存在"), out outvalue, out outexception);
 							}
@@ -95,6 +100,7 @@ namespace GaldaVex.Plugin
 								{
 									throw new ArgumentException("invalid book id");
 								}
+								unpacking.TryAdd(id, id);
 								new Thread(new ThreadStart(delegate
 								{
 									try
@@ -128,6 +134,7 @@ namespace GaldaVex.Plugin
 										// The archive is removed only after the insert. An
 										// exception before this point leaves it in place.
 										FileSystem.DeleteFile(path + ".ebook");
+										unpacking.TryRemove(id, out _);
 										V8Task.Execute(info.Context, delegate(CefV8Context context)
 										{
 											if (context.IsValid && context.Enter())
@@ -139,6 +146,7 @@ namespace GaldaVex.Plugin
 									}
 									catch (Exception ex)
 									{
+										unpacking.TryRemove(id, out _);
 										V8Task.Execute(info.Context, delegate(CefV8Context context)
 										{
 											if (context.IsValid && context.Enter())

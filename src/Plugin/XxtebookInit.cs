@@ -67,7 +67,7 @@ namespace GaldaVex.Plugin
                 {
                     if (args[0].IsDouble || args[0].IsInt || args[0].IsLong)
                     {
-                        chapterid = (long)args[0];
+                        chapterid = args[0].IsDouble ? (long)(double)args[0] : (long)args[0];
                     }
                 }
 

@@ -183,6 +183,18 @@ namespace GaldaVex.Tests
             }
         }
 
+        // A page script that makes two plugin calls in one turn.
+        private sealed class Turn : CefV8Handler
+        {
+            public Func<CefV8Value> Run;
+            protected override bool Execute(string name, CefV8Value obj, CefV8Value[] arguments, out CefV8Value returnValue, out string exception)
+            {
+                returnValue = Run();
+                exception = null;
+                return true;
+            }
+        }
+
         [Fact]
         public void BookPageOpensItsOwnDatabaseAndQueriesIt()
         {
@@ -200,6 +212,8 @@ namespace GaldaVex.Tests
             Assert.EndsWith(handle, Call("Storage", "openDatabase", open).GetStringValue());
             Assert.Contains("storage').completeQuery(\"q1\",[{\"a\":7}])", Send("Storage", "executeSql", "[\"select a from t\",[],\"q1\"]", "\"q1\""));
             Assert.Contains("window.websql.completeQuery(\"q2\",[{\"a\":7}])", Send("Storage", "executeSqlExt", "[[\"select a from t\"],[],\"q2\"]", "\"q2\""));
+            Assert.Contains("storage').failQuery(\"args checked\",\"q3\")", Send("Storage", "executeSql", "[\"select b from t\",[],\"q3\"]", "\"q3\""));
+            Assert.StartsWith("window.websql.failQuery(", Send("Storage", "executeSqlExt", "[\"select b from t\",[],\"q4\"]", "window.websql"));
         }
 
         [Fact]
@@ -214,6 +228,9 @@ namespace GaldaVex.Tests
             Assert.Contains("callbackSuccess(\"" + cb + "\",{status:1,keepCallback:false,message:{\"id\":\"q\",\"data\":[{\"a\":7}]}})", Reply());
             Call("Storage", "executeSql", "[1,\"select 7 as a\",[],\"q\"]", true);
             Assert.Contains("callbackError(\"" + cb + "\",{status:9", Reply());
+            var turn = new Turn { Run = () => { Call("Storage", "executeSql", "[" + (long)handle + ",\"select 7 as a\",[],\"q\"]", true); return Call("Storage", "openDatabase", open, true); } };
+            page.GetGlobal().SetValue("turn", CefV8Value.CreateFunction("turn", turn), CefV8PropertyAttribute.None);
+            Assert.Equal(handle, ProgramFixture.Call(page, "turn").GetDoubleValue());
         }
 
         [Fact]
@@ -392,6 +409,8 @@ namespace GaldaVex.Tests
             Page();
             var reply = Send("XxtebookInit", "getChapter", "[12]");
             Assert.Equal(Success("'内容12'"), reply);
+            reply = Send("XxtebookInit", "getChapter", "[12.0]");
+            Assert.Equal(Success("'内容12'"), reply);
         }
 
         [Fact]
@@ -401,6 +420,8 @@ namespace GaldaVex.Tests
             File.WriteAllText(Path.Combine(folder, "p.svg"), "<?xml version=\"1.0\"?>\n<svg a='1'>\n</svg>");
             Page();
             Assert.Contains("status:1,keepCallback:false,message:'<svg a=\\'1\\'>\\r\\n</svg>'", Send("ReadAssetsFile", "readAssetsFileAction", "\"/android_asset/book/ra1/p.svg\""));
+            File.WriteAllText(Path.Combine(folder, "p.txt"), "a\nb");
+            Assert.Contains("status:1,keepCallback:false,message:'a\\r\\nb'", Send("ReadAssetsFile", "readAssetsFileAction", "\"/android_asset/book/ra1/p.txt\""));
         }
 
         [Fact]
@@ -429,6 +450,22 @@ namespace GaldaVex.Tests
             Assert.Contains("message:'已存在'", Send("UnzipPlugin", "storageAction", Book("uz2")));
             Assert.False(Directory.Exists(folder));
             Assert.True(File.Exists(ebook));
+        }
+
+        [Fact]
+        public void UnzipShelvesABookOnceWhenAskedTwiceAtOnce()
+        {
+            var shelf = Shelf();
+            Package(Books("uz3.ebook"));
+            Made(Books("uz3"));
+            Made(BookDB("uz3"));
+            Page();
+            Call("UnzipPlugin", "storageAction", Book("uz3"));
+            var first = cb;
+            Assert.Contains("message:'已存在'", Send("UnzipPlugin", "storageAction", Book("uz3")));
+            from = 0;
+            Assert.Contains("callbackSuccess('" + first + "'", Reply(first));
+            Assert.Equal(1, shelf.Scalar<int>("select count(*) from Stackroom where apkId=?", "uz3"));
         }
 
         [Fact]
