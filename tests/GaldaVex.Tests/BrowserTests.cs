@@ -143,7 +143,10 @@ namespace GaldaVex.Tests
             Storage.CloseBookDB("0");
             try
             {
-                var context = program.Open(Serve("web.html", "web"));
+                // The store's own page gets no plugin bridge; the web version's page does.
+                Assert.False(program.Open(Serve("web.html", "web")).GetGlobal().HasValue("external"));
+                File.WriteAllText(Path.Combine(FileSystem.WWWPath, "web.html"), "<html></html>");
+                var context = program.Open("xxt://www/web.html");
                 ProgramFixture.Call(context, "prompt", "[\"web\",\"1.0\",\"web\",1048576]", "gap:[\"Storage\",\"openDatabase\",\"cb1\"]");
                 program.Browser.SendProcessMessage(CefProcessId.Renderer, CefProcessMessage.Create("check_web_version"));
 
@@ -155,6 +158,7 @@ namespace GaldaVex.Tests
                 Storage.CloseBookDB("0");
                 File.Delete(upgrade);
                 File.Delete(dbfile);
+                File.Delete(Path.Combine(FileSystem.WWWPath, "web.html"));
             }
         }
 

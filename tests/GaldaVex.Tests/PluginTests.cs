@@ -81,13 +81,15 @@ namespace GaldaVex.Tests
 
         private void Page(string book = null)
         {
-            var url = "http://plugins.test/page.html";
+            // A page of the web version, or of a book: only the program's own pages get the bridge.
+            var url = "xxt://www/plugins.html";
+            var file = Made(Path.Combine(Directory.CreateDirectory(FileSystem.WWWPath).FullName, "plugins.html"));
             if (book != null)
             {
                 url = "xxt://book/" + book + "/index.html";
-                File.WriteAllText(Path.Combine(Folder(Books(book)), "index.html"), "<html></html>");
+                file = Path.Combine(Folder(Books(book)), "index.html");
             }
-            program.Server.Add(url, "<html></html>");
+            File.WriteAllText(file, "<html></html>");
             page = program.Open(url);
         }
 

@@ -386,6 +386,12 @@ namespace GaldaVex.Browser.Remote
             appObj.SetValue("window_mode", CefV8AccessControl.AllCanRead, CefV8PropertyAttribute.ReadOnly);
             appObj.SetValue("release_memory", CefV8Value.CreateFunction("release_memory", handler), CefV8PropertyAttribute.ReadOnly);
 
+            // Only the program's own pages (the web version and books) get the plugin bridge.
+            if (!frame.Url.StartsWith("xxt://") && !frame.Url.StartsWith("mmx://"))
+            {
+                return;
+            }
+
             var bookid = "0";
             if (frame.Url.StartsWith("xxt://book/") || frame.Url.StartsWith("xxt://www/android_asset/book/"))
             {
