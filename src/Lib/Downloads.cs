@@ -202,12 +202,17 @@ namespace GaldaVex.Lib
 			action = delegate(DownloadState _state)
 			{
 				// Complete, Pause and Error all free this book's slot in the pool and let the next
-				// waiting book start, so the pool never holds a book that has stopped.
+				// waiting book start, so the pool never holds a book that has stopped. A book refused
+				// in New (unreadable, or the id of one already listed) holds no slot of its own.
 				if (_state == DownloadState.Complete || _state == DownloadState.Pause || _state == DownloadState.Error)
 				{
 					lock (DownloadsPool)
 					{
-						DownloadsPool.Remove(book.id);
+						Downloads held;
+						if (book != null && DownloadsPool.TryGetValue(book.id, out held) && held == this)
+						{
+							DownloadsPool.Remove(book.id);
+						}
 					}
 					start(next());
 				}
@@ -251,8 +256,9 @@ namespace GaldaVex.Lib
 						throw new InvalidDataException();
 					}
 					// The ids become folder names under the user's documents folder, so "." and
-					// ".." and names with invalid path characters are rejected here.
-					if (!IsPlainName(book.id))
+					// ".." and names with invalid path characters are rejected here, as is a book
+					// whose chapter list, a chapter, its lesson list or a lesson is missing.
+					if (!IsPlainName(book.id) || book.chapterAppVoList == null)
 					{
 						throw new FormatException();
 					}
@@ -262,11 +268,11 @@ namespace GaldaVex.Lib
 						{
 							if (chapter == null || chapter.appByChapterVoList == null)
 							{
-								continue;
+								throw new FormatException();
 							}
 							foreach (App app in chapter.appByChapterVoList)
 							{
-								if (app != null && !IsPlainName(app.id))
+								if (app == null || !IsPlainName(app.id))
 								{
 									throw new FormatException();
 								}
@@ -362,12 +368,17 @@ namespace GaldaVex.Lib
 					TaskList.Add(this);
 				}
 				//加入下载队列池
-				if (DownloadsPool.Count < MAX_TASKS)
+				bool pooled = false;
+				lock (DownloadsPool)
 				{
-					lock (DownloadsPool)
+					if (DownloadsPool.Count < MAX_TASKS)
 					{
 						DownloadsPool.Add(book.id, this);
+						pooled = true;
 					}
+				}
+				if (pooled)
+				{
 					PrivateStart();
 				}
 				else
@@ -427,9 +438,10 @@ namespace GaldaVex.Lib
 
 				}
 			}
-			// A retry that failed while writing the database tries the inserts again inside a new
-			// transaction, so a half-written book never stays behind.
-			if (State == DownloadState.Error && LastState == DownloadState.WriteDB)
+			// A retry that has just passed the space check, or that failed while writing the
+			// database, makes the inserts inside a new transaction, so a half-written book never
+			// stays behind, and then joins the download list as New would have.
+			if (State == DownloadState.CheckSpace || State == DownloadState.Error && LastState == DownloadState.WriteDB)
 			{
 				//写入数据库
 				State = DownloadState.WriteDB;
@@ -455,6 +467,10 @@ namespace GaldaVex.Lib
 						Error.Invoke("写入数据失败！", LastState);
 					return;
 				}
+				lock (TaskList)
+				{
+					TaskList.Add(this);
+				}
 			}
 			allDone.Reset();
 			State = DownloadState.Downloading;
@@ -472,16 +488,17 @@ namespace GaldaVex.Lib
 				{
 					IndexChange.Invoke(book.Index, book.Total, app);
 				}
-				if (String.IsNullOrWhiteSpace(app.path))
+				// A lesson always goes to "<book folder>/<id>", whatever path came with the book.
+				if (app.path != book.path + Path.DirectorySeparatorChar + app.id)
 				{
 					app.path = book.path + Path.DirectorySeparatorChar + app.id;
 					conn.Execute("update App set path=? where id=?", new Object[] { app.path, app.id });
 				}
 				// The partial transfer lives beside the lesson folder as "<path>.tmp"; its length
 				// on disk, not the stored receive value, decides where a resumed download
-				// restarts.
+				// restarts. A lesson whose .tmp is gone before it was unzipped is fetched again.
 				string file = app.path + ".tmp";
-				if (!app.Downloaded)
+				if (!app.Downloaded || !File.Exists(file))
 				{
 					FileStream stream;
 					if (File.Exists(file))
@@ -498,6 +515,7 @@ namespace GaldaVex.Lib
 						app.receive = 0L;
 					}
 
+					HttpWebResponse response = null;
 					try
 					{
 						try
@@ -505,11 +523,17 @@ namespace GaldaVex.Lib
 							HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(app.appZipUrl);
 							if (app.receive > 0)
 							{
-								// The range offset is cast to Int32, so this resume request only
-								// carries the right offset for partial files under 2 GB.
-								request.AddRange((Int32)app.receive);
+								// The resume request asks for the rest, from the bytes already saved.
+								request.AddRange(app.receive);
 							}
-							HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+							response = (HttpWebResponse)request.GetResponse();
+							// A server that ignores the range sends the whole archive, which then
+							// replaces what was saved.
+							if (app.receive > 0 && response.StatusCode != HttpStatusCode.PartialContent)
+							{
+								stream.SetLength(0);
+								app.receive = 0L;
+							}
 							Stream responseStream = response.GetResponseStream();
 							byte[] bytes = new byte[1024];
 							Int32 length = 0;
@@ -562,6 +586,10 @@ namespace GaldaVex.Lib
 							if (timer != null)
 							{
 								timer.Dispose();
+							}
+							if (response != null)
+							{
+								response.Close();
 							}
 							stream.Close();
 							State = DownloadState.Error;
@@ -625,12 +653,17 @@ namespace GaldaVex.Lib
 			pause = false;
 			new Thread(new ThreadStart(delegate()
 			{
-				if (DownloadsPool.Count < MAX_TASKS)
+				bool pooled = false;
+				lock (DownloadsPool)
 				{
-					lock (DownloadsPool)
+					if (DownloadsPool.Count < MAX_TASKS)
 					{
 						DownloadsPool.Add(book.id, this);
+						pooled = true;
 					}
+				}
+				if (pooled)
+				{
 					PrivateStart();
 				}
 				else
@@ -841,9 +874,9 @@ namespace GaldaVex.Lib
 			{
 				get
 				{
-					// A lesson counts as downloaded only when the byte count exactly equals
-					// appZipSize.
-					return receive == appZipSize;
+					// A lesson counts as downloaded once it is unzipped, or before that when the
+					// byte count exactly equals appZipSize.
+					return unziped || receive == appZipSize;
 				}
 			}
 			public Boolean Completed
@@ -858,8 +891,8 @@ namespace GaldaVex.Lib
 				get
 				{
 					// Whole-number percent using integer division. For example, 999 of 1000 bytes
-					// gives 99. A size of zero gives 0.
-					return appZipSize == 0 ? 0 : (Int32)(receive * 100 / appZipSize);
+					// gives 99. A size of zero gives 0, and a zip longer than declared stays at 100.
+					return appZipSize == 0 ? 0 : (Int32)(Math.Min(receive, appZipSize) * 100 / appZipSize);
 				}
 			}
 			public App()

@@ -65,13 +65,18 @@ namespace GaldaVex.Tests
             var one = Ui.Zip("index.html", new byte[] { 65, 66 });
             var big = Ui.Zip("data.bin", Ui.Noise(64000));
             var id = tag + "a";
-            var row = Download("download", Ui.BookJson(id, Serve("cover.jpg", new byte[] { 1, 2 }), Serve("l1.zip", one), one.Length, Serve("l2.zip", big, big.Length * 3 / 4), big.Length));
+            // Lesson 1 comes with a path of its own.
+            var json = Ui.BookJson(id, Serve("cover.jpg", new byte[] { 1, 2 }), Serve("l1.zip", one), one.Length, Serve("l2.zip", big, big.Length * 3 / 4), big.Length).Replace("\"id\":\"" + id + "l1\"", "\"id\":\"" + id + "l1\",\"path\":\"" + Path.Combine(Ui.Folder, tag + "x") + "\"");
+            var row = Download("download", json);
             var dir = Path.Combine(Ui.Folder, id);
 
             Assert.StartsWith("下载中... 第2/2课  [", Ui.Status(row, "第2/2课  ["));
+            Assert.True(ProgramFixture.Call(page, "GaldaVex.download", json).GetBoolValue());
+            Assert.Equal("该书已在下载列表中，不能重复下载！", Ui.Answer("提示", "OK"));
             var second = Download("download", Ui.BookJson(tag + "b", "", Serve("b1.zip", one), one.Length));
             Assert.Equal("排队中...", Ui.Status(second, "排队"));
             Assert.Equal("AB", File.ReadAllText(Path.Combine(dir, id + "l1", "index.html")));
+            Assert.False(Directory.Exists(Path.Combine(Ui.Folder, tag + "x")));
             Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(dir, "cover.jpg")));
             using (var db = new SQLite.SQLiteConnection(Path.Combine(FileSystem.AppDataPath, "dm.dat")))
             {
@@ -101,7 +106,8 @@ namespace GaldaVex.Tests
         {
             var json = Ui.BookJson(tag + "d", "");
             Ui.Status(Download("download", json), "已完成");
-            foreach (var bad in new[] { json, Ui.BookJson("..", ""), Ui.BookJson(tag + "e", "", "http://www.quatarex.com/x.zip", 1).Replace(tag + "el1", "../" + tag + "x") })
+            var unread = new[] { "{", "{\"id\":\"" + tag + "g\"}", Ui.BookJson(tag + "h", "").Replace("[]", "[null]") };
+            foreach (var bad in new[] { json, Ui.BookJson("..", ""), Ui.BookJson(tag + "e", "", "http://www.quatarex.com/x.zip", 1).Replace(tag + "el1", "../" + tag + "x") }.Concat(unread))
             {
                 Assert.True(ProgramFixture.Call(page, "GaldaVex.download", bad).GetBoolValue());
                 Assert.Equal(bad == json ? "该书已在下载列表中，不能重复下载！" : "获取下载地址出错，请稍候重试！", Ui.Answer("提示", "OK"));
@@ -126,6 +132,29 @@ namespace GaldaVex.Tests
             Assert.Equal("Wait>Complete", NextStart(RestartBook, id));
             Assert.True(Asked("r.zip", "bytes=" + length + "-"));
             Assert.Equal(Ui.Noise(64000), File.ReadAllBytes(Path.Combine(Ui.Folder, id, id + "l1", "data.bin")));
+        }
+
+        [Fact]
+        public void LessonWhoseTmpGoesWhileItDownloadsIsFetchedAgain()
+        {
+            var big = Ui.Zip("data.bin", Ui.Noise(64000));
+            var id = tag + "g";
+            var row = Download("download", Ui.BookJson(id, "", Serve("g.zip", big, big.Length * 3 / 4), big.Length));
+            Ui.Status(row, "%]");
+            File.Delete(Path.Combine(Ui.Folder, id, id + "l1.tmp"));
+            program.Server.Release();
+            Ui.Status(row, "已完成");
+            Assert.Equal(Ui.Noise(64000), File.ReadAllBytes(Path.Combine(Ui.Folder, id, id + "l1", "data.bin")));
+        }
+
+        [Fact]
+        public void LessonLongerThanDeclaredShowsAHundredPercentAndIsDone()
+        {
+            var big = Ui.Zip("data.bin", Ui.Noise(64000));
+            var row = Download("download", Ui.BookJson(tag + "k", "", Serve("k.zip", big, big.Length * 3 / 4), big.Length / 2));
+            Ui.Status(row, "[100%]");
+            program.Server.Release();
+            Ui.Status(row, "已完成");
         }
 
         [Fact]

@@ -265,7 +265,7 @@ namespace GaldaVex.Tests
             return JsonMapper.ToJson(new { id, name = "书" + id, coverUrl = cover, chapterAppVoList = new[] { new { id = id + "c", bookId = id, name = "章", appByChapterVoList = apps.ToArray() } } });
         }
 
-        // Waits for the tag's downloads to stop first (a lesson whose .tmp goes while it downloads is fetched forever).
+        // Waits for the tag's downloads to stop first (a lesson whose .tmp goes while it downloads is fetched again).
         public static void Clean(string tag)
         {
             var busy = new[] { Downloads.DownloadState.Prepare, Downloads.DownloadState.CheckSpace, Downloads.DownloadState.WriteDB, Downloads.DownloadState.Downloading };
