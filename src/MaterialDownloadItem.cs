@@ -200,12 +200,13 @@ namespace GaldaVex
                     string ext = ".zip";
                     // The target is "<folder>\<title>-res.zip". If that name is taken, the first
                     // free number is appended: with "a-res.zip" and "a-res(1).zip" present, the
-                    // result is "a-res(2).zip". Only final names are checked, not .tmp files.
+                    // result is "a-res(2).zip". A name whose .tmp is there, or that a listed task
+                    // writes, is taken as well.
                     material.path = path + Path.DirectorySeparatorChar + ToFileName(material.title) + "-res";
-                    if (File.Exists(material.path + ext))
+                    if (Taken(material.path + ext))
                     {
                         int i = 1;
-                        while (File.Exists(string.Format("{0}({1}){2}", material.path, i, ext)))
+                        while (Taken(string.Format("{0}({1}){2}", material.path, i, ext)))
                         {
                             i++;
                         }
@@ -242,12 +243,17 @@ namespace GaldaVex
                     }
                     // Starts at once when a slot is free. Otherwise it stays in Wait until a
                     // finishing task pulls it through next().
-                    if (DownloadsPool.Count < MAX_TASKS)
+                    bool pooled = false;
+                    lock (DownloadsPool)
                     {
-                        lock (DownloadsPool)
+                        if (DownloadsPool.Count < MAX_TASKS)
                         {
                             DownloadsPool.Add(this);
+                            pooled = true;
                         }
+                    }
+                    if (pooled)
+                    {
                         PrivateStart();
                     }
                     else
@@ -256,6 +262,17 @@ namespace GaldaVex
                     }
                 });
                 t.Start();
+            }
+
+            /// <summary>
+            /// A name is taken by a file, by its .tmp, or by a listed task that writes it.
+            /// </summary>
+            private static bool Taken(string file)
+            {
+                lock (TaskList)
+                {
+                    return File.Exists(file) || File.Exists(file + ".tmp") || TaskList.Exists(m => m.material.path == file);
+                }
             }
 
             /// <summary>
@@ -286,7 +303,7 @@ namespace GaldaVex
             private void PrivateStart()
             {
                 // Retry of an insert that failed in New. Only in that case is the row written
-                // here.
+                // here, and the task then joins TaskList as New would have.
                 if (State == DownloadState.Error && LastState == DownloadState.WriteDB)
                 {
                     State = DownloadState.WriteDB;
@@ -305,6 +322,10 @@ namespace GaldaVex
                             Error("写入数据失败！", LastState);
                         }
                         return;
+                    }
+                    lock (TaskList)
+                    {
+                        TaskList.Add(this);
                     }
                 }
                 allDone.Reset();
@@ -330,14 +351,22 @@ namespace GaldaVex
                         material.receive = 0;
                     }
 
+                    HttpWebResponse res = null;
                     try
                     {
                         State = DownloadState.GetSize;
                         var request = (HttpWebRequest)WebRequest.Create(material.url);
                         if (material.receive > 0)
-                            request.AddRange((int)material.receive);
+                            request.AddRange(material.receive);
 
-                        var res = (HttpWebResponse)request.GetResponse();
+                        res = (HttpWebResponse)request.GetResponse();
+                        // A server that ignores the range sends the whole file, which then
+                        // replaces what was saved.
+                        if (material.receive > 0 && res.StatusCode != HttpStatusCode.PartialContent)
+                        {
+                            writer.SetLength(0);
+                            material.receive = 0;
+                        }
 
                         // For a range response ContentLength counts only the remaining bytes, so
                         // the total adds back what is already on disk. For example, 300 bytes held
@@ -444,12 +473,17 @@ namespace GaldaVex
                     }
                     catch
                     {
-                        // Any exception during the request or transfer ends in Error. LastState
-                        // then holds the step that was reached: GetSize, CheckSpace or
-                        // Downloading. The finally block sleeps 300 ms on every way out.
+                        // Any exception during the request or transfer ends in Error, with the
+                        // response closed. LastState then holds the step that was reached:
+                        // GetSize, CheckSpace or Downloading. The finally block sleeps 300 ms on
+                        // every way out.
                         if (timer != null)
                         {
                             timer.Dispose();
+                        }
+                        if (res != null)
+                        {
+                            res.Close();
                         }
                         writer.Close();
                         State = DownloadState.Error;
@@ -472,8 +506,9 @@ namespace GaldaVex
                 {
                     try
                     {
-                        // Errors from the rename are ignored, and completion is recorded either
-                        // way. The loop then polls every 200 ms until the final file exists.
+                        // A failed rename (the final name taken meanwhile) ends in Error with the
+                        // .tmp kept, so completion is recorded only for a file that is there. The
+                        // loop polls every 200 ms until the final file exists.
                         File.Move(tmpfile, material.path);
                         do
                         {
@@ -482,6 +517,12 @@ namespace GaldaVex
                     }
                     catch (Exception)
                     {
+                        State = DownloadState.Error;
+                        if (Error != null)
+                        {
+                            Error("保存文件失败！", LastState);
+                        }
+                        return;
                     }
                     conn.Execute("update Material set completed=? where id=?", true, material.id);
                     material.completed = true;
@@ -503,12 +544,17 @@ namespace GaldaVex
                 pause = false;
                 var t = new Thread(() =>
                 {
-                    if (DownloadsPool.Count < MAX_TASKS)
+                    bool pooled = false;
+                    lock (DownloadsPool)
                     {
-                        lock (DownloadsPool)
+                        if (DownloadsPool.Count < MAX_TASKS)
                         {
                             DownloadsPool.Add(this);
+                            pooled = true;
                         }
+                    }
+                    if (pooled)
+                    {
                         PrivateStart();
                     }
                     else

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using GaldaVex.Lib;
@@ -49,12 +51,12 @@ namespace GaldaVex.Tests
         }
 
         // Holds the lesson at 3/4 until the row shows it, then pauses; gives the .tmp's length.
-        private long HeldAndPaused(Control row, string tmp, byte[] data)
+        private long HeldAndPaused(Control row, string tmp, byte[] data, Action release = null)
         {
             Ui.Status(row, "[" + data.Length * 3 / 4 * 100 / data.Length + "%]");
             Assert.Equal(data.Length * 3 / 4 * 100 / data.Length, Ui.On(() => ((ProgressBar)row.Controls.Find("progressBar1", true)[0]).Value));
             Ui.On(() => Ui.Button(row, "btnRunStop").PerformClick());
-            program.Server.Release();
+            (release ?? program.Server.Release)();
             Ui.Status(row, "已暂停");
             return new FileInfo(tmp).Length;
         }
@@ -205,6 +207,68 @@ namespace GaldaVex.Tests
             Assert.Equal("Pause>Complete", NextStart(RestartMaterial, url));
             Assert.True(Asked("p.zip", "bytes=" + length + "-"));
             Assert.Equal(data, File.ReadAllBytes(file));
+        }
+
+        [Fact]
+        public void MaterialTakesAFreeNameAndFailsWhenItsNameIsTakenMeanwhile()
+        {
+            var data = Ui.Noise(64000);
+            var json = "{\"title\":\"" + tag + "\",\"url\":\"" + Serve("t.zip", data, data.Length * 3 / 4) + "\"}";
+            var row = Download("material_download", json);
+            Ui.Status(row, "%]");
+            var second = Download("material_download", json);
+            Ui.Status(second, "排队");
+            File.WriteAllText(Path.Combine(Ui.Folder, tag + "-res.zip"), "mine");
+            program.Server.Release();
+            Assert.Equal("保存文件失败！", Ui.Status(row, "失败"));
+            Ui.Status(second, "已完成");
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(Ui.Folder, tag + "-res.zip")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(Ui.Folder, tag + "-res(1).zip")));
+        }
+
+        [Fact]
+        public void MaterialResumedFromAServerThatIgnoresRangeStartsOver()
+        {
+            var data = Ui.Noise(64000);
+            var released = new ManualResetEvent(false);
+            var row = Download("material_download", "{\"title\":\"" + tag + "\",\"url\":\"" + WholeFileServer(data, released) + "\"}");
+            var file = Path.Combine(Ui.Folder, tag + "-res.zip");
+            HeldAndPaused(row, file + ".tmp", data, () => released.Set());
+            Ui.Click(row, "btnRunStop");
+            Ui.Status(row, "已完成");
+            Assert.Equal(data, File.ReadAllBytes(file));
+        }
+
+        // A server that ignores Range: the whole file each time, the first time held at 3/4 until released.
+        private static string WholeFileServer(byte[] data, WaitHandle released)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                for (var hold = data.Length * 3 / 4; ; hold = data.Length)
+                {
+                    var response = listener.GetContext().Response;
+                    response.ContentLength64 = data.Length;
+                    try
+                    {
+                        response.OutputStream.Write(data, 0, hold);
+                        response.OutputStream.Flush();
+                        released.WaitOne();
+                        response.OutputStream.Write(data, hold, data.Length - hold);
+                        response.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return url + "w.zip";
         }
 
         // The next start, as far as the download lists go: their classes loaded afresh in a new domain.
