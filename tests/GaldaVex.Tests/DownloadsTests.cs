@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using GaldaVex.Lib;
@@ -49,12 +51,12 @@ namespace GaldaVex.Tests
         }
 
         // Holds the lesson at 3/4 until the row shows it, then pauses; gives the .tmp's length.
-        private long HeldAndPaused(Control row, string tmp, byte[] data)
+        private long HeldAndPaused(Control row, string tmp, byte[] data, Action release = null)
         {
             Ui.Status(row, "[" + data.Length * 3 / 4 * 100 / data.Length + "%]");
             Assert.Equal(data.Length * 3 / 4 * 100 / data.Length, Ui.On(() => ((ProgressBar)row.Controls.Find("progressBar1", true)[0]).Value));
             Ui.On(() => Ui.Button(row, "btnRunStop").PerformClick());
-            program.Server.Release();
+            (release ?? program.Server.Release)();
             Ui.Status(row, "已暂停");
             return new FileInfo(tmp).Length;
         }
@@ -65,13 +67,18 @@ namespace GaldaVex.Tests
             var one = Ui.Zip("index.html", new byte[] { 65, 66 });
             var big = Ui.Zip("data.bin", Ui.Noise(64000));
             var id = tag + "a";
-            var row = Download("download", Ui.BookJson(id, Serve("cover.jpg", new byte[] { 1, 2 }), Serve("l1.zip", one), one.Length, Serve("l2.zip", big, big.Length * 3 / 4), big.Length));
+            // Lesson 1 comes with a path of its own.
+            var json = Ui.BookJson(id, Serve("cover.jpg", new byte[] { 1, 2 }), Serve("l1.zip", one), one.Length, Serve("l2.zip", big, big.Length * 3 / 4), big.Length).Replace("\"id\":\"" + id + "l1\"", "\"id\":\"" + id + "l1\",\"path\":\"" + Path.Combine(Ui.Folder, tag + "x") + "\"");
+            var row = Download("download", json);
             var dir = Path.Combine(Ui.Folder, id);
 
             Assert.StartsWith("下载中... 第2/2课  [", Ui.Status(row, "第2/2课  ["));
+            Assert.True(ProgramFixture.Call(page, "GaldaVex.download", json).GetBoolValue());
+            Assert.Equal("该书已在下载列表中，不能重复下载！", Ui.Answer("提示", "OK"));
             var second = Download("download", Ui.BookJson(tag + "b", "", Serve("b1.zip", one), one.Length));
             Assert.Equal("排队中...", Ui.Status(second, "排队"));
             Assert.Equal("AB", File.ReadAllText(Path.Combine(dir, id + "l1", "index.html")));
+            Assert.False(Directory.Exists(Path.Combine(Ui.Folder, tag + "x")));
             Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(Path.Combine(dir, "cover.jpg")));
             using (var db = new SQLite.SQLiteConnection(Path.Combine(FileSystem.AppDataPath, "dm.dat")))
             {
@@ -101,7 +108,8 @@ namespace GaldaVex.Tests
         {
             var json = Ui.BookJson(tag + "d", "");
             Ui.Status(Download("download", json), "已完成");
-            foreach (var bad in new[] { json, Ui.BookJson("..", ""), Ui.BookJson(tag + "e", "", "http://www.quatarex.com/x.zip", 1).Replace(tag + "el1", "../" + tag + "x") })
+            var unread = new[] { "{", "{\"id\":\"" + tag + "g\"}", Ui.BookJson(tag + "h", "").Replace("[]", "[null]") };
+            foreach (var bad in new[] { json, Ui.BookJson("..", ""), Ui.BookJson(tag + "e", "", "http://www.quatarex.com/x.zip", 1).Replace(tag + "el1", "../" + tag + "x") }.Concat(unread))
             {
                 Assert.True(ProgramFixture.Call(page, "GaldaVex.download", bad).GetBoolValue());
                 Assert.Equal(bad == json ? "该书已在下载列表中，不能重复下载！" : "获取下载地址出错，请稍候重试！", Ui.Answer("提示", "OK"));
@@ -126,6 +134,29 @@ namespace GaldaVex.Tests
             Assert.Equal("Wait>Complete", NextStart(RestartBook, id));
             Assert.True(Asked("r.zip", "bytes=" + length + "-"));
             Assert.Equal(Ui.Noise(64000), File.ReadAllBytes(Path.Combine(Ui.Folder, id, id + "l1", "data.bin")));
+        }
+
+        [Fact]
+        public void LessonWhoseTmpGoesWhileItDownloadsIsFetchedAgain()
+        {
+            var big = Ui.Zip("data.bin", Ui.Noise(64000));
+            var id = tag + "g";
+            var row = Download("download", Ui.BookJson(id, "", Serve("g.zip", big, big.Length * 3 / 4), big.Length));
+            Ui.Status(row, "%]");
+            File.Delete(Path.Combine(Ui.Folder, id, id + "l1.tmp"));
+            program.Server.Release();
+            Ui.Status(row, "已完成");
+            Assert.Equal(Ui.Noise(64000), File.ReadAllBytes(Path.Combine(Ui.Folder, id, id + "l1", "data.bin")));
+        }
+
+        [Fact]
+        public void LessonLongerThanDeclaredShowsAHundredPercentAndIsDone()
+        {
+            var big = Ui.Zip("data.bin", Ui.Noise(64000));
+            var row = Download("download", Ui.BookJson(tag + "k", "", Serve("k.zip", big, big.Length * 3 / 4), big.Length / 2));
+            Ui.Status(row, "[100%]");
+            program.Server.Release();
+            Ui.Status(row, "已完成");
         }
 
         [Fact]
@@ -176,6 +207,68 @@ namespace GaldaVex.Tests
             Assert.Equal("Pause>Complete", NextStart(RestartMaterial, url));
             Assert.True(Asked("p.zip", "bytes=" + length + "-"));
             Assert.Equal(data, File.ReadAllBytes(file));
+        }
+
+        [Fact]
+        public void MaterialTakesAFreeNameAndFailsWhenItsNameIsTakenMeanwhile()
+        {
+            var data = Ui.Noise(64000);
+            var json = "{\"title\":\"" + tag + "\",\"url\":\"" + Serve("t.zip", data, data.Length * 3 / 4) + "\"}";
+            var row = Download("material_download", json);
+            Ui.Status(row, "%]");
+            var second = Download("material_download", json);
+            Ui.Status(second, "排队");
+            File.WriteAllText(Path.Combine(Ui.Folder, tag + "-res.zip"), "mine");
+            program.Server.Release();
+            Assert.Equal("保存文件失败！", Ui.Status(row, "失败"));
+            Ui.Status(second, "已完成");
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(Ui.Folder, tag + "-res.zip")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(Ui.Folder, tag + "-res(1).zip")));
+        }
+
+        [Fact]
+        public void MaterialResumedFromAServerThatIgnoresRangeStartsOver()
+        {
+            var data = Ui.Noise(64000);
+            var released = new ManualResetEvent(false);
+            var row = Download("material_download", "{\"title\":\"" + tag + "\",\"url\":\"" + WholeFileServer(data, released) + "\"}");
+            var file = Path.Combine(Ui.Folder, tag + "-res.zip");
+            HeldAndPaused(row, file + ".tmp", data, () => released.Set());
+            Ui.Click(row, "btnRunStop");
+            Ui.Status(row, "已完成");
+            Assert.Equal(data, File.ReadAllBytes(file));
+        }
+
+        // A server that ignores Range: the whole file each time, the first time held at 3/4 until released.
+        private static string WholeFileServer(byte[] data, WaitHandle released)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            new Thread(() =>
+            {
+                for (var hold = data.Length * 3 / 4; ; hold = data.Length)
+                {
+                    var response = listener.GetContext().Response;
+                    response.ContentLength64 = data.Length;
+                    try
+                    {
+                        response.OutputStream.Write(data, 0, hold);
+                        response.OutputStream.Flush();
+                        released.WaitOne();
+                        response.OutputStream.Write(data, hold, data.Length - hold);
+                        response.Close();
+                    }
+                    catch
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return url + "w.zip";
         }
 
         // The next start, as far as the download lists go: their classes loaded afresh in a new domain.
