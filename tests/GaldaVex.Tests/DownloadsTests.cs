@@ -240,7 +240,7 @@ namespace GaldaVex.Tests
         }
 
         // A server that ignores Range: the whole file each time, the first time held at 3/4 until released.
-        private static string WholeFileServer(byte[] data, WaitHandle released)
+        internal static string WholeFileServer(byte[] data, WaitHandle released)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();

@@ -404,25 +404,12 @@ namespace GaldaVex.Tests
         [Fact]
         public void ResumeStartsOverWhenTheServerIgnoresRange()
         {
-            // A server of its own that answers 200 with the whole file, whatever the Range.
             var data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
-            var listener = new System.Net.HttpListener();
-            listener.Prefixes.Add(url);
-            listener.Start();
-            listener.BeginGetContext(ar =>
-            {
-                var response = listener.EndGetContext(ar).Response;
-                response.ContentLength64 = data.Length;
-                response.OutputStream.Write(data, 0, data.Length);
-                response.Close();
-            }, null);
-            var id = DM.SHA1(url + "whole.ebook");
+            var url = DownloadsTests.WholeFileServer(data, new System.Threading.ManualResetEvent(true));
+            var id = DM.SHA1(url);
+            Directory.CreateDirectory(FileSystem.BooksPath);
             File.WriteAllBytes(Books(id + ".ebook.partial"), data.Take(1000).ToArray());
-            DM.add("w", url + "whole.ebook");
+            DM.add("w", url);
             try
             {
                 Assert.NotNull(Until(id, "\"complete\":true"));
@@ -431,7 +418,6 @@ namespace GaldaVex.Tests
             finally
             {
                 DM.remove(id);
-                listener.Close();
             }
         }
 
