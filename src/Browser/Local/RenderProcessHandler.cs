@@ -245,10 +245,10 @@ namespace GaldaVex.Browser.Local
                 exception = null;
 
                 bool is_success = false;
-                string _params = "";
+                string service = "";
+                string callbackId = "";
                 string action = "";
-                string pluginServiceName = "";
-                string parameter = "";
+                string args = "";
                 try
                 {
                     switch (name)
@@ -256,11 +256,11 @@ namespace GaldaVex.Browser.Local
                         case "exec":
                             if (arguments.Length == 4)
                             {
-                                _params = arguments[0].GetStringValue();
-                                pluginServiceName = arguments[1].GetStringValue();
-                                action = arguments[2].GetStringValue();
+                                service = arguments[0].GetStringValue();
+                                action = arguments[1].GetStringValue();
+                                callbackId = arguments[2].GetStringValue();
 
-                                parameter = arguments[3].GetStringValue();
+                                args = arguments[3].GetStringValue();
 
                                 is_success = true;
                             }
@@ -270,10 +270,10 @@ namespace GaldaVex.Browser.Local
                                 string arg = arguments[1].GetStringValue();
                                 if (!arg.StartsWith("gap_poll:") && arg.StartsWith("gap:"))
                                 {
-                                    LitJson.JsonData args = null;
+                                    LitJson.JsonData json = null;
                                     try
                                     {
-                                        args = LitJson.JsonMapper.ToObject(arg.Substring(arg.IndexOf(':') + 1));
+                                        json = LitJson.JsonMapper.ToObject(arg.Substring(arg.IndexOf(':') + 1));
                                     }
                                     catch (Exception er)
                                     {
@@ -281,12 +281,12 @@ namespace GaldaVex.Browser.Local
                                         break;
                                     }
 
-                                    if (args.Count == 3)
+                                    if (json.Count == 3)
                                     {
-                                        _params = args[0].ToString();
-                                        pluginServiceName = args[1].ToString();
-                                        action = args[2].ToString();
-                                        parameter = arguments[0].GetStringValue();
+                                        service = json[0].ToString();
+                                        action = json[1].ToString();
+                                        callbackId = json[2].ToString();
+                                        args = arguments[0].GetStringValue();
                                         is_success = true;
                                     }
                                 }
@@ -300,33 +300,33 @@ namespace GaldaVex.Browser.Local
 
                     if (is_success)
                     {
-                        if (pluginServiceName == "openDatabase"
-                            && _params == "Storage")
+                        if (action == "openDatabase"
+                            && service == "Storage")
                         {
-                            pluginServiceName = "openBookDatabase";
-                            if (parameter.Length > 1)
+                            action = "openBookDatabase";
+                            if (args.Length > 1)
                             {
-                                parameter = parameter.Substring(0, parameter.Length - 1) + ",\"" + _bookid + "\"]";
+                                args = args.Substring(0, args.Length - 1) + ",\"" + _bookid + "\"]";
                             }
                         }
-                        else if ((pluginServiceName == "executeSql" || pluginServiceName == "executeSqlExt")
-                            && _params == "Storage")
+                        else if ((action == "executeSql" || action == "executeSqlExt")
+                            && service == "Storage")
                         {
-                            if (parameter.Length > 1)
+                            if (args.Length > 1)
                             {
-                                parameter = "[\"" + _bookid + "\"," + parameter.Substring(1);
+                                args = "[\"" + _bookid + "\"," + args.Substring(1);
                             }
                         }
 
-                        Lib.Log.log(_params + "::" + pluginServiceName + "|" + action + "|" + parameter + "\r\n\r\n", "_plugin.txt");
+                        Lib.Log.log(service + "::" + action + "|" + callbackId + "|" + args + "\r\n\r\n", "_plugin.txt");
 
                         bool is_async = false;
-                        PluginBase plugin = PluginFactory.Create(_params);
+                        PluginBase plugin = PluginFactory.Create(service);
                         if (plugin != null)
                         {
-                            if (plugin.Init(action, pluginServiceName, _context, parameter))
+                            if (plugin.Init(callbackId, action, _context, args))
                             {
-                                is_async = plugin.Async(pluginServiceName);
+                                is_async = plugin.Async(action);
                                 if (is_async)
                                 {
                                     Xilium.CefGlue.CefTaskRunner.GetForCurrentThread().PostTask(plugin);
@@ -340,25 +340,25 @@ namespace GaldaVex.Browser.Local
                                     catch (Exception er)
                                     {
                                         GaldaVex.Lib.Log.log(string.Format("*-*Execute Action Error:{0}:{1},{2}\r\nerror:{3}\r\n\r\n",
-                                                _params, pluginServiceName, action, er.Message), "_plugin.txt");
+                                                service, action, callbackId, er.Message), "_plugin.txt");
                                     }
                                 }
                             }
                             else
                                 GaldaVex.Lib.Log.log(string.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n",
-                                    _params, pluginServiceName, action), "_plugin.txt");
+                                    service, action, callbackId), "_plugin.txt");
 
                         }
                         else
                             GaldaVex.Lib.Log.log(string.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n",
-                                    _params, pluginServiceName, action), "_plugin.txt");
+                                    service, action, callbackId), "_plugin.txt");
 
                     }
                 }
                 catch (Exception er)
                 {
                     GaldaVex.Lib.Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n",
-                              _params, pluginServiceName, action, er.Message, er.StackTrace), "_plugin.txt");
+                              service, action, callbackId, er.Message, er.StackTrace), "_plugin.txt");
                 }
 
                 return true;

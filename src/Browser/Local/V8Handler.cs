@@ -24,8 +24,8 @@ namespace GaldaVex.Browser.Local {
             bool valid = false;
             string service = "";
             string action = "";
-            string rawargs = "";
-            string session = "";
+            string callbackId = "";
+            string args = "";
             CefV8Value global;
             CefV8Value cordova;
             CefV8Value exec;
@@ -60,24 +60,24 @@ namespace GaldaVex.Browser.Local {
                         return true;
                     case "prompt":
                         // The first four characters are skipped before the JSON parse; the array
-                        // must hold exactly three items: service, action and arguments.
+                        // must hold exactly three items: service, action and callback id.
                         o = JsonMapper.ToObject(arguments[1].GetStringValue().Substring(4));
                         if (o.Count == 3) {
                             service = o[0].ToString();
                             action = o[1].ToString();
-                            rawargs = o[2].IsArray || o[2].IsObject ? o[2].ToJson() : o[2].ToString();
-                            session = arguments[0].GetStringValue();
+                            callbackId = o[2].IsArray || o[2].IsObject ? o[2].ToJson() : o[2].ToString();
+                            args = arguments[0].GetStringValue();
                             valid = true;
                         }
                         break;
                     case "CordovaExec":
                         if (arguments.Length == 4) {
-                            // The order here is arguments, service, action, session, unlike
+                            // The order here is callback id, service, action, arguments, unlike
                             // prompt.
-                            rawargs = arguments[0].GetStringValue();
+                            callbackId = arguments[0].GetStringValue();
                             service = arguments[1].GetStringValue();
                             action = arguments[2].GetStringValue();
-                            session = arguments[3].GetStringValue();
+                            args = arguments[3].GetStringValue();
                             valid = true;
                         }
 
@@ -91,13 +91,13 @@ namespace GaldaVex.Browser.Local {
 
 
                 if (valid) {
-                    Lib.Log.log(service + "::" + action + "|" + rawargs + "|" + session + "\r\n\r\n", "_plugin.txt");
+                    Lib.Log.log(service + "::" + action + "|" + callbackId + "|" + args + "\r\n\r\n", "_plugin.txt");
 
                     async = false;
                     plugin = PluginFactory.Create(service);
 
                     if (plugin != null) {
-                        if (plugin.Init(rawargs, action, _context, session)) {
+                        if (plugin.Init(callbackId, action, _context, args)) {
                             async = plugin.Async(action);
                             if (async) {
                                 // An async action returns undefined now; the plugin runs later on
@@ -107,17 +107,17 @@ namespace GaldaVex.Browser.Local {
                                 returnValue = plugin.Exec();
                             }
                         } else {
-                            Lib.Log.log(String.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n", service, action, rawargs), "_plugin.txt");
+                            Lib.Log.log(String.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n", service, action, callbackId), "_plugin.txt");
                         }
 
                     } else {
-                        Lib.Log.log(String.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n", service, action, rawargs), "_plugin.txt");
+                        Lib.Log.log(String.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n", service, action, callbackId), "_plugin.txt");
                     }
                 }
             } catch (Exception ep) {
                 // Failures are only logged; the script sees undefined, and fields not yet parsed
                 // show empty.
-                Lib.Log.log(String.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, rawargs, ep.Message, ep.StackTrace), "_plugin.txt");
+                Lib.Log.log(String.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, callbackId, ep.Message, ep.StackTrace), "_plugin.txt");
             }
 
 

@@ -235,9 +235,9 @@ namespace GaldaVex.Browser.Remote
 
                 var execinfo = false;
                 var service = "";
+                var callbackId = "";
+                var args = "";
                 var action = "";
-                var param = "";
-                var callback = "";
 
                 try
                 {
@@ -250,9 +250,9 @@ namespace GaldaVex.Browser.Remote
                             }
 
                             service = arguments[0].GetStringValue();
-                            callback = arguments[1].GetStringValue();
-                            action = arguments[2].GetStringValue();
-                            param = arguments[3].GetStringValue();
+                            action = arguments[1].GetStringValue();
+                            callbackId = arguments[2].GetStringValue();
+                            args = arguments[3].GetStringValue();
                             execinfo = true;
                             break;
                         case "prompt":
@@ -276,9 +276,9 @@ namespace GaldaVex.Browser.Remote
                                 break;
 
                             service = json[0].ToString();
-                            callback = json[1].ToString();
-                            action = json[2].ToString();
-                            param = arguments[0].GetStringValue();
+                            action = json[1].ToString();
+                            callbackId = json[2].ToString();
+                            args = arguments[0].GetStringValue();
                             execinfo = true;
                             break;
                         default:
@@ -289,30 +289,30 @@ namespace GaldaVex.Browser.Remote
 
                     if (execinfo)
                     {
-                        if (callback == "openDatabase" && service == "Storage")
+                        if (action == "openDatabase" && service == "Storage")
                         {
-                            callback = "openBookDatabase";
-                            if (param.Length > 1)
+                            action = "openBookDatabase";
+                            if (args.Length > 1)
                             {
-                                param = param.Substring(0, param.Length - 1) + ",\"" + _bookid + "\"]";
+                                args = args.Substring(0, args.Length - 1) + ",\"" + _bookid + "\"]";
                             }
                         }
-                        else if(callback =="executeSql" || callback=="executeSqlExt")
+                        else if(action =="executeSql" || action=="executeSqlExt")
                         {
-                            if (service == "Storage"  && param.Length > 1)
+                            if (service == "Storage"  && args.Length > 1)
                             {
-                                param =  "[\""+_bookid+"\"," + param.Substring(1);
+                                args =  "[\""+_bookid+"\"," + args.Substring(1);
                             }
                         }
-                        Log.log(service + "::" + callback + "|" + action + "|" + param + "\r\n\r\n", "_plugin.txt");
+                        Log.log(service + "::" + action + "|" + callbackId + "|" + args + "\r\n\r\n", "_plugin.txt");
 
                         bool async = false;
                         var plugin = PluginFactory.Create(service);
                         if (plugin != null)
                         {
-                            if (plugin.Init(action, callback, _context, param))
+                            if (plugin.Init(callbackId, action, _context, args))
                             {
-                                async = plugin.Async(callback);
+                                async = plugin.Async(action);
 
                                 if (async)
                                 {
@@ -326,24 +326,24 @@ namespace GaldaVex.Browser.Remote
                                     }
                                     catch (Exception e)
                                     {
-                                        Log.log(string.Format("*-*Execute Action Error:{0}:{1},{2}\r\nerror:{3}\r\n\r\n", service, callback, action, e.Message), "_plugin.txt");
+                                        Log.log(string.Format("*-*Execute Action Error:{0}:{1},{2}\r\nerror:{3}\r\n\r\n", service, action, callbackId, e.Message), "_plugin.txt");
                                     }
                                 }
                             }
                             else
                             {
-                                Log.log(string.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n", service, callback, action), "_plugin.txt");
+                                Log.log(string.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n", service, action, callbackId), "_plugin.txt");
                             }
                         }
                         else
                         {
-                            Log.log(string.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n", service, callback, action), "_plugin.txt");
+                            Log.log(string.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n", service, action, callbackId), "_plugin.txt");
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, callback, action, e.Message, e.StackTrace), "_plugin.txt");
+                    Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, callbackId, e.Message, e.StackTrace), "_plugin.txt");
                 }
 
                 return true;

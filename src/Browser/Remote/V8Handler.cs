@@ -30,8 +30,8 @@ namespace GaldaVex.Browser.Remote
             bool success = false;
             string service = "";
             string action = "";
+            string callbackId = "";
             string args = "";
-            string cbID = "";
 
             try
             {
@@ -44,16 +44,16 @@ namespace GaldaVex.Browser.Remote
                         }
                         if(_context.Enter())
 				        {
-                            CefV8Value cdObj = _context.GetGlobal();
-					        if(cdObj.HasValue("cordova"))
+                            CefV8Value global = _context.GetGlobal();
+					        if(global.HasValue("cordova"))
 					        {
-						    CefV8Value navObj = cdObj.GetValue("cordova");
-						    if(navObj.HasValue("exec"))
+						    CefV8Value cordova = global.GetValue("cordova");
+						    if(cordova.HasValue("exec"))
 						    {
-							CefV8Value funcObj = navObj.GetValue("exec");
+							CefV8Value exec = cordova.GetValue("exec");
 							// Forwards the call to window.cordova.exec with the same arguments.
 							// Nothing happens if cordova or exec is missing.
-							funcObj.ExecuteFunction(navObj, arguments);
+							exec.ExecuteFunction(cordova, arguments);
 						    }
 					        }
 					        _context.Exit();
@@ -62,7 +62,7 @@ namespace GaldaVex.Browser.Remote
 
                     case "prompt":
 				// The second argument carries four leading characters before a JSON array of
-				// [service, action, args]. The first argument is the callback id.
+				// [service, action, callback id]. The first argument holds the action's arguments.
 				string data = arguments[1].GetStringValue().Substring(4);
 				JsonData json = JsonMapper.ToObject(data);
 				// An array of any other length is ignored, and the page gets no callback.
@@ -70,22 +70,22 @@ namespace GaldaVex.Browser.Remote
                         {
                             service = json[0].ToString();
                             action = json[1].ToString();
-                            args = json[2].IsArray || json[2].IsObject ? json[2].ToJson() : json[2].ToString();
-                            cbID = arguments[0].GetStringValue();
+                            callbackId = json[2].IsArray || json[2].IsObject ? json[2].ToJson() : json[2].ToString();
+                            args = arguments[0].GetStringValue();
 
                             success = true;
                         }
                         break;
 
                     case "CordovaExec":
-                        // The argument order here is args, service, action, callback id, which
+                        // The argument order here is callback id, service, action, args, which
                         // differs from "prompt".
                         if (arguments.Length == 4)
                         {
-                            args = arguments[0].GetStringValue();
+                            callbackId = arguments[0].GetStringValue();
                             service = arguments[1].GetStringValue();
                             action = arguments[2].GetStringValue();
-                            cbID = arguments[3].GetStringValue();
+                            args = arguments[3].GetStringValue();
                             success = true;
                         }
                         break;
@@ -96,14 +96,14 @@ namespace GaldaVex.Browser.Remote
 
                 if (success)
                 {
-                    Log.log(service + "::" + action + "|" + args + "|" + cbID + "\r\n\r\n", "_plugin.txt");
+                    Log.log(service + "::" + action + "|" + callbackId + "|" + args + "\r\n\r\n", "_plugin.txt");
                     bool isFlag = false;
                     PluginBase plugin = PluginFactory.Create(service);
                     if (plugin != null)
                     {
                         // When Init returns false, the case is only logged and the page receives
                         // no callback.
-                        if (plugin.Init(args, action, _context, cbID))
+                        if (plugin.Init(callbackId, action, _context, args))
                         {
                             // 如果执行的时间过长，需要丢入任务线程队列执行
                             isFlag = plugin.Async(action);
@@ -121,18 +121,18 @@ namespace GaldaVex.Browser.Remote
                         }
                         else
                         {
-                            Log.log(string.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n", service, action, args), "_plugin.txt");
+                            Log.log(string.Format("*-*Unsupport Action:{0}:{1},{2}\r\n\r\n", service, action, callbackId), "_plugin.txt");
                         }
                     }
                     else
                     {
-                        Log.log(string.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n", service, action, args), "_plugin.txt");
+                        Log.log(string.Format("*-*Unsupport Service:{0}:{1},{2}\r\n\r\n", service, action, callbackId), "_plugin.txt");
                     }
                 }
             }
             catch (Exception e)
             {
-                Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, args, e.Message, e.StackTrace), "_plugin.txt");
+                Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, callbackId, e.Message, e.StackTrace), "_plugin.txt");
             }
 
             return true;
