@@ -944,21 +944,21 @@ namespace GaldaVex.Lib
 			{
 				return "";
 			}
-			else if (fileSize >= 1099511627776)
+			else if (fileSize >= SIZE_TB)
 			{
-				return string.Format("{0:########0.00} TB", ((Double)fileSize) / 1099511627776);
+				return string.Format("{0:########0.00} TB", ((Double)fileSize) / SIZE_TB);
 			}
-			else if (fileSize >= 1073741824)
+			else if (fileSize >= SIZE_GB)
 			{
-				return string.Format("{0:########0.00} GB", ((Double)fileSize) / 1073741824);
+				return string.Format("{0:########0.00} GB", ((Double)fileSize) / SIZE_GB);
 			}
-			else if (fileSize >= 1048576)
+			else if (fileSize >= SIZE_MB)
 			{
-				return string.Format("{0:####0.00} MB", ((Double)fileSize) / 1048576);
+				return string.Format("{0:####0.00} MB", ((Double)fileSize) / SIZE_MB);
 			}
-			else if (fileSize >= 1024)
+			else if (fileSize >= SIZE_KB)
 			{
-				return string.Format("{0:####0.00} KB", ((Double)fileSize) / 1024);
+				return string.Format("{0:####0.00} KB", ((Double)fileSize) / SIZE_KB);
 			}
 			else
 			{

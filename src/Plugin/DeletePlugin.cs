@@ -74,7 +74,7 @@ namespace GaldaVex.Plugin
                                     {
                                         // Status 1 with the id as message means success. Every
                                         // failure path uses status 9.
-                                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 1, id), out outvalue, out outexception);
+                                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)PluginResult.Status.OK, id), out outvalue, out outexception);
                                         context.Exit();
                                     }
                                 });
@@ -85,7 +85,7 @@ namespace GaldaVex.Plugin
                                 {
                                     if (context.IsValid && context.Enter())
                                     {
-                                        context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "删除失败"), out outvalue, out outexception);
+                                        context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "删除失败"), out outvalue, out outexception);
                                         context.TryEval("console.log('deleteAction'," + PluginBase.JSString(_logMsg + ", err:" + ex.Message + ", StackTrace:\r\n" + ex.StackTrace, "\"") + ")", out outvalue, out outexception);
                                         context.Exit();
                                     }
@@ -95,13 +95,13 @@ namespace GaldaVex.Plugin
 					}
 					else
 					{
-						info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, _logMsg), out outvalue, out outexception);
+						info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, _logMsg), out outvalue, out outexception);
 					}
 
 				}
                 catch (Exception e)
 				{
-					info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "删除失败"), out outvalue, out outexception);
+					info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "删除失败"), out outvalue, out outexception);
 					info.Context.TryEval("console.log('deleteAction'," + PluginBase.JSString(_logMsg + ", err:" + e.Message + ", StackTrace:\r\n" + e.StackTrace, "\"") + ")", out outvalue, out outexception);
 				}
 				// This pairs with the Enter above. It runs on every path after a successful Enter,

@@ -25,7 +25,7 @@ namespace GaldaVex.Plugin
             phonegap.SetValue("cordova", CefV8Value.CreateString("1.8"), CefV8PropertyAttribute.None);
             phonegap.SetValue("uuid", CefV8Value.CreateString(GetHardDiskID()), CefV8PropertyAttribute.None);
             message.SetValue("message", phonegap, CefV8PropertyAttribute.None);
-            message.SetValue("status", CefV8Value.CreateInt(1), CefV8PropertyAttribute.None);
+            message.SetValue("status", CefV8Value.CreateInt((int)PluginResult.Status.OK), CefV8PropertyAttribute.None);
 
             CefV8Value window = info.Context.GetGlobal();
             CefV8Value cordova = window.GetValue("cordova");

@@ -44,14 +44,14 @@ namespace GaldaVex.Plugin
                     }
                     else if (jsonstr == "2")
                     {
-                        info.Context.TryEval("alert(" + PluginBase.JSString("下载任务不能超过" + 5 + "个") + ")", out cefValue, out exception);
+                        info.Context.TryEval("alert(" + PluginBase.JSString("下载任务不能超过" + Lib.DownloadManager.MAX_TASKS + "个") + ")", out cefValue, out exception);
                     }
                     else
                     {
                         jsonstr = Lib.DownloadManager.get(jsonstr);
                         info.Context.TryEval(
                             string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});",
-                            info.CallbackID, 1, jsonstr), out cefValue, out exception);
+                            info.CallbackID, (int)PluginResult.Status.OK, jsonstr), out cefValue, out exception);
                     }
                 }
 
@@ -86,14 +86,14 @@ namespace GaldaVex.Plugin
 
                 info.Context.TryEval(
                     string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});",
-                    info.CallbackID, 1, json), out cefValue, out exception);
+                    info.CallbackID, (int)PluginResult.Status.OK, json), out cefValue, out exception);
 
             }
             catch (Exception er)
             {
                 info.Context.TryEval(
                     string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});",
-                    info.CallbackID, 9, PluginBase.JSString(message + ", err:" + er.Message)), out cefValue, out exception);
+                    info.CallbackID, (int)NavigateStatus.Unknow, PluginBase.JSString(message + ", err:" + er.Message)), out cefValue, out exception);
             }
 
             info.Context.Exit();
@@ -123,7 +123,7 @@ namespace GaldaVex.Plugin
                     string jsonstr = Lib.DownloadManager.get(taskid);
                     info.Context.TryEval(
                             string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});",
-                            info.CallbackID, 1, jsonstr), out cefValue, out exception);
+                            info.CallbackID, (int)PluginResult.Status.OK, jsonstr), out cefValue, out exception);
                 }
 
                 info.Context.TryEval("console.log('get'," + PluginBase.JSString(message) + ")", out cefValue, out exception);
@@ -163,7 +163,7 @@ namespace GaldaVex.Plugin
                         message = "pause ok: " + taskid;
                         info.Context.TryEval(
                             string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false}});",
-                            info.CallbackID, 1), out cefValue, out exception);
+                            info.CallbackID, (int)PluginResult.Status.OK), out cefValue, out exception);
                     }
                 }
                 else if (taskidJson.IsArray && taskidJson.Count == 0)
@@ -172,7 +172,7 @@ namespace GaldaVex.Plugin
                     Lib.DownloadManager.pauseAll();
                     info.Context.TryEval(
                         string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false}});",
-                        info.CallbackID, 1), out cefValue, out exception);
+                        info.CallbackID, (int)PluginResult.Status.OK), out cefValue, out exception);
                 }
 
                 info.Context.TryEval("console.log('pause'," + PluginBase.JSString(message) + ")", out cefValue, out exception);
@@ -212,7 +212,7 @@ namespace GaldaVex.Plugin
                         message = "start ok: " + taskid;
                         info.Context.TryEval(
                             string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false}});",
-                            info.CallbackID, 1), out cefValue, out exception);
+                            info.CallbackID, (int)PluginResult.Status.OK), out cefValue, out exception);
                     }
                 }
 
@@ -250,7 +250,7 @@ namespace GaldaVex.Plugin
                     Lib.DownloadManager.remove(taskid);
                     info.Context.TryEval(
                         string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false}});",
-                        info.CallbackID, 1), out cefValue, out exception);
+                        info.CallbackID, (int)PluginResult.Status.OK), out cefValue, out exception);
                 }
 
                 info.Context.TryEval("console.log('remove'," + PluginBase.JSString(message) + ")", out cefValue, out exception);

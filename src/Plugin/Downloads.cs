@@ -286,7 +286,7 @@ namespace GaldaVex.Plugin
                                 writer.Write(DownloadPlugin.FormatFileSize(this.ReceivedBytes), "currSize");
                             }
                             writer.WriteObjectEnd();
-                            ctx.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:{2}}});", this.PluginTaskInfo.CallbackID, 1, writer.ToString()), out retval, out exception);
+                            ctx.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:{2}}});", this.PluginTaskInfo.CallbackID, (int)PluginResult.Status.OK, writer.ToString()), out retval, out exception);
                             ctx.Exit();
                         }
                     });

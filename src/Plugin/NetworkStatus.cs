@@ -49,7 +49,7 @@ namespace GaldaVex.Plugin
                         CefV8Exception outexception;
                         // keepCallback:true keeps the page callback open for later reports. Only
                         // "ethernet" or "none" is ever sent, whatever the connection type.
-                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:'{2}'}});", info.CallbackID, 1, available ? "ethernet" : "none"), out outvalue, out outexception);
+                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:'{2}'}});", info.CallbackID, (int)PluginResult.Status.OK, available ? "ethernet" : "none"), out outvalue, out outexception);
                         context.Exit();
                     }
                 });

@@ -113,7 +113,7 @@ namespace GaldaVex.Plugin
                                     {
                                         if (context.Enter())
                                         {
-                                            context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, 1, "{\"pptWidth\":" + pptWidth + ",\"pptHeight\":" + pptHeight + "}"), out retval, out exception);
+                                            context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, (int)PluginResult.Status.OK, "{\"pptWidth\":" + pptWidth + ",\"pptHeight\":" + pptHeight + "}"), out retval, out exception);
                                             context.Exit();
                                         }
                                     }
@@ -124,17 +124,17 @@ namespace GaldaVex.Plugin
                         {
                             // Status 9 with the current err text. A quote in err would break this
                             // script string.
-                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, err), out retval, out exception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, err), out retval, out exception);
                         }
                     }
                     else
                     {
-                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, err), out retval, out exception);
+                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, err), out retval, out exception);
                     }
                 }
                 catch (Exception e)
                 {
-                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "操作失败"), out retval, out exception);
+                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "操作失败"), out retval, out exception);
                     // The details go only to the console. The page callback gets the generic
                     // message.
                     info.Context.TryEval("console.log('loadAction'," + JSString(err + ", err:" + e.Message + ", StackTrace:\r\n" + e.StackTrace) + ")", out retval, out exception);

@@ -266,7 +266,7 @@ namespace GaldaVex.Plugin
                         if (string.IsNullOrEmpty(bookdb))
                         {
                             jsonWriter.WriteObjectEnd();
-                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 1, jsonWriter.ToString()), out value, out ex);
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), (int)PluginResult.Status.OK, jsonWriter.ToString()), out value, out ex);
                         }
                         else
                         {
@@ -279,7 +279,7 @@ namespace GaldaVex.Plugin
                     {
                         if (string.IsNullOrEmpty(bookdb))
                         {
-                            info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 9, JsString("参数错误")), out value, out ex);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), (int)NavigateStatus.Unknow, JsString("参数错误")), out value, out ex);
                         }
                         else
                         {
@@ -297,7 +297,7 @@ namespace GaldaVex.Plugin
 
             if (string.IsNullOrEmpty(bookdb))
             {
-                info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 9, JsString(mess)), out value, out ex);
+                info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), (int)NavigateStatus.Unknow, JsString(mess)), out value, out ex);
             }
             else
             {
@@ -424,7 +424,7 @@ namespace GaldaVex.Plugin
                         if (string.IsNullOrEmpty(bookdb))
                         {
                             jsonWriter.WriteObjectEnd();
-                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 1, jsonWriter.ToString()), out value, out ex);
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), (int)PluginResult.Status.OK, jsonWriter.ToString()), out value, out ex);
                         }
                         else
                         {
@@ -437,7 +437,7 @@ namespace GaldaVex.Plugin
                     {
                         if (string.IsNullOrEmpty(bookdb))
                         {
-                            info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 9, JsString("参数错误")), out value, out ex);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), (int)NavigateStatus.Unknow, JsString("参数错误")), out value, out ex);
                         }
                         else
                         {
@@ -457,7 +457,7 @@ namespace GaldaVex.Plugin
            
             if (string.IsNullOrEmpty(bookdb))
             {
-                info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), 9, JsString("参数错误")), out value, out ex);
+                info.Context.TryEval(string.Format("window.cordova.callbackError({0},{{status:{1},keepCallback:false,message:{2}}});", JsString(info.CallbackID), (int)NavigateStatus.Unknow, JsString("参数错误")), out value, out ex);
             }
             else
             {

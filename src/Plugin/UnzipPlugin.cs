@@ -89,7 +89,7 @@ namespace GaldaVex.Plugin
 							// gets status 9 and nothing is unpacked.
 							if (dataTable != null && dataTable.Rows.Count > 0 || unpacking.ContainsKey(id))
 							{
-								info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "已存在"), out outvalue, out outexception);
+								info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "已存在"), out outvalue, out outexception);
 							}
 							else
 							{
@@ -139,7 +139,7 @@ namespace GaldaVex.Plugin
 										{
 											if (context.IsValid && context.Enter())
 											{
-												context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 1, id), out outvalue, out outexception);
+												context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)PluginResult.Status.OK, id), out outvalue, out outexception);
 												context.Exit();
 											}
 										});
@@ -151,7 +151,7 @@ namespace GaldaVex.Plugin
 										{
 											if (context.IsValid && context.Enter())
 											{
-												context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "解压失败"), out outvalue, out outexception);
+												context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "解压失败"), out outvalue, out outexception);
 												context.TryEval("console.log('storageAction'," + PluginBase.JSString(_logMsg + ", err:" + ex.Message + ", StackTrace:\r\n" + ex.StackTrace, "\"") + ")", out outvalue, out outexception);
 												context.Exit();
 											}
@@ -162,17 +162,17 @@ namespace GaldaVex.Plugin
 						}
 						else
 						{
-							info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "数据库打开失败"), out outvalue, out outexception);
+							info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "数据库打开失败"), out outvalue, out outexception);
 						}
 					}
 					else
 					{
-						info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, _logMsg), out outvalue, out outexception);
+						info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, _logMsg), out outvalue, out outexception);
 					}
 				}
 				catch (Exception e)
 				{
-					info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "解压失败"), out outvalue, out outexception);
+					info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, (int)NavigateStatus.Unknow, "解压失败"), out outvalue, out outexception);
 					info.Context.TryEval("console.log('storageAction'," + PluginBase.JSString(_logMsg + ", err:" + e.Message + ", StackTrace:\r\n" + e.StackTrace, "\"") + ")", out outvalue, out outexception);
 				}
 				info.Context.Exit();

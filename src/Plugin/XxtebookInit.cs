@@ -30,14 +30,14 @@ namespace GaldaVex.Plugin
             {
                 info.Context.TryEval(
                     string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false}});",
-                    info.CallbackID, 1), out cefValue, out exception);
+                    info.CallbackID, (int)PluginResult.Status.OK), out cefValue, out exception);
             }
             else
             {
                 message = "源数据库丢失";
                 info.Context.TryEval(
                     string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});",
-                    info.CallbackID, 9, message), out cefValue, out exception);
+                    info.CallbackID, (int)NavigateStatus.Unknow, message), out cefValue, out exception);
             }
             info.Context.Exit();
         }
@@ -76,7 +76,7 @@ namespace GaldaVex.Plugin
                     message = "args checked";
                     info.Context.TryEval(
                         string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});",
-                        info.CallbackID, 1, "内容" + chapterid.ToString()), out cefValue, out exception);
+                        info.CallbackID, (int)PluginResult.Status.OK, "内容" + chapterid.ToString()), out cefValue, out exception);
                     info.Context.Exit();
                     return;
                 }
@@ -85,7 +85,7 @@ namespace GaldaVex.Plugin
 
             info.Context.TryEval(
                 string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});",
-                info.CallbackID, 9, message), out cefValue, out exception);
+                info.CallbackID, (int)NavigateStatus.Unknow, message), out cefValue, out exception);
 
             info.Context.Exit();
         }

@@ -74,7 +74,7 @@ namespace GaldaVex.Browser.Local
 
         public override bool OnContextMenuCommand(CefBrowser browser, CefFrame frame, CefContextMenuParams state, int commandId, CefEventFlags eventFlags)
         {
-            if (commandId == 1)
+            if (commandId == (int)ContextMenuCommand.DevTools)
             {
                 CefBrowserHost host = browser.GetHost();
                 CefWindowInfo info = CefWindowInfo.Create();

@@ -12,7 +12,7 @@ namespace GaldaVex.Browser.Remote
 
         protected override bool OnKeyEvent(CefBrowser browser, CefKeyEvent keyEvent, System.IntPtr osEvent)
         {
-            if (keyEvent.WindowsKeyCode == 0x74 && keyEvent.EventType == CefKeyEventType.RawKeyDown)
+            if (keyEvent.WindowsKeyCode == (int)Keys.F5 && keyEvent.EventType == CefKeyEventType.RawKeyDown)
             {
                 browser.StopLoad();
                 if (keyEvent.Modifiers.HasFlag(CefEventFlags.ControlDown))
