@@ -141,17 +141,17 @@ public class HttpFile : IDisposable
         if (RequestData != null)
         {
             int pos = 0;
-            char[] chArray1 = new char[] { '?', '=', '&' };
+            char[] separators = new char[] { '?', '=', '&' };
             while (pos < RequestData.Length)
             {
-                int num2 = RequestData.IndexOfAny(chArray1, pos);
-                if (num2 == -1)
+                int next = RequestData.IndexOfAny(separators, pos);
+                if (next == -1)
                 {
                     rs.RequestData.Append(WebUtility.UrlEncode(RequestData.Substring(pos)));
                     break;
                 }
-                rs.RequestData.Append(WebUtility.UrlEncode(RequestData.Substring(pos, num2 - pos))).Append(RequestData[num2]);
-                pos = num2 + 1;
+                rs.RequestData.Append(WebUtility.UrlEncode(RequestData.Substring(pos, next - pos))).Append(RequestData[next]);
+                pos = next + 1;
             }
         }
         #endregion 不URL安全
@@ -159,8 +159,7 @@ public class HttpFile : IDisposable
         HttpWebRequest request;
         if (RequestMethod.ToUpper() == "POST")
         {
-            byte[] DataBytes = null;
-            DataBytes = mRequestEncoding.GetBytes(rs.RequestData.ToString());
+            byte[] DataBytes = mRequestEncoding.GetBytes(rs.RequestData.ToString());
             request = (HttpWebRequest)HttpWebRequest.Create(RequestURL);
             request.ContentLength = DataBytes.Length;
             request.Method = RequestMethod;
@@ -297,9 +296,8 @@ public class HttpFile : IDisposable
             ReceivedBytes.Position = 0;
 
             Stream stm = this.GetDecompressStream(ReceivedBytes, rs.CommpressType);
-            int length = 0;
             byte[] buffer = new byte[BUFFER_SIZE];
-            length = stm.Read(buffer, 0, buffer.Length);
+            int length = stm.Read(buffer, 0, buffer.Length);
             if (length > 0)
             {
                 MemoryStream reMemStream = new MemoryStream();
@@ -312,7 +310,7 @@ public class HttpFile : IDisposable
                 // reMemStream holds the full decompressed body, so only the bytes beyond what
                 // ReceivedData already has are appended. With 2048 stored and 3100 decompressed,
                 // 1052 bytes are copied from offset 2048.
-                ReceivedData.Write(reMemStream.GetBuffer(), (int)ReceivedData.Length, (int)((int)reMemStream.Length - (int)ReceivedData.Length));
+                ReceivedData.Write(reMemStream.GetBuffer(), (int)ReceivedData.Length, (int)(reMemStream.Length - ReceivedData.Length));
 
                 reMemStream.Close();
                 reMemStream.Dispose();
@@ -748,9 +746,7 @@ public class HttpFile : IDisposable
 
         if (decompressStream != null)
         {
-            int bufferSize = BUFFER_SIZE;
-
-            byte[] tempByte = new byte[bufferSize];
+            byte[] tempByte = new byte[BUFFER_SIZE];
 
             MemoryStream MStream = new MemoryStream();
 
@@ -758,7 +754,7 @@ public class HttpFile : IDisposable
             while (rClen > 0)
             {
                 MStream.Write(tempByte, 0, rClen);
-                rClen = decompressStream.Read(tempByte, 0, bufferSize);
+                rClen = decompressStream.Read(tempByte, 0, BUFFER_SIZE);
             }
 
             return MStream;

@@ -130,8 +130,7 @@ namespace GaldaVex
             /// </summary>
             public MaterialDownloads()
             {
-                Action<DownloadState> callback = null;
-                callback = (_state) =>
+                StateChange += (_state) =>
                 {
                     if (_state == DownloadState.Complete || _state == DownloadState.Pause || _state == DownloadState.Error)
                     {
@@ -142,9 +141,7 @@ namespace GaldaVex
                         start(next());
                     }
                 };
-                StateChange += callback;
-                Action<bool> delete_callback = null;
-                delete_callback = (ok) =>
+                Removed += (ok) =>
                 {
                     if (ok)
                     {
@@ -162,7 +159,6 @@ namespace GaldaVex
                         }
                     }
                 };
-                Removed += delete_callback;
             }
 
             /// <summary>
@@ -864,7 +860,7 @@ namespace GaldaVex
 
             this.BackColor = tableLayoutPanel1.BackColor = SystemColors.Control;
 
-            this.ParentChanged += UserControl1_ParentChanged;
+            this.ParentChanged += MaterialDownloadItem_ParentChanged;
             lblTitle.TextChanged += label_TextChanged;
             lblStatus.TextChanged += label_TextChanged;
         }
@@ -1169,7 +1165,7 @@ namespace GaldaVex
         /// Moves the size and child subscriptions from the old parent to the new one. The row is
         /// sized to the parent's client width minus its margin.
         /// </summary>
-        void UserControl1_ParentChanged(object sender, EventArgs e)
+        void MaterialDownloadItem_ParentChanged(object sender, EventArgs e)
         {
             if (IsDisposed)
             {

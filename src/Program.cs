@@ -192,7 +192,7 @@ namespace GaldaVex
             {
                 if (!string.IsNullOrWhiteSpace(weblink))
                 {
-                    var hwnd = (FindWindow("GaldaVex_main", null));
+                    var hwnd = FindWindow("GaldaVex_main", null);
                     if (hwnd != IntPtr.Zero)
                     {
                         Lib.CrossProcess.SendData(hwnd, weblink);

@@ -210,16 +210,15 @@ namespace GaldaVex.Lib
                     hf.DownloadProgressChanged += (obj, arg) =>
                     {
                         // The task itself: its events go on after remove takes it out of TaskList.
-                        DownloadTask t = task;
-                        t.IsCanceled = arg.IsCanceled;
-                        t.IsComplete = arg.IsComplete;
-                        t.IsError = arg.IsError;
-                        t.ReceivedBytes = arg.ReceivedBytes;
-                        t.TotalBytes = arg.TotalBytes;
-                        t.StartTime = arg.StartTime;
+                        task.IsCanceled = arg.IsCanceled;
+                        task.IsComplete = arg.IsComplete;
+                        task.IsError = arg.IsError;
+                        task.ReceivedBytes = arg.ReceivedBytes;
+                        task.TotalBytes = arg.TotalBytes;
+                        task.StartTime = arg.StartTime;
                         // Every progress event writes to the database, not only changes in
                         // percentage.
-                        conn.Update(t);
+                        conn.Update(task);
                     };
                     task.HttpFile = hf;
                     TaskList.Add(task);
@@ -302,11 +301,9 @@ namespace GaldaVex.Lib
                 task.StartTime = arg.StartTime;
                 conn.Update(task);
             };
-            {
-                // The result of DownloadFile is not used. The ID is returned whatever the result.
-                int result = hf.DownloadFile();
-                return id;
-            }
+            // The result of DownloadFile is not used. The ID is returned whatever the result.
+            hf.DownloadFile();
+            return id;
         }
 
         /// <summary>

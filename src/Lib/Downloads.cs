@@ -197,9 +197,7 @@ namespace GaldaVex.Lib
 
 		public Downloads()
 		{
-			Action<DownloadState> action;
-			Action<bool> action2;
-			action = delegate(DownloadState _state)
+			StateChange += delegate(DownloadState _state)
 			{
 				// Complete, Pause and Error all free this book's slot in the pool and let the next
 				// waiting book start, so the pool never holds a book that has stopped. A book refused
@@ -217,8 +215,7 @@ namespace GaldaVex.Lib
 					start(next());
 				}
 			};
-			StateChange += action;
-			action2 = delegate(Boolean ok)
+			Removed += delegate(Boolean ok)
 			{
 				if (ok)
 				{
@@ -236,7 +233,6 @@ namespace GaldaVex.Lib
 					}
 				}
 			};
-			Removed += action2;
 		}
 
 		public void New(string json)
@@ -743,7 +739,7 @@ namespace GaldaVex.Lib
 			public DateTime starttime { get; set; }
 			public bool completed { get; set; }
 			public List<Chapter> chapterAppVoList;
-			private Object _door = new Object();
+			private Object _sizeLock = new Object();
 			private Int64? _size;
 			public Book()
 			{
@@ -756,7 +752,7 @@ namespace GaldaVex.Lib
 				get
 				{
 					// Computed once and cached. It throws if a chapter or lesson list is null.
-					lock (_door)
+					lock (_sizeLock)
 					{
 						if (!_size.HasValue)
 						{

@@ -66,24 +66,14 @@ namespace GaldaVex.Plugin
 							{
 								locks.Add(id,id);
 							}
-							object obj = locks[id];
-							bool lockTaken = false;
-							try
+							lock (locks[id])
 							{
-								System.Threading.Monitor.Enter(obj, ref lockTaken);
 								// Only the duplicate check runs under the lock. The insert happens
 								// later on another thread, so the id is kept in unpacking until then.
 								dataTable = conn.Query("select * from Stackroom where apkId =?", new object[]
 								{
 									id
 								});
-							}
-							finally
-							{
-								if (lockTaken)
-								{
-									System.Threading.Monitor.Exit(obj);
-								}
 							}
 							// If a row for this id already exists or it is being unpacked, the page
 							// gets status 9 and nothing is unpacked.
@@ -109,13 +99,13 @@ namespace GaldaVex.Plugin
 										// The archive sits beside the target folder as
 										// "<id>.ebook".
 										fastZip.ExtractZip(path + ".ebook", path, "");
-										string path2 = FileSystem.Combine(path, "assets/www/content/magazine.db");
+										string encryptedDbPath = FileSystem.Combine(path, "assets/www/content/magazine.db");
 										// A book without magazine.db gets no decrypted database
 										// but is still recorded on the shelf.
-										if (File.Exists(path2))
+										if (File.Exists(encryptedDbPath))
 										{
-											string path3 = FileSystem.Combine(FileSystem.BooksDBPath, id + ".db");
-											FileSystem.BookDBDecrypt(path2, path3);
+											string dbPath = FileSystem.Combine(FileSystem.BooksDBPath, id + ".db");
+											FileSystem.BookDBDecrypt(encryptedDbPath, dbPath);
 										}
 										// The row is written only after unpacking succeeds, so a
 										// failed unpack leaves no shelf entry. New rows get
@@ -127,7 +117,7 @@ namespace GaldaVex.Plugin
 											url,
 											type,
 											intro,
-											GaldaVex.Plugin.UnzipPlugin.getTimeJS(),
+											getTimeJS(),
 											1,
 											0
 										});

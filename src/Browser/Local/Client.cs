@@ -160,9 +160,8 @@ namespace GaldaVex.Browser.Local {
                 // parentless popup reusing this client gets the same handlers and settings as the
                 // main browser.
                 case "dev_tool":
-                	CefWindowInfo windowInfo;
 					var url=message.Arguments.GetString(0);
-                    windowInfo = CefWindowInfo.Create();
+                    var windowInfo = CefWindowInfo.Create();
                     windowInfo.SetAsPopup(IntPtr.Zero, null);
                     windowInfo.Name = url;
                     CefBrowserHost.CreateBrowser(

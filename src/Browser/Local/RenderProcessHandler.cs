@@ -158,53 +158,48 @@ namespace GaldaVex.Browser.Local
                 {
                     try
                     {
-                        ThreadStart starter = null;
-
                         int oldversion = int.Parse(conn.Scalar<string>("select value from setting where name='webversion'"));
                         if (oldversion >= 0)
                         {
-                            if (starter == null)
+                            ThreadStart starter = delegate
                             {
-                                starter = delegate
+                                using (System.Net.WebClient client = new System.Net.WebClient())
                                 {
-                                    using (System.Net.WebClient client = new System.Net.WebClient())
+                                    client.Encoding = Encoding.UTF8;
+                                    try
                                     {
-                                        client.Encoding = Encoding.UTF8;
-                                        try
+                                        var ret = client.DownloadString("http://updates.example/index.php/setting/getsetting");
+                                        LitJson.JsonData versionjd = LitJson.JsonMapper.ToObject(ret);
+                                        if (versionjd.IsArray)
                                         {
-                                            var ret = client.DownloadString("http://updates.example/index.php/setting/getsetting");
-                                            LitJson.JsonData versionjd = LitJson.JsonMapper.ToObject(ret);
-                                            if (versionjd.IsArray)
+                                            int newversion = 0;
+                                            for (int index = 0; index < versionjd.Count; index++)
                                             {
-                                                int newversion = 0;
-                                                for (int index = 0; index < versionjd.Count; index++)
+                                                if (versionjd[index] != null && versionjd[index].IsObject && versionjd[index].Contains("name") && versionjd[index].Contains("value")
+                                                    && versionjd[index]["name"].ToString() == "webversion")
                                                 {
-                                                    if (versionjd[index] != null && versionjd[index].IsObject && versionjd[index].Contains("name") && versionjd[index].Contains("value")
-                                                        && versionjd[index]["name"].ToString() == "webversion")
-                                                    {
-                                                        newversion = int.Parse(versionjd[index]["value"].ToString());
-                                                    }
-                                                }
-
-                                                if (oldversion < newversion)
-                                                {
-                                                    var zipfile = System.IO.Path.GetTempFileName();
-                                                    client.DownloadFile("http://updates.example/stores/webversion/www.zip", zipfile);
-
-                                                    ICSharpCode.SharpZipLib.Zip.ZipFile z = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipfile);
-                                                    z.Close();
-                                                    System.Threading.Thread.Sleep(200);
-
-                                                    System.IO.File.Move(zipfile, Lib.FileSystem.CombineAppPath("upgrade.pak"));
-                                                    conn.Execute("update setting set value=? where name='webversion'", newversion);
+                                                    newversion = int.Parse(versionjd[index]["value"].ToString());
                                                 }
                                             }
+
+                                            if (oldversion < newversion)
+                                            {
+                                                var zipfile = System.IO.Path.GetTempFileName();
+                                                client.DownloadFile("http://updates.example/stores/webversion/www.zip", zipfile);
+
+                                                ICSharpCode.SharpZipLib.Zip.ZipFile z = new ICSharpCode.SharpZipLib.Zip.ZipFile(zipfile);
+                                                z.Close();
+                                                System.Threading.Thread.Sleep(200);
+
+                                                System.IO.File.Move(zipfile, Lib.FileSystem.CombineAppPath("upgrade.pak"));
+                                                conn.Execute("update setting set value=? where name='webversion'", newversion);
+                                            }
                                         }
-                                        catch { }
-                                        client.Dispose();
                                     }
-                                };
-                            }
+                                    catch { }
+                                    client.Dispose();
+                                }
+                            };
                             new System.Threading.Thread(starter).Start();
                         }
                     }
@@ -213,12 +208,12 @@ namespace GaldaVex.Browser.Local
             }
             else if (message.Name == "weblink")
             {
-                string s = message.Arguments.GetString(0);
-                string[] sArr = s.Split('|');
-                string extra = "";
-                if (sArr.Length > 1)
-                    extra = sArr[1];
-                browser.GetMainFrame().ExecuteJavaScript("XXT_openFromExternal('" + EscapeJsString(sArr[0]) + "','" + EscapeJsString(extra) + "')", null, 0);
+                string link = message.Arguments.GetString(0);
+                string[] parts = link.Split('|');
+                string param = "";
+                if (parts.Length > 1)
+                    param = parts[1];
+                browser.GetMainFrame().ExecuteJavaScript("XXT_openFromExternal('" + EscapeJsString(parts[0]) + "','" + EscapeJsString(param) + "')", null, 0);
             }
 
             return false;

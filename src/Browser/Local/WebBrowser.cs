@@ -27,20 +27,20 @@ namespace GaldaVex.Browser.Local
             {
                 if (!this._handleCreated)
                 {
-                    base.Paint += new PaintEventHandler(this.PaintInDesignMode);
+                    Paint += PaintInDesignMode;
                 }
             }
             else
             {
                 CefWindowInfo info = CefWindowInfo.Create();
-                info.SetAsChild(base.Handle, new CefRectangle { X = 0, Y = 0, Width = base.Width, Height = base.Height });
+                info.SetAsChild(Handle, new CefRectangle { X = 0, Y = 0, Width = Width, Height = Height });
                 info.TransparentPainting = true;
                 info.SetTransparentPainting(true);
                 info.StyleEx = WindowStyleEx.WS_EX_TRANSPARENT | WindowStyleEx.WS_EX_APPWINDOW;
 
                 Client client = new Client(this);
 
-                CefBrowserHost.CreateBrowser(info, client, base._browserSettings, StartUrl);
+                CefBrowserHost.CreateBrowser(info, client, _browserSettings, StartUrl);
             }
 
             this._handleCreated = true;
@@ -50,17 +50,17 @@ namespace GaldaVex.Browser.Local
         {
             int width = Width;
             int height = Height;
-            if ((width > 1) && (height > 1))
+            if (width > 1 && height > 1)
             {
                 SolidBrush brush = new SolidBrush(ForeColor);
                 Pen pen = new Pen(ForeColor);
                 pen.DashStyle = DashStyle.Dash;
                 e.Graphics.DrawRectangle(pen, 0, 0, width - 1, height - 1);
-                int num3 = (int) (Font.GetHeight(e.Graphics) * 1.25);
+                int lineHeight = (int)(Font.GetHeight(e.Graphics) * 1.25);
                 int x = 3;
                 int y = 3;
-                e.Graphics.DrawString("WebBrowser", Font, brush, (float) x, (float) y);
-                e.Graphics.DrawString(string.Format("StartUrl: {0}", StartUrl), Font, brush, (float) x, (float) (y + num3));
+                e.Graphics.DrawString("WebBrowser", Font, brush, x, y);
+                e.Graphics.DrawString(string.Format("StartUrl: {0}", StartUrl), Font, brush, x, y + lineHeight);
                 brush.Dispose();
                 pen.Dispose();
             }

@@ -228,7 +228,7 @@ namespace GaldaVex.Browser.Remote
                 case "lorlalix_minimize":
                     foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms)
                     {
-                        if (form != null && (form as object) is MainForm && !form.IsDisposed && !form.Disposing)
+                        if (form is MainForm && !form.IsDisposed && !form.Disposing)
                         {
                             var outer = new System.Action<MainForm>(delegate(MainForm form2) 
                             {
@@ -237,7 +237,7 @@ namespace GaldaVex.Browser.Remote
                                     form2.WindowState = System.Windows.Forms.FormWindowState.Minimized;
                                 }
                             });
-                            if ((form as Control).InvokeRequired)
+                            if (form.InvokeRequired)
                             {
                                 form.BeginInvoke(outer, form);
                             }
@@ -250,25 +250,18 @@ namespace GaldaVex.Browser.Remote
                     break;
                 case "lorlalix_fullscreen":
                     int flag = message.Arguments.GetInt(0);
-                    System.Action<MainForm> fullScreenHandler = null;
                     foreach (System.Windows.Forms.Form form in System.Windows.Forms.Application.OpenForms)
                     {
-                        if (form != null && (form as object) is MainForm && !form.IsDisposed && !form.Disposing)
+                        if (form is MainForm && !form.IsDisposed && !form.Disposing)
                         {
-                            if (fullScreenHandler == null)
+                            var outer = new System.Action<MainForm>(delegate(MainForm form2)
                             {
-                                void handler(MainForm form2)
+                                if (form2 != null && !form2.IsDisposed && !form2.Disposing)
                                 {
-                                    if (form2 != null && !form2.IsDisposed && !form2.Disposing)
-                                    {
-                                        form2.FullScreen(flag);
-                                    }
+                                    form2.FullScreen(flag);
                                 }
-
-                                fullScreenHandler = handler;
-                            }
-                            var outer = fullScreenHandler;
-                            if ((form as Control).InvokeRequired)
+                            });
+                            if (form.InvokeRequired)
                             {
                                 form.BeginInvoke(outer, form);
                             }

@@ -449,14 +449,14 @@ namespace GaldaVex.Browser.Remote
             switch (message.Name)
             {
                 case "weblink":
-                    var tmpName = message.Arguments.GetString(0);
-                    var receives = tmpName.Split('|');
+                    var link = message.Arguments.GetString(0);
+                    var parts = link.Split('|');
                     var param = "";
-                    if (receives.Length > 1)
+                    if (parts.Length > 1)
                     {
-                        param = receives[1];
+                        param = parts[1];
                     }
-                    browser.GetMainFrame().ExecuteJavaScript("XXT_openFromExternal(" + PluginBase.JSString(receives[0], "'") + "," + PluginBase.JSString(param, "'") + ")",null,0);
+                    browser.GetMainFrame().ExecuteJavaScript("XXT_openFromExternal(" + PluginBase.JSString(parts[0], "'") + "," + PluginBase.JSString(param, "'") + ")",null,0);
                     break;
                 case "check_web_version":
                     var db = GaldaVex.Plugin.Storage.GetBookDB("0");
@@ -465,55 +465,51 @@ namespace GaldaVex.Browser.Remote
 
                     try
                     {
-                        ThreadStart task = null;
                         var webversion = int.Parse(db.Scalar<string>("select value from setting where name='webversion'"));
                         if (webversion >= 0 )
                         {
-                            if (task == null)
+                            var task = new ThreadStart(() =>
                             {
-                                task = new ThreadStart(() =>
+                                using (WebClient wc = new WebClient())
                                 {
-                                    using (WebClient wc = new WebClient())
+                                    wc.Encoding = Encoding.UTF8;
+
+                                    try
                                     {
-                                        wc.Encoding = Encoding.UTF8;
-
-                                        try
+                                        var setting = wc.DownloadString("http://updates.example/index.php/setting/getsetting");
+                                        var json = JsonMapper.ToObject(setting);
+                                        if (json.IsArray)
                                         {
-                                            var setting = wc.DownloadString("http://updates.example/index.php/setting/getsetting");
-                                            var json = JsonMapper.ToObject(setting);
-                                            if (json.IsArray)
+                                            int newwebversion = 0;
+
+                                            for (int i = 0; i < json.Count; i++)
                                             {
-                                                int newwebversion = 0;
-
-                                                for (int i = 0; i < json.Count; i++)
+                                                if (json[i] != null && json[i].IsObject && json[i].Contains("name") && json[i].Contains("value")
+                                                    && json[i]["name"].ToString() == "webversion")
                                                 {
-                                                    if (json[i] != null && json[i].IsObject && json[i].Contains("name") && json[i].Contains("value")
-                                                        && json[i]["name"].ToString() == "webversion")
-                                                    {
-                                                        newwebversion = int.Parse(json[i]["value"].ToString());
-                                                    }
-                                                }
-                                                if (webversion < newwebversion)
-                                                {
-                                                    var tmpfile = Path.GetTempFileName();
-                                                    wc.DownloadFile("http://updates.example/stores/webversion/www.zip", tmpfile);
-                                                    var zfile = new ICSharpCode.SharpZipLib.Zip.ZipFile(tmpfile);
-                                                    zfile.Close();
-                                                    Thread.Sleep(200);
-
-                                                    File.Move(tmpfile, FileSystem.CombineAppPath("upgrade.pak"));
-                                                    db.Execute("update setting set value=? where name='webversion'", newwebversion);
+                                                    newwebversion = int.Parse(json[i]["value"].ToString());
                                                 }
                                             }
-                                        }
-                                        catch { }
-                                        finally
-                                        {
-                                            wc.Dispose();
+                                            if (webversion < newwebversion)
+                                            {
+                                                var tmpfile = Path.GetTempFileName();
+                                                wc.DownloadFile("http://updates.example/stores/webversion/www.zip", tmpfile);
+                                                var zfile = new ICSharpCode.SharpZipLib.Zip.ZipFile(tmpfile);
+                                                zfile.Close();
+                                                Thread.Sleep(200);
+
+                                                File.Move(tmpfile, FileSystem.CombineAppPath("upgrade.pak"));
+                                                db.Execute("update setting set value=? where name='webversion'", newwebversion);
+                                            }
                                         }
                                     }
-                                });
-                            }
+                                    catch { }
+                                    finally
+                                    {
+                                        wc.Dispose();
+                                    }
+                                }
+                            });
                             new Thread(task).Start();
                         }
                     }
