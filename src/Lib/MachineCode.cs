@@ -22,7 +22,7 @@ namespace GaldaVex.Lib {
                     mo.Dispose();
                 }
             }
-            return cpuInfo.ToString();
+            return cpuInfo;
         }
 
         /// <summary>
@@ -32,10 +32,10 @@ namespace GaldaVex.Lib {
         public static string GetHardDiskID()
         {
             string HDid = "";
-            using (ManagementClass cimobject2 = new ManagementClass("Win32_DiskDrive"))
+            using (ManagementClass cimobject = new ManagementClass("Win32_DiskDrive"))
             {
-                ManagementObjectCollection moc2 = cimobject2.GetInstances();
-                foreach (ManagementObject mo in moc2)
+                ManagementObjectCollection moc = cimobject.GetInstances();
+                foreach (ManagementObject mo in moc)
                 {
                     HDid = (string)mo.Properties["Model"].Value;
                     mo.Dispose();
@@ -69,7 +69,7 @@ namespace GaldaVex.Lib {
                 }
                 
             }
-            return MacAddress.ToString();
+            return MacAddress;
         }
     }
 }

@@ -65,8 +65,8 @@ namespace GaldaVex.Plugin
 									Storage.CloseBookDB(id);
 									System.Threading.Thread.Sleep(500);
 									FileSystem.DeleteDirectory(path);
-									string path2 = FileSystem.Combine(FileSystem.BooksDBPath, id + ".db");
-									File.Delete(path2);
+									string dbPath = FileSystem.Combine(FileSystem.BooksDBPath, id + ".db");
+									File.Delete(dbPath);
 								}
                                 V8Task.Execute(info.Context, (CefV8Context context) =>
                                 {

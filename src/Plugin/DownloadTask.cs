@@ -105,10 +105,10 @@ namespace GaldaVex.Plugin
 				CefV8Context context = PluginTaskInfo.Context;
 				// The progress callback keeps keepCallback true so the page's callback stays
 				// registered for later progress reports.
-				V8Task.Execute(context, (context0) =>
+				V8Task.Execute(context, (ctx) =>
 				{
 					// Enter is paired with Exit; evaluation only runs on a live context.
-					if (context0.IsValid && context0.Enter())
+					if (ctx.IsValid && ctx.Enter())
 					{
 						CefV8Value retval;
 						CefV8Exception exp;
@@ -120,8 +120,8 @@ namespace GaldaVex.Plugin
 						jw.Write(DownloadPlugin.FormatFileSize(ReceivedBytes), "currSize");
 						jw.WriteObjectEnd();
 
-						context0.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:{2}}});", PluginTaskInfo.CallbackID, (int)PluginResult.Status.OK, jw.ToString()), out retval, out exp);
-						context0.Exit();
+						ctx.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:{2}}});", PluginTaskInfo.CallbackID, (int)PluginResult.Status.OK, jw.ToString()), out retval, out exp);
+						ctx.Exit();
 					}
 				});
 			}

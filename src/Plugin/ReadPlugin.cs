@@ -58,12 +58,12 @@ namespace GaldaVex.Plugin
                             if (isDecrypt == false)
                             {
                                 //很可能是旧版的文件夹，重新解压
-                                string path2 = FileSystem.Combine(FileSystem.BooksPath, id );
+                                string bookPath = FileSystem.Combine(FileSystem.BooksPath, id );
 
                                 // An older download keeps the database inside the unpacked book
                                 // folder. It is decrypted into dbPath so later calls find it
                                 // directly.
-                                dbPathOld = FileSystem.Combine(path2, "assets/www/content/magazine.db");
+                                dbPathOld = FileSystem.Combine(bookPath, "assets/www/content/magazine.db");
                                 if (System.IO.File.Exists(dbPathOld))
                                 {
                                     isDecrypt = FileSystem.BookDBDecrypt(dbPathOld, dbPath);

@@ -170,24 +170,24 @@ namespace GaldaVex.Plugin
             CefV8Exception ex;
             string mess = "read data error";
             string bookdb = null;
-            string why = "";
+            string queryId = "";
             try
             {
                 JsonData arrArgs = JsonMapper.ToObject(info.Args);
                 if (arrArgs.IsArray && arrArgs.Count == 4)
                 {
                     mess = "args ok";
-                    IntPtr tranPtr = IntPtr.Zero;
+                    IntPtr dbHandle = IntPtr.Zero;
                     string sql = "";
                     if (arrArgs[0] != null)
                     {
                         if (arrArgs[0].IsString)
                         {
-                            tranPtr = Databases[bookdb = arrArgs[0].ToString()];
+                            dbHandle = Databases[bookdb = arrArgs[0].ToString()];
                         }
                         else if (arrArgs[0].IsDouble || arrArgs[0].IsInt || arrArgs[0].IsLong)
                         {
-                            tranPtr = new IntPtr((long)arrArgs[0]);
+                            dbHandle = new IntPtr((long)arrArgs[0]);
                         }
                     }
                     if (arrArgs[1] != null)
@@ -203,20 +203,20 @@ namespace GaldaVex.Plugin
                     }
                     if (arrArgs[3] != null)
                     {
-                        why = arrArgs[3].ToString();
+                        queryId = arrArgs[3].ToString();
                     }
 
-                    if (tranPtr != IntPtr.Zero && !string.IsNullOrEmpty(sql) && !string.IsNullOrEmpty(why) && Connections.ContainsKey(tranPtr))
+                    if (dbHandle != IntPtr.Zero && !string.IsNullOrEmpty(sql) && !string.IsNullOrEmpty(queryId) && Connections.ContainsKey(dbHandle))
                     {
 
                         mess = "args checked";
-                        SQLiteConnection conn = Connections[tranPtr];
+                        SQLiteConnection conn = Connections[dbHandle];
                         JsonWriter jsonWriter = new JsonWriter();
 
                         if (string.IsNullOrEmpty(bookdb))
                         {
                             jsonWriter.WriteObjectStart();
-                            jsonWriter.Write(why, "id");
+                            jsonWriter.Write(queryId, "id");
                             jsonWriter.WritePropertyName("data");
 
                         }
@@ -270,7 +270,7 @@ namespace GaldaVex.Plugin
                         }
                         else
                         {
-                            info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').completeQuery({0},{1});", JsString(why), jsonWriter.ToString()), out value, out ex);
+                            info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').completeQuery({0},{1});", JsString(queryId), jsonWriter.ToString()), out value, out ex);
                         }
                         info.Context.Exit();
                         return;
@@ -283,7 +283,7 @@ namespace GaldaVex.Plugin
                         }
                         else
                         {
-                            info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery({0},{1});", JsString("参数错误"), JsString(why)), out value, out ex);
+                            info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery({0},{1});", JsString("参数错误"), JsString(queryId)), out value, out ex);
                         }
                         info.Context.Exit();
                         return;
@@ -301,7 +301,7 @@ namespace GaldaVex.Plugin
             }
             else
             {
-                info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery({0},{1});", JsString(mess), JsString(why)), out value, out ex);
+                info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery({0},{1});", JsString(mess), JsString(queryId)), out value, out ex);
             }
             info.Context.Exit();
         }
@@ -327,10 +327,10 @@ namespace GaldaVex.Plugin
             string mess = "read data error";
 
            
-            IntPtr tranPtr = IntPtr.Zero;
+            IntPtr dbHandle = IntPtr.Zero;
             string bookdb = null;
             string sql = "";
-            string why = "";
+            string queryId = "";
             try
             {
                 JsonData arrArgs = JsonMapper.ToObject(info.Args);
@@ -341,11 +341,11 @@ namespace GaldaVex.Plugin
                     {
                         if (arrArgs[0].IsString)
                         {
-                            tranPtr = Databases[bookdb = arrArgs[0].ToString()];
+                            dbHandle = Databases[bookdb = arrArgs[0].ToString()];
                         }
                         else if (arrArgs[0].IsDouble || arrArgs[0].IsInt || arrArgs[0].IsLong)
                         {
-                            tranPtr = new IntPtr((long)arrArgs[0]);
+                            dbHandle = new IntPtr((long)arrArgs[0]);
                         }
                     }
                     if (arrArgs[1] != null)
@@ -361,21 +361,21 @@ namespace GaldaVex.Plugin
                     }
                     if (arrArgs[3] != null)
                     {
-                        why = arrArgs[3].ToString();
+                        queryId = arrArgs[3].ToString();
                     }
 
-                    if (tranPtr != IntPtr.Zero && !string.IsNullOrEmpty(sql) && !string.IsNullOrEmpty(why) && Connections.ContainsKey(tranPtr))
+                    if (dbHandle != IntPtr.Zero && !string.IsNullOrEmpty(sql) && !string.IsNullOrEmpty(queryId) && Connections.ContainsKey(dbHandle))
                     {
 
                         mess = "args checked";
-                        SQLiteConnection conn = Connections[tranPtr];
+                        SQLiteConnection conn = Connections[dbHandle];
 
 
                         JsonWriter jsonWriter = new JsonWriter();
                         if (string.IsNullOrEmpty(bookdb))
                         {
                             jsonWriter.WriteObjectStart();
-                            jsonWriter.Write(why, "id");
+                            jsonWriter.Write(queryId, "id");
                             jsonWriter.WritePropertyName("data");
                         }
                         jsonWriter.WriteArrayStart();
@@ -428,7 +428,7 @@ namespace GaldaVex.Plugin
                         }
                         else
                         {
-                            info.Context.TryEval(string.Format("window.websql.completeQuery({0},{1});", JsString(why), jsonWriter.ToString()), out value, out ex);
+                            info.Context.TryEval(string.Format("window.websql.completeQuery({0},{1});", JsString(queryId), jsonWriter.ToString()), out value, out ex);
                         }
                         info.Context.Exit();
                         return;
@@ -441,7 +441,7 @@ namespace GaldaVex.Plugin
                         }
                         else
                         {
-                            info.Context.TryEval(string.Format("window.websql.failQuery({0},{1});", JsString("参数错误"), JsString(why)), out value, out ex);
+                            info.Context.TryEval(string.Format("window.websql.failQuery({0},{1});", JsString("参数错误"), JsString(queryId)), out value, out ex);
                         }
                         info.Context.Exit();
                         return;
@@ -461,7 +461,7 @@ namespace GaldaVex.Plugin
             }
             else
             {
-                info.Context.TryEval(string.Format("window.websql.failQuery({0},{1});", JsString("参数错误"), JsString(why)), out value, out ex);
+                info.Context.TryEval(string.Format("window.websql.failQuery({0},{1});", JsString("参数错误"), JsString(queryId)), out value, out ex);
             }
             info.Context.Exit();
         }
