@@ -931,24 +931,6 @@ namespace GaldaVex
             };
             item.core.FileSizeGot += filesizegot;
 
-            Action<DownloadState> completed = null;
-            completed = (__state) =>
-            {
-                if (item.IsDisposed || item.Disposing)
-                {
-                    return;
-                }
-                if (item.InvokeRequired)
-                {
-                    item.BeginInvoke(completed, __state);
-                }
-                else
-                {
-                    item.State = __state;
-                }
-            };
-
-
             Action<DownloadState> state_change = null;
             state_change = (__state) =>
             {
